@@ -1,0 +1,5 @@
+namespace NorbeVik.Core.Models;
+
+public record PageEntry
+{
+}

@@ -1,0 +1,3 @@
+namespace DalnoDex.Desktop.Helpers;
+
+public record LogEvent(string Message, LogLevel Level);

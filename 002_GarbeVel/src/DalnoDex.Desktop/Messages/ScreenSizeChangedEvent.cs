@@ -1,0 +1,3 @@
+namespace DalnoDex.Desktop.Helpers;
+
+public record ScreenSizeChangedEvent(int Rows, int Columns);

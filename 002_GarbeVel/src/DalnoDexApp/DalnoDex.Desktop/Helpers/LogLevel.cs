@@ -1,0 +1,9 @@
+namespace DalnoDex.Desktop.Helpers;
+
+public enum LogLevel
+{
+    Debug,
+    Info,
+    Warning,
+    Error
+}

@@ -1,0 +1,8 @@
+namespace DalnoDex.Desktop.Helpers;
+
+public enum ToolMode
+{
+    Move,
+    Pen,
+    Eyedropper
+}

@@ -1,0 +1,8 @@
+namespace DalnoDex.Desktop.Services;
+
+public enum AlertType
+{
+    Error,
+    Warning,
+    Info
+}

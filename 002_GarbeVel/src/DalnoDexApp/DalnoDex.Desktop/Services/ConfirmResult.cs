@@ -1,0 +1,8 @@
+namespace DalnoDex.Desktop.Services;
+
+public enum ConfirmResult
+{
+    Yes,
+    No,
+    Cancel
+}

@@ -1,0 +1,7 @@
+namespace DalnoDex.Desktop.Services;
+
+public enum DispatchProtocol
+{
+    Category,
+    Legacy
+}

@@ -1,0 +1,9 @@
+namespace DalnoDex.Desktop.Services;
+
+public enum FirmwareWarmupOutcome
+{
+    Skipped,
+    Reached,
+    WireNotReached,
+    NoResponse
+}

@@ -1,0 +1,9 @@
+namespace DalnoDex.Desktop.Services;
+
+public enum ToastType
+{
+    Success,
+    Info,
+    Warning,
+    Error
+}

@@ -1,0 +1,7 @@
+namespace DalnoDex.Desktop.Services;
+
+public enum TransferMode
+{
+    Pla,
+    Bgp
+}

@@ -1,0 +1,10 @@
+using System.Windows;
+using DalnoDex.Desktop.Themes;
+
+namespace DalnoDex.Desktop.Views;
+
+public class GifFrame
+{
+    public byte[,]? Pixels { get; set; }
+    public int DelayMs { get; set; } = 100;
+}

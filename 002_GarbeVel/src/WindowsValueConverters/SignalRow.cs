@@ -1,0 +1,4 @@
+namespace DalnoDex.Desktop.Helpers
+{
+    public record SignalRow(int CatalogIndex, string Label);
+}
