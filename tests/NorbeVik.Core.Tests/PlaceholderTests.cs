@@ -1,0 +1,2 @@
+namespace NorbeVik.Core.Tests;
+public class PlaceholderTests { [Fact] public void Builds() => Assert.True(true); }
