@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.IO.Ports;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -1678,7 +1679,7 @@ public partial class MainWindow : Window
     {
         if (lstDbNetDevices.SelectedIndex < 0) return;
         if (!await DalnoDex.Desktop.Services.DialogService.Instance.ShowConfirmAsync(
-                "dbNet", "리셋하시겠습니까?", "확인", "취소", isBitmap: true))
+                "dbNet", "리셋하시겠습니까?", "확인", "취소", isDestructive: true))
             return;
 
         var mac = _selectedMac;
@@ -2257,19 +2258,19 @@ public partial class MainWindow : Window
         await Task.Delay(400);
 
         // ─ C시리즈: Confirm (4종) ─────────────────────────
-        _ = ds.ShowConfirmAsync("dbNet", "리셋하시겠습니까?", "확인", "취소", isBitmap: true);
+        _ = ds.ShowConfirmAsync("dbNet", "리셋하시겠습니까?", "확인", "취소", isDestructive: true);
         await Task.Delay(600);
         CaptureWindowTo(Path.Combine(dir, "C1_dbNet리셋.png"));
         ds.DismissCurrentDialog();
         await Task.Delay(400);
 
-        _ = ds.ShowConfirmAsync("기기 리셋", "선택한 기기를 리셋하시겠습니까?", "확인", "취소", isBitmap: true);
+        _ = ds.ShowConfirmAsync("기기 리셋", "선택한 기기를 리셋하시겠습니까?", "확인", "취소", isDestructive: true);
         await Task.Delay(600);
         CaptureWindowTo(Path.Combine(dir, "C2_기기리셋.png"));
         ds.DismissCurrentDialog();
         await Task.Delay(400);
 
-        _ = ds.ShowConfirmAsync("초기화", "모든 페이지메시지를 초기화하시겠습니까?", "초기화", "취소", isBitmap: true);
+        _ = ds.ShowConfirmAsync("초기화", "모든 페이지메시지를 초기화하시겠습니까?", "초기화", "취소", isDestructive: true);
         await Task.Delay(600);
         CaptureWindowTo(Path.Combine(dir, "C3_초기화.png"));
         ds.DismissCurrentDialog();

@@ -405,8 +405,8 @@ public partial class ScheduleViewModel : ObservableObject
         }
 
         var mode = FilePath.EndsWith(".bgp", StringComparison.OrdinalIgnoreCase)
-            ? TransferMode.Background
-            : TransferMode.Playlist;
+            ? TransferMode.Bgp
+            : TransferMode.Pla;
 
         // 파일 존재 사전검사 — 없으면 어떤 파일이 없는지 알리고 중단.
         var missing = _transferService.ValidateFilesExist(Entries);
@@ -499,7 +499,7 @@ public partial class ScheduleViewModel : ObservableObject
             + "전광판이 저장 방식을 바꾸는 데 20초 안팎이 걸릴 수 있습니다.\n"
             + "전송이 잠시 멈춘 것처럼 보여도 취소하지 말고 기다려 주세요.\n\n"
             + "계속할까요?",
-            "보내기", "취소", danger: true);
+            "보내기", "취소", isDestructive: true);
     }
 
     private static int FindClosestSpeedIndex(int protocolValue)

@@ -1,11 +1,7 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DalnoDex.Desktop.Panels;
 using DalnoDex.Desktop.Services;
-using GarbeVel;
-using GarbeVel.Services;
-using DibdProtocol.Core;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 
@@ -14,14 +10,6 @@ namespace DalnoDex.Desktop.ViewModels;
 public partial class SettingsViewModel : ObservableObject
 {
     private readonly SettingService _settingService;
-    private readonly IBoardCommandService _boardCommands;
-    private readonly FontNamesLoader _fontLoader;
-    private readonly IComPortService _comPortService;
-    private readonly IDialogService _dialogService;
-    private readonly FirmwareUploadController _firmwareController;
-    private readonly IViewModelNavigationService _navigationService;
-    private readonly IReceiveTelegramWaiter _receiveTelegramWaiter;
-    private readonly Server? _server;
     private string _currentNum = "1";
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(DisplayRowColumnProperty))]
@@ -252,7 +240,7 @@ public partial class SettingsViewModel : ObservableObject
     private bool _showLegacyOnlySignals;
 
     partial void OnShowLegacyOnlySignalsChanged(bool value)
-        => ApplySignalFilter(saveSettings: true);
+        => ApplySignalFilter(persist: true);
 
     [ObservableProperty]
     private bool _filterExtraAxesExpanded;

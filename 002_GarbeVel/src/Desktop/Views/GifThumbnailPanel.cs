@@ -1,5 +1,4 @@
 using System.Windows;
-using DalnoDex.Desktop.Themes;
 
 namespace DalnoDex.Desktop.Views;
 

@@ -263,7 +263,7 @@ public partial class DbNetV2ViewModel : ObservableObject
             "장치 설정 변경 확인",
             $"대상 IP: {TargetIp}\n항목: {SelectedFid}\n값: {FieldValue}\n\n장치 NVS에 영구 기록됩니다. 계속하시겠습니까?",
             confirmText: "쓰기", cancelText: "취소",
-            destructive: true, primaryDanger: false))
+            isDestructive: true))
             return;
 
         IsBusy = true;
@@ -348,7 +348,7 @@ public partial class DbNetV2ViewModel : ObservableObject
             "WiFi 설정 저장 확인",
             $"대상 IP: {TargetIp}\nSSID: {WifiSsid}\n그룹 ID: {WifiGroupId}\n\nNVS에 영구 기록됩니다. 계속하시겠습니까?",
             confirmText: "저장", cancelText: "취소",
-            destructive: true, primaryDanger: false))
+            isDestructive: true))
             return;
 
         IsBusy = true;

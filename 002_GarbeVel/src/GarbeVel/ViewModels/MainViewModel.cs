@@ -357,11 +357,11 @@ public partial class MainViewModel : ObservableObject
         var ledH = _settingService.Current.DisplayRowSize * 16;
         var editor = new Views.TextEditorWindow(
             new[] { new EditorTextBlock() },
-            editFormKind:              0,
-            editFormSize:              3,
+            bFormKind:                 0,
+            bFormSize:                 3,
             ledWidth:                  ledW,
             ledHeight:                 ledH,
-            settings:                  _settingService,
+            settingService:            _settingService,
             boardColorToken:           _connectionService.DetectedBoardColorToken);
         var fonts = SettingsVm.FontVm.Groups[0].Slots;
         editor.FontGroup1EngPath = fonts[0].FilePath;
@@ -540,11 +540,11 @@ public partial class MainViewModel : ObservableObject
 
         var editor = new Views.TextEditorWindow(
             new[] { new EditorTextBlock() },
-            editFormKind:    editFormKind,
-            editFormSize:    entry.BFormSize,
+            bFormKind:       editFormKind,
+            bFormSize:       entry.BFormSize,
             ledWidth:        modLedW,
             ledHeight:       modLedH,
-            settings:        _settingService,
+            settingService:  _settingService,
             boardColorToken: _connectionService.DetectedBoardColorToken);
         var fonts = SettingsVm.FontVm.Groups[0].Slots;
         editor.FontGroup1EngPath = fonts[0].FilePath;

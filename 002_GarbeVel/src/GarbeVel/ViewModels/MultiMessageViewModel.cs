@@ -89,7 +89,7 @@ public partial class MultiMessageViewModel : ObservableObject
         byte[] bytes = encoding switch
         {
             AsciiEncoding.Utf16Be => System.Text.Encoding.BigEndianUnicode.GetBytes(msg),
-            AsciiEncoding.Utf8Manual or AsciiEncoding.Utf8BomManual => System.Text.Encoding.UTF8.GetBytes(msg),
+            AsciiEncoding.Utf8 or AsciiEncoding.Utf8Unicode => System.Text.Encoding.UTF8.GetBytes(msg),
             _ => System.Text.Encoding.GetEncoding("EUC-KR").GetBytes(msg)
         };
         return $"{bytes.Length}B: {BitConverter.ToString(bytes).Replace('-', ' ')}";
@@ -156,7 +156,7 @@ public partial class MultiMessageViewModel : ObservableObject
                         byte[] msgBytes = encoding switch
                         {
                             AsciiEncoding.Utf16Be => DibdProtocol.Codec.EncodingConverter.ToUtf16Be(msgText),
-                            AsciiEncoding.Utf8Manual or AsciiEncoding.Utf8BomManual => DibdProtocol.Codec.EncodingConverter.ToUtf8(msgText),
+                            AsciiEncoding.Utf8 or AsciiEncoding.Utf8Unicode => DibdProtocol.Codec.EncodingConverter.ToUtf8(msgText),
                             _ => DibdProtocol.Codec.EncodingConverter.ToEucKr(msgText)
                         };
 

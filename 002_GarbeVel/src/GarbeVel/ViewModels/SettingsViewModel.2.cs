@@ -64,7 +64,7 @@ public partial class SettingsViewModel : ObservableObject
             {
                 string payload = resp.Payload;
                 // 응답에서 실제 적용된 모듈 단·열을 읽는다: CJSON Data → Positional → Legacy(앞 4자리 단·열).
-                if (resp.Protocol == DispatchProtocol.Cjson
+                if (resp.Protocol == DispatchProtocol.Category
                     && resp.CategoryResponse is { IsJson: true } cr
                     && cr.IsNetworkTransport)
                 {
@@ -75,7 +75,7 @@ public partial class SettingsViewModel : ObservableObject
                         isSizeVerifyResponseParsed = true;
                     }
                 }
-                else if (resp.Protocol == DispatchProtocol.Cjson
+                else if (resp.Protocol == DispatchProtocol.Category
                     && TryModulesFromH0Positional(payload, 16) is { } p)
                 {
                     (ar, ac) = p;

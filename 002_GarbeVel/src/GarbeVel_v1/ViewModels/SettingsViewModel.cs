@@ -5,37 +5,16 @@ namespace DalnoDex.Desktop.ViewModels
     public partial class SettingsViewModel : ObservableObject
     {
         [ObservableProperty]
-        private string _signalNotice = "";   // 안내 문구
-
-        [ObservableProperty]
-        private int _autoTransferInterval = 600;
-
-        [ObservableProperty]
         private bool _isAutoTransferring;
 
         [ObservableProperty]
         private string _autoTransferButtonText = "";
 
         [ObservableProperty]
-        private string _favoriteButtonText = "";
-
-        [ObservableProperty]
         private int _pageMsgCount;
 
         [ObservableProperty]
-        private int _resetPageIndex;
-
-        [ObservableProperty]
         private int _brightnessIndex;
-
-        [ObservableProperty]
-        private int _backgroundImageNum;
-
-        [ObservableProperty]
-        private int _fillColorIndex;
-
-        [ObservableProperty]
-        private int _sectionEffectIndex;
 
         [ObservableProperty]
         private string _controllerTime = "";
@@ -75,9 +54,6 @@ namespace DalnoDex.Desktop.ViewModels
 
         [ObservableProperty]
         private string _boardRs485Address = "";
-
-        [ObservableProperty]
-        private int _boardColorModeIndex;
 
         [ObservableProperty]
         private string _colorModeStatusText = "";

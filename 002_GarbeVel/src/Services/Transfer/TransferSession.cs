@@ -57,7 +57,7 @@ internal sealed class TransferSession : ITransferSession, IAsyncDisposable
             try { await _transport.DisconnectAsync(); } catch { /* 무시 */ }
         }
 
-        var info = ConnectionInfoFactory.Create(cfg, portClosed: true);
+        var info = ConnectionInfoFactory.Create(cfg, keepOpenOverride: false);
         await _transport.ConnectAsync(info, ct);
         _sessionBegan = true;
         _owner.NotifySessionBegan();

@@ -34,7 +34,7 @@ public static class BtComPortClassifier
 
         BtComPortKind kind = System.Linq.Enumerable.All(channelHex, c => c == '0')
             ? BtComPortKind.BtOutgoing
-            : BtComPortKind.BtRpc;
+            : BtComPortKind.BtIncoming;
         return new BtComPortClassification(kind, channelHex);
     }
 }

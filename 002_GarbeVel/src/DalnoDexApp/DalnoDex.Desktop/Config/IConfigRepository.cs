@@ -1,4 +1,3 @@
-using DalnoDex.Desktop.Models;
 using System.Collections.Generic;
 
 namespace DalnoDex.Desktop.Config;

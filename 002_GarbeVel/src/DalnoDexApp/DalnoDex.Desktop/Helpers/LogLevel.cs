@@ -5,5 +5,6 @@ public enum LogLevel
     Debug,
     Info,
     Warning,
-    Error
+    Error,
+    Temp // 화면 로그에 싣지 않는 임시 줄 (MainWindow가 거른다)
 }

@@ -32,7 +32,7 @@ public interface IDialogService
         IReadOnlySet<int> destructiveIndices = null,
         string cancelText = "취소");
 
-    (IProgress<double>, CancellationToken) ShowProgressDialog(string title);
+    (IProgress<double> Progress, CancellationToken Cancel) ShowProgressDialog(string title);
 
     void CloseProgressDialog();
 

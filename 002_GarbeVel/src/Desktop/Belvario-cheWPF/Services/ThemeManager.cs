@@ -51,7 +51,7 @@ public static class ThemeManager
         }
         else { merged.Insert(0, newDict); }
         Current = id;
-        DwmTitlebar.ApplyToAll(isDark: id != ThemeId.Light);
+        DwmTitlebar.ApplyToAll(dark: id != ThemeId.Light);
     }
     public static bool IsDark => Current != ThemeId.Light;
 }

@@ -4,7 +4,6 @@ using System.Windows.Controls.Primitives;
 using DalnoDex.Desktop.Config;
 using DalnoDex.Desktop.Helpers;
 using DalnoDex.Desktop.Services;
-using DalnoDex.Desktop.Transport;
 using static DalnoDex.Desktop.Services.SettingService;
 using DibdProtocol.Protocol;
 

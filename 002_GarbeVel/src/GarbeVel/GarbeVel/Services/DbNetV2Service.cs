@@ -302,7 +302,7 @@ public class DbNetV2Service
         // 소켓을 인터페이스별로 분리 생성 — 리눅스는 같은 포트 소켓이 뒤 인터페이스로 라우팅됨
         var bindTargets = bindIp != "0.0.0.0"
             ? new List<string> { bindIp }
-            : DbNetService.GetNetworkInterfaces().Select(x => x.Ip).ToList();
+            : DbNetService.GetNetworkInterfaces().Select(x => x.ip).ToList();
 
         var sockets = new List<Socket>();
         try

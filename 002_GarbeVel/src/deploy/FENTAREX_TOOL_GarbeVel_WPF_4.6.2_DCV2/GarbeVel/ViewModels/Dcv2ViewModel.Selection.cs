@@ -140,7 +140,7 @@ public partial class Dcv2ViewModel
         if (IsBusy) return;
         var confirm = await _dialogService.ShowConfirmAsync(
             "목록 해제", "전광판의 재생 목록을 해제할까요? 저장된 미디어 파일은 그대로 남습니다.",
-            "해제", "취소", destructive: false);
+            "해제", "취소", isDestructive: false);
         if (!confirm) return;
 
         IsBusy = true;

@@ -888,7 +888,7 @@ public partial class SimulatorViewModel : ObservableObject
                             byte[] b = enc switch
                             {
                                 Services.AsciiEncoding.Utf16Be => EncodingConverter.ToUtf16Be(payload),
-                                Services.AsciiEncoding.Utf8 or Services.AsciiEncoding.Utf8Mixed => EncodingConverter.ToUtf8(payload),
+                                Services.AsciiEncoding.Utf8 or Services.AsciiEncoding.Utf8Unicode => EncodingConverter.ToUtf8(payload),
                                 _ => EncodingConverter.ToEucKr(payload),
                             };
                             await _messageService.SendAsciiMixedAsync(type, attr, b, messageText: packet);
