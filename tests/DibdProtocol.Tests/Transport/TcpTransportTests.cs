@@ -9,17 +9,18 @@ namespace DibdProtocol.Tests.Transport;
 public class TcpTransportTests
 {
     [Fact]
-    public async Task ClientJoinsSplitReplyAndReconnectsAfterBoardDrops()
+    public async Task ClientReconnectsWhenBoardDropsAndJoinsSplitReply()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var board = Task.Run(async () =>
         {
-            for (int round = 0; round < 2; round++)
+            for (int round = 0; round < 3; round++)
             {
                 using var client = await listener.AcceptTcpClientAsync();
                 var stream = client.GetStream();
                 Assert.Equal(Request, await ReadExactlyAsync(stream, Request.Length));
+                if (round == 0) continue; // drops the link while the PC waits: reconnect and send again
                 await stream.WriteAsync(Reply.AsMemory(0, 5));
                 await Task.Delay(30);
                 await stream.WriteAsync(Reply.AsMemory(5));

@@ -18,7 +18,9 @@ public class UdpTransportTests
             var got = await board.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5));
             Assert.Equal(Request, got.Buffer);
             await board.SendAsync(new byte[] { 0xDB, 0x05, 0x01 }, got.RemoteEndPoint);
-            await board.SendAsync("PONG"u8.ToArray(), got.RemoteEndPoint); // no frame: ends on the idle gap
+            await board.SendAsync("PONG"u8.ToArray(), got.RemoteEndPoint); // no frame: ends on the idle gap,
+            await Task.Delay(400);
+            await board.SendAsync("LATE"u8.ToArray(), got.RemoteEndPoint); // so this is not part of it
         });
 
         var reply = await transport.SendAndReceiveAsync(Request, ReplyWait);
