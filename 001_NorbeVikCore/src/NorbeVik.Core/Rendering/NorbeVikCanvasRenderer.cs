@@ -1,6 +1,3 @@
-using DibdProtocol.Constants;
-using DibdProtocol.Models;
-
 namespace NorbeVik.Core.Rendering;
 
 public record RenderOutcome(byte[]? Rgb332, int Width, int Height, RenderError Error);

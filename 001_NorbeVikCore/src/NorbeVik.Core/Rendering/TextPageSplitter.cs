@@ -57,7 +57,7 @@ public static class TextPageSplitter
         return new PixelSplitResult(
             PageCount: pageCount,
             ContentW: renderedWidth,
-            LineCount: rowsPerPage,
+            LineCount: linesNeeded,
             RowsPerPage: rowsPerPage,
             LineH: lineH);
     }

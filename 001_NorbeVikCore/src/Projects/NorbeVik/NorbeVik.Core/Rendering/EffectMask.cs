@@ -296,7 +296,7 @@ public static class EffectMask
 
         return EffectMaskResult.Static with
         {
-            Stripe = new StripeMask(axis, StripeCount: 8, span, inverted),
+            Stripe = new StripeMask(axis, StepPx: 8, span, inverted),
         };
     }
 
@@ -308,7 +308,7 @@ public static class EffectMask
         var inverted = dir is 1 or 3;
         return EffectMaskResult.Static with
         {
-            Stripe = new StripeMask(axis, StripeCount: 8, span, inverted),
+            Stripe = new StripeMask(axis, StepPx: 8, span, inverted),
         };
     }
 
