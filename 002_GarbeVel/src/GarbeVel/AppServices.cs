@@ -1,13 +1,18 @@
 using DalnoDex.Desktop.Config;
 using DalnoDex.Desktop.Helpers;
 using DalnoDex.Desktop.Services;
+using DalnoDex.Desktop.Services.Transfer;
+using DibdProtocol.Dcv2;
+using DibdProtocol.Transport;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace DalnoDex.Desktop;
 
 /// <summary>
-/// 프로그램의 객체 그래프 (app-structure-and-jobs §1.4/§1.7). WPF 타입 없이 불리므로 테스트도 같은 그래프를 쓴다.
-/// 아직 빌드에 들지 않은 클래스(DalnoDex.Desktop.csproj의 "for now" 묶음)는 들어오는 대로 여기에 더한다.
+/// 프로그램의 객체 그래프 (app-structure-and-jobs §1.4/§1.7). 모두 싱글턴: 같은 인스턴스를 컨테이너와
+/// MainViewModel이 함께 쓴다. WPF 타입 없이 불리므로 테스트도 이 그래프를 쓴다 (WPF 타입을 가진 것은 팩토리로
+/// 등록해 꺼낼 때만 만든다). 아직 빌드에 들지 않은 클래스(DalnoDex.Desktop.csproj의 "for now" 묶음)는
+/// 들어오는 대로 아래 순서 자리에 더한다.
 /// </summary>
 public static class AppServices
 {
@@ -21,10 +26,30 @@ public static class AppServices
 
     public static void ConfigureServices(IServiceCollection services)
     {
+        // 바탕: 메시지 브로커, 로그, 설정 (데이터 폴더의 appsettings.json; 테스트는 임시 파일의 저장소로 바꿔 끼운다)
         services.AddSingleton<EventBus>();
         services.AddSingleton<LogService>();
-        // 설정: 데이터 폴더의 appsettings.json (테스트는 임시 파일의 저장소로 바꿔 끼운다).
         services.AddSingleton<IConfigRepository>(_ => new JsonConfigRepository());
         services.AddSingleton<SettingService>();
+        services.AddSingleton<IDialogService>(_ => DialogService.Instance);
+
+        // 연결: 통신 방식별 링크, 전송 세션
+        services.AddSingleton<TransportRegistry>();
+        services.AddSingleton<TransferSessionService>();
+        // ConnectionService, MessageService, FirmwareService — 다음 이슈
+
+        // 스케줄·콘텐츠: DCV2 콘텐츠 (ETag 캐시)
+        services.AddSingleton<IDcv2Client>(_ => new Dcv2HttpClient());
+        services.AddSingleton<Dcv2ContentService>();
+        // DatFileService, BlockTransferService, ScheduleFileService, ScheduleTransferService — 다음 이슈
+
+        // 포트: 블루투스 COM 포트 판별(캐시), 포트 감시, BLE 시리얼
+        services.AddSingleton<BleBthPortResolver>();
+        services.AddSingleton<SerialPortMonitor>();
+        services.AddSingleton<BleSerialClient>();
+
+        // 뷰모델 (ScheduleViewModel, SettingsViewModel + FontVm, SimulatorViewModel, LiveOutputFrameService,
+        // LiveOutputViewModel, DiagnosticsViewModel, DbNetV2Service/ViewModel, Dcv2ViewModel, MainViewModel,
+        // FontGroupRenderersProvider) — 빌드에 드는 대로
     }
 }
