@@ -120,7 +120,7 @@ public class HardwareTestService
         var sw = Stopwatch.StartNew();
         try
         {
-            var result = await _messageService.SendAsciiAsync("31", "", DibdProtocol.Codec.AsciiEncoding.EucKr, ct);
+            var result = await _messageService.SendAsciiAsync("31", "", AsciiEncoding.EucKr, ct);
             if (!result.IsSuccess)
                 return TestResult.Fail("T04", sw.Elapsed, $"시간 읽기 실패: {result.Error}");
 

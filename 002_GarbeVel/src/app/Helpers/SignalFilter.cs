@@ -1,4 +1,5 @@
 using DalnoDex.Desktop.Services;
+using DibdProtocol.Protocol;
 
 namespace DalnoDex.Desktop.Helpers;
 

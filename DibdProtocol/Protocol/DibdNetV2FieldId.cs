@@ -1,0 +1,56 @@
+namespace DibdProtocol.Protocol;
+
+/// <summary>
+/// Field ids of dbNet V2 READ/WRITE (one byte before the value). Numbers are chosen: the module fields from 0x01 in the
+/// order of the program's size table, the relay/network fields from 0x20.
+/// </summary>
+public enum DibdNetV2FieldId : byte
+{
+    Serial = 0x01,
+    ModelNo = 0x02,
+    FwVersion = 0x03,
+    TcpPort = 0x04,
+    DhcpClient = 0x05,
+    ClientIp = 0x06,
+    ClientPort = 0x07,
+    KeepAlive = 0x08,
+    NetworkName = 0x09,
+    DeviceId = 0x0A,
+    DeviceAlias = 0x0B,
+    DnsName = 0x0C,
+    WifiSsid = 0x0D,
+    WifiCh = 0x0E,
+    WifiMode = 0x0F,
+    WifiIp = 0x10,
+    LedComm = 0x11,
+    LedRun = 0x12,
+    LedSrvWind = 0x13,
+    LedSrvOn = 0x14,
+    LedSrvOff = 0x15,
+    BaudRate = 0x16,
+
+    Fid_IP = 0x20,
+    Fid_Netmask = 0x21,
+    Fid_Gateway = 0x22,
+    Fid_GatewayV2 = 0x23,
+    Fid_Port = 0x24,
+    Fid_PortV2 = 0x25,
+    Fid_SubPort = 0x26,
+    Fid_LocalPort = 0x27,
+    Fid_DhcpMode = 0x28,
+    Fid_OperationMode = 0x29,
+    Fid_PulseLevel = 0x2A,
+    Fid_RelayMs = 0x2B,
+    Fid_PulseWidthMs = 0x2C,
+    Fid_TimeoutSec = 0x2D,
+    Fid_LongRepeatSec = 0x2E,
+    Fid_ShortRepeatMs = 0x2F,
+    Fid_ShortRepeatCount = 0x30,
+    Fid_Timeout = 0x31,
+    Fid_SSID = 0x32,
+    Fid_DevName = 0x33,
+    UserId = 0x34,
+    UserPw = 0x35,
+    Fid_FirmwareVersion = 0x36,
+    Fid_BoardID = 0x37,
+}
