@@ -3,8 +3,8 @@ namespace DibdProtocol.Model;
 /// <summary>Decodes the HEX effect byte (header bytes 6 and 7) into kind and direction.</summary>
 public static class EffectDecoder
 {
-    // (first code, kind, number of directions); direction = code - first code.
-    private static readonly (byte First, EffectType Type, int Count)[] Table =
+    // (first code, kind, number of directions); direction = code - first code. Row i is EditorData effect index i.
+    internal static readonly (byte First, EffectType Type, int Count)[] Table =
     [
         (1, EffectType.Static, 5),
         (6, EffectType.Move, 4),

@@ -522,7 +522,7 @@ public partial class SettingsViewModel : ObservableObject
                         FirmwareVersion? fw = _connectionService.DetectedFirmwareVersion;
                         string reason = fw is null
                             ? "펌웨어 버전 미확인 — 구 표출신호(0052)로 전송"
-                            : fw.MeetsMinimum(FirmwareVersion.MinH2Version)
+                            : fw.MeetsMinimum(DibdProtocol.Model.FirmwareVersion.MinH2Version)
                                 ? "H2 미지원 응답 — 구 표출신호(0052)로 전송"
                                 : $"펌웨어 {fw} H2 미지원(구버전) — 구 표출신호(0052)로 전송";
                         _logService.Info($"{reason} ({signal.Name})");
@@ -577,7 +577,7 @@ public partial class SettingsViewModel : ObservableObject
             return H2SendOutcome.CommFailure;   // 펌웨어 미확인 — 통신 실패일 수도
 
         FirmwareVersion? fw = _connectionService.DetectedFirmwareVersion;
-        if (fw == null || !fw.MeetsMinimum(FirmwareVersion.MinH2Version))
+        if (fw == null || !fw.MeetsMinimum(DibdProtocol.Model.FirmwareVersion.MinH2Version))
             return H2SendOutcome.Unsupported;   // 구버전 — 구 표출신호(0052) 폴백
 
         Result<AsciiParsedResponse> result = await _messageService.SendAsciiAsync(
@@ -615,11 +615,11 @@ public partial class SettingsViewModel : ObservableObject
 
         // H2는 H2_MIN_VERSION 이상에서만 지원됨
         FirmwareVersion? h2Fw = _connectionService.DetectedFirmwareVersion;
-        if (h2Fw == null || !h2Fw.MeetsMinimum(FirmwareVersion.MinH2Version))
+        if (h2Fw == null || !h2Fw.MeetsMinimum(DibdProtocol.Model.FirmwareVersion.MinH2Version))
         {
             string why = h2Fw == null
                 ? "펌웨어 버전을 확인하지 못했습니다(연결 상태를 확인하세요)."
-                : $"펌웨어 {h2Fw}가 H2({FirmwareVersion.MinH2Version}+)를 지원하지 않습니다.";
+                : $"펌웨어 {h2Fw}가 H2({DibdProtocol.Model.FirmwareVersion.MinH2Version}+)를 지원하지 않습니다.";
             DialogService.Instance.ShowToast($"표출신호 전송 실패: {why}", ToastType.Error);
             return false;
         }

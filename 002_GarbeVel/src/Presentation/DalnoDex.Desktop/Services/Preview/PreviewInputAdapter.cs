@@ -2,6 +2,8 @@ using System.Collections.Immutable;
 using DalnoDex.Desktop.ViewModels;
 using DibdProtocol.Model;
 using DibdProtocol.Protocol;
+// The program's view models also hold a FontGroup class; here the message font group is meant.
+using FontGroup = DibdProtocol.Model.FontGroup;
 
 namespace DalnoDex.Desktop.Services.Preview;
 

@@ -509,10 +509,10 @@ public partial class SimulatorViewModel : ObservableObject
 
         var fontGroup = slot.FontGroupIndex switch
         {
-            1 => FontGroup.GroupB,
-            2 => FontGroup.GroupA,
-            3 => FontGroup.GroupC,
-            _ => default(FontGroup),
+            1 => DibdProtocol.Model.FontGroup.GroupB,
+            2 => DibdProtocol.Model.FontGroup.GroupA,
+            3 => DibdProtocol.Model.FontGroup.GroupC,
+            _ => default(DibdProtocol.Model.FontGroup),
         };
 
         string content = slot.MessageText ?? string.Empty;
@@ -557,10 +557,10 @@ public partial class SimulatorViewModel : ObservableObject
 
         var fontGroup = FontGroupIndex switch
         {
-            1 => FontGroup.GroupB,
-            2 => FontGroup.GroupA,
-            3 => FontGroup.GroupC,
-            _ => default(FontGroup),
+            1 => DibdProtocol.Model.FontGroup.GroupB,
+            2 => DibdProtocol.Model.FontGroup.GroupA,
+            3 => DibdProtocol.Model.FontGroup.GroupC,
+            _ => default(DibdProtocol.Model.FontGroup),
         };
 
         string content = MessageText ?? string.Empty;
