@@ -21,7 +21,8 @@ public static class AppServices
         var services = new ServiceCollection();
         ConfigureServices(services);
         overrides?.Invoke(services);
-        return services.BuildServiceProvider();
+        // 빠진 등록·생성자 인자는 시작할 때 바로 드러나게 한다.
+        return services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true });
     }
 
     public static void ConfigureServices(IServiceCollection services)
@@ -36,20 +37,27 @@ public static class AppServices
         // 연결: 통신 방식별 링크, 전송 세션
         services.AddSingleton<TransportRegistry>();
         services.AddSingleton<TransferSessionService>();
-        // ConnectionService, MessageService, FirmwareService — 다음 이슈
+        services.AddSingleton<ConnectionService>();
+        // MessageService, FirmwareService — 다음 이슈
 
         // 스케줄·콘텐츠: DCV2 콘텐츠 (ETag 캐시)
         services.AddSingleton<IDcv2Client>(_ => new Dcv2HttpClient());
         services.AddSingleton<Dcv2ContentService>();
-        // DatFileService, BlockTransferService, ScheduleFileService, ScheduleTransferService — 다음 이슈
+        services.AddSingleton(_ => new DatFileService());          // 기본 이미지 폴더 (AppPaths.ImageDir)
+        services.AddSingleton<ScheduleFileService>();
+        // BlockTransferService, ScheduleTransferService — 다음 이슈
 
         // 포트: 블루투스 COM 포트 판별(캐시), 포트 감시, BLE 시리얼
         services.AddSingleton<BleBthPortResolver>();
         services.AddSingleton<SerialPortMonitor>();
         services.AddSingleton<BleSerialClient>();
 
+        // dbNet V2 모듈 설정
+        services.AddSingleton<DbNetV2Service>();
+        services.AddSingleton<ViewModels.DbNetV2ViewModel>();
+
         // 뷰모델 (ScheduleViewModel, SettingsViewModel + FontVm, SimulatorViewModel, LiveOutputFrameService,
-        // LiveOutputViewModel, DiagnosticsViewModel, DbNetV2Service/ViewModel, Dcv2ViewModel, MainViewModel,
+        // LiveOutputViewModel, DiagnosticsViewModel, Dcv2ViewModel, MainViewModel,
         // FontGroupRenderersProvider) — 빌드에 드는 대로
     }
 }
