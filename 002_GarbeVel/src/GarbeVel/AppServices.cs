@@ -56,7 +56,10 @@ public static class AppServices
         services.AddSingleton<DbNetV2Service>();
         services.AddSingleton<ViewModels.DbNetV2ViewModel>();
 
-        // 뷰모델 (ScheduleViewModel, SettingsViewModel + FontVm, SimulatorViewModel, LiveOutputFrameService,
+        // 표출창 화면 (ScheduleMirror·송출 이벤트 연결은 App — 그 클래스들이 빌드에 들 때)
+        services.AddSingleton<Services.Preview.LiveOutputFrameService>();
+
+        // 뷰모델 (ScheduleViewModel, SettingsViewModel + FontVm, SimulatorViewModel,
         // LiveOutputViewModel, DiagnosticsViewModel, Dcv2ViewModel, MainViewModel,
         // FontGroupRenderersProvider) — 빌드에 드는 대로
     }

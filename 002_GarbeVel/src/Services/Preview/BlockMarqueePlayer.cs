@@ -236,7 +236,7 @@ public sealed class BlockMarqueePlayer : IPreviewSectionPlayer
                 MapWarn(secErr));
         }
 
-        return new PreviewSectionFrame(outcome.Rgb332, outcome.Width, outcome.Height, ax, ay);
+        return new PreviewSectionFrame(outcome.Rgb332, outcome.Width, outcome.Height, ax, ay, RenderError.None, null);
     }
 
     /// <summary>V4-F2(I12): 진단 HUD 용 틱 카운터 스냅샷.</summary>
@@ -246,7 +246,7 @@ public sealed class BlockMarqueePlayer : IPreviewSectionPlayer
     private static PreviewWarning? MapWarn(RenderError err) => err switch
     {
         RenderError.UnsupportedFontGroup => new PreviewWarning(PreviewWarningKind.UnsupportedFontGroup, "폰트 그룹 미로드"),
-        RenderError.GlyphTooTall => new PreviewWarning(PreviewWarningKind.FontTooTall, "폰트가 영역보다 큼"),
+        RenderError.FontTooTall => new PreviewWarning(PreviewWarningKind.FontTooTall, "폰트가 영역보다 큼"),
         _ => null,
     };
 }

@@ -9,6 +9,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using DalnoDex.Desktop.Helpers;
 using DalnoDex.Desktop.Services.Preview;
 using NorbeVik.Core;
+using Rendering = NorbeVik.Core.Rendering;
 
 namespace DalnoDex.Desktop.ViewModels;
 
@@ -66,11 +67,11 @@ public sealed partial class PreviewViewModel : ObservableObject, IDisposable
         int ledHeight,
         int initialScaleN = 2,
         PreviewSource initialSource = PreviewSource.HexGrid,
-        Func<bool>? simultaneousCycleProvider = null)
+        Func<bool>? isDiabroTopBar = null)
     {
         _simVm = simVm ?? throw new ArgumentNullException(nameof(simVm));
         _fontProvider = fontProvider ?? throw new ArgumentNullException(nameof(fontProvider));
-        _simultaneousCycleProvider = simultaneousCycleProvider;
+        _simultaneousCycleProvider = isDiabroTopBar;
 
         LedWidth = Math.Max(1, ledWidth);
         LedHeight = Math.Max(1, ledHeight);
@@ -143,7 +144,7 @@ public sealed partial class PreviewViewModel : ObservableObject, IDisposable
         if (outcome.GlobalError != Rendering.RenderError.None)
         {
             ApplyFrameWarnings(ImmutableArray.Create(
-                new PreviewWarning(PreviewWarningKind.InputSkipped, outcome.GlobalError.ToString())));
+                new PreviewWarning(PreviewWarningKind.InvalidCanvasSize, outcome.GlobalError.ToString())));
             return;
         }
 
@@ -152,8 +153,8 @@ public sealed partial class PreviewViewModel : ObservableObject, IDisposable
         {
             var kind = kvp.Value switch
             {
-                Rendering.RenderError.FontGroupUnavailable => PreviewWarningKind.UnsupportedFontGroup,
-                Rendering.RenderError.LineTooTall => PreviewWarningKind.FontTooTall,
+                Rendering.RenderError.UnsupportedFontGroup => PreviewWarningKind.UnsupportedFontGroup,
+                Rendering.RenderError.FontTooTall => PreviewWarningKind.FontTooTall,
                 _ => PreviewWarningKind.UnsupportedFontGroup
             };
             frameBuilder.Add(new PreviewWarning(kind, $"Section {kvp.Key}: {kvp.Value}"));

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using NorbeVik.Core.Frames;
 using NorbeVik.Core.Models;
 using NorbeVik.Core.Rendering;
 using DibdProtocol.Model;

@@ -69,7 +69,7 @@ public sealed class EffectFrameMarqueePlayer : IPreviewSectionPlayer
         var fr = SelectRenderer(spec.FontGroup, renderers);
         if (fr is null)
         {
-            _resetError = RenderError.FontGroupNotLoaded;
+            _resetError = RenderError.UnsupportedFontGroup;
             return;
         }
 
@@ -276,15 +276,15 @@ public sealed class EffectFrameMarqueePlayer : IPreviewSectionPlayer
     }
 
     public PreviewSectionDiagnostics GetDiagnostics() => new(
-        PhaseName: _stage.ToString(),
+        Stage: _stage.ToString(),
         PhaseFrame: _phaseFrame,
-        Anchor: _anchor,
+        AnchorIdx: _anchor,
         BlockCount: _blockSpecs.Length,
-        ActiveSection: null,
+        ScrollFrames: null,
         EntranceFrames: _entranceFrames,
         ExitFrames: _exitFrames,
         HoldFrames: _holdTotalMs / FrameIntervalMs,
-        SanitizationCount: 0);
+        MsPerPx: 0); // 스크롤 없는 플레이어
 
     private static FntRenderer? SelectRenderer(FontGroup fg, FontGroupRenderers r) => fg switch
     {
@@ -297,8 +297,8 @@ public sealed class EffectFrameMarqueePlayer : IPreviewSectionPlayer
 
     private static PreviewWarning? MapWarn(RenderError err) => err switch
     {
-        RenderError.FontGroupNotLoaded => new(PreviewWarningKind.UnsupportedFontGroup, "폰트 그룹 미로드"),
-        RenderError.FontTooTallForArea => new(PreviewWarningKind.FontTooTall, "폰트가 영역보다 큼"),
+        RenderError.UnsupportedFontGroup => new(PreviewWarningKind.UnsupportedFontGroup, "폰트 그룹 미로드"),
+        RenderError.FontTooTall => new(PreviewWarningKind.FontTooTall, "폰트가 영역보다 큼"),
         _ => null,
     };
 

@@ -1,0 +1,189 @@
+using DalnoDex.Desktop.Config;
+using DalnoDex.Desktop.Services;
+using DalnoDex.Desktop.Services.Preview;
+using DibdProtocol.Image;
+using DibdProtocol.Model;
+using DibdProtocol.Protocol;
+using Microsoft.Extensions.DependencyInjection;
+using NorbeVik.Core.Rendering;
+
+namespace DalnoDex.Desktop.Tests.Preview;
+
+public sealed class PreviewTests : IDisposable
+{
+    // ENG 8×8 solid blocks (x 0..6 lit; space blank), KOR 16×8 — at font-size code 3 (16 px) an ASCII cell is 16×16, lit x 0..13.
+    private static byte[] Fnt(int w, int h, int first, int count)
+    {
+        int rowBytes = (w + 7) / 8;
+        var f = new byte[FntRenderer.HeaderLength + count * rowBytes * h];
+        (f[0], f[1], f[2], f[3], f[4]) = ((byte)w, (byte)h, (byte)first, (byte)(first >> 8), (byte)count);
+        for (int g = 0; g < count; g++)
+            if (first + g != ' ')
+                for (int y = 0; y < h; y++)
+                    for (int x = 0; x < w - 1; x++)
+                        f[FntRenderer.HeaderLength + (g * h + y) * rowBytes + x / 8] |= (byte)(0x80 >> (x % 8));
+        return f;
+    }
+
+    private static readonly FontGroupRenderers Fonts = MakeFonts();
+    private static FontGroupRenderers MakeFonts()
+    {
+        var r = new FntRenderer();
+        r.LoadFonts(Fnt(8, 8, 0x20, 96), Fnt(16, 8, 0xAC00, 4));
+        return new FontGroupRenderers(r); // group 0 only
+    }
+
+    private const byte Red = 0x07, Black = 0x00; // LedPalette codes 1 and 0 in RGB332
+    private const int W = 64, H = 32;
+
+    // Area in 4-px units (end 0 = to the canvas edge); fg code 1 = red; speed 0; hold code 4 = 2 s.
+    private static DisplayMessageSpec Spec(string text, byte section, byte x0, byte y0, byte y1, byte effectIn = 1,
+        FontGroup group = FontGroup.Group0) =>
+        new(new DisplayMessageHeader(0, section, 99, 1, CharCode.EucKr, 3, effectIn, 0, (byte)group, 0, 4, x0, y0, 0, y1, 0),
+            new TextRun(text, null, 1, 0), group);
+
+    private static int Count(byte[] px, byte v) => px.Count(p => p == v);
+
+    // Job 1: the schedule page preview draws the page's text in its section area, in its colour.
+    [Fact]
+    public void PageEntryRendersTextInItsAreaAndColour()
+    {
+        var px = SectionFrameRenderer.Render(new Dictionary<byte, DisplayMessageSpec> { [1] = Spec("AB", 1, 4, 4, 8) }, W, H, Fonts);
+
+        Assert.Equal((Red, Red, Black, Red), (px[16 * W + 16], px[31 * W + 29], px[16 * W + 30], px[16 * W + 32]));
+        Assert.Equal(2 * 14 * 16, Count(px, Red));                       // nothing outside x 16.., y 16..
+        Assert.Equal((Black, Black), (px[16 * W + 15], px[15 * W + 16]));
+    }
+
+    [Fact]
+    public void IncrementalRenderKeepsTheBaseCanvasUnderTheSectionBackground()
+    {
+        var baseCanvas = Enumerable.Repeat((byte)0x55, W * H).ToArray();
+        var px = SectionFrameRenderer.Render(new Dictionary<byte, DisplayMessageSpec> { [0] = Spec("A", 0, 0, 0, 4) }, W, H, Fonts, baseCanvas);
+
+        Assert.Equal(14 * 16, Count(px, Red));
+        Assert.Equal(W * H - 14 * 16, Count(px, 0x55));                  // the black section background is see-through
+    }
+
+    // Job 2: two sections on one board — the moving one changes frame to frame, the static one holds.
+    [Fact]
+    public void SimulatorPreviewScrollsOneSectionAndHoldsTheOther()
+    {
+        var player = new MultiSectionMarqueePlayer();
+        player.Reset(new Dictionary<byte, DisplayMessageSpec>
+        {
+            [0] = Spec("A", 0, 0, 0, 4),                // static (code 1)
+            [1] = Spec("B", 1, 0, 4, 8, effectIn: 6),    // move left
+        }, Fonts, W, H, out _);
+
+        var frames = new List<byte[]>();
+        for (int i = 0; i < 3; i++)
+        {
+            player.TickInternal(17);
+            var o = player.RenderCombined();
+            Assert.Empty(o.SectionErrors);
+            frames.Add(o.Rgb332);
+        }
+
+        Assert.All(frames, f => Assert.True(f.AsSpan(0, 16 * W).SequenceEqual(frames[0].AsSpan(0, 16 * W))));
+        Assert.Equal(14 * 16, Count(frames[0][..(16 * W)], Red));
+        Assert.False(frames[0].AsSpan(16 * W).SequenceEqual(frames[1].AsSpan(16 * W)));
+        Assert.False(frames[1].AsSpan(16 * W).SequenceEqual(frames[2].AsSpan(16 * W)));
+    }
+
+    [Theory]
+    [InlineData(1)] // block player
+    [InlineData(6)] // effect-frame player
+    public void SectionWithUnloadedFontGroupWarnsAndTheOtherStillRenders(byte effectIn)
+    {
+        var player = new MultiSectionMarqueePlayer();
+        player.Reset(new Dictionary<byte, DisplayMessageSpec>
+        {
+            [0] = Spec("A", 0, 0, 0, 4),
+            [1] = Spec("B", 1, 0, 4, 8, effectIn, FontGroup.Group2),
+        }, Fonts, W, H, out _);
+
+        var o = player.RenderCombined();
+        Assert.Equal(RenderError.UnsupportedFontGroup, o.SectionErrors[1]);
+        Assert.Equal(PreviewWarningKind.UnsupportedFontGroup, player.GetPlayer(1)!.RenderCurrentFrame().Warning?.Kind);
+        Assert.Equal(14 * 16, Count(o.Rgb332, Red));
+    }
+
+    private readonly string _dir = Directory.CreateTempSubdirectory("dalnodex-preview-").FullName;
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    private (ServiceProvider Sp, LiveOutputFrameService Svc, List<LiveOutputFrame> Frames, Func<long, long> Advance) LiveOutput()
+    {
+        var sp = AppServices.Build(s => s.AddSingleton<IConfigRepository>(new JsonConfigRepository(Path.Combine(_dir, "appsettings.json"))));
+        sp.GetRequiredService<SettingService>().Update(s => s with { DisplayRowSize = 2, DisplayColumnSize = 4 }); // 64×32
+        var svc = sp.GetRequiredService<LiveOutputFrameService>();
+        long now = 1000;
+        svc.Clock = () => now;
+        var frames = new List<LiveOutputFrame>();
+        svc.FramePublished += frames.Add;
+        return (sp, svc, frames, ms => now += ms);
+    }
+
+    private static byte[] Image(byte color)
+    {
+        var px = new byte[W * H];
+        for (int i = 0; i < px.Length; i += 3) px[i] = color;
+        return px;
+    }
+
+    private static byte[] Dat(byte[] px) => [.. LegacyDatHeader.Build(W, H, 3, 1, TextImageColorFormat.Rgb332), .. px];
+
+    // Job 3: the Live Output window shows the init pattern, then what a schedule send put on the board.
+    [Fact]
+    public void LiveOutputPlaysInitPatternThenTheMirroredSchedule()
+    {
+        var (sp, svc, frames, advance) = LiveOutput();
+        using var _ = sp;
+
+        svc.StartInitPattern("창열기");
+        advance(InitPatternPlayer.HorizontalStepMs);
+        svc.TickAnimationFrame();
+        Assert.Equal(2, frames.Count);
+        for (int step = 0; step < 2; step++)                             // line `step` of every 16×16 cell
+            Assert.Equal(Enumerable.Range(0, H).Select(y => y % 16 == step ? W : 0),
+                Enumerable.Range(0, H).Select(y => frames[step].Rgb332.Skip(y * W).Take(W).Count(p => p == 0xFF)));
+
+        byte[] first = Image(0x07), second = Image(0x38);
+        var ani = AniFileBuilder.Build(W, H, 1, [second]);
+        svc.MirrorSchedule(new LiveOutputScheduleSnapshot(true,
+        [
+            new LiveOutputScheduleEntry(1, 0, false, Dat(first), 1, 0, 0, 2, 0, "a.dat"),
+            new LiveOutputScheduleEntry(2, 1, false, [], 1, 1, 30, 4, 0, "정보문구_2"),   // no content: skipped
+            new LiveOutputScheduleEntry(3, 0, true, ani, 1, 0, 0, 2, 0, "b.ani"),
+        ]));
+        Assert.Equal(first, frames[^1].Rgb332);
+        Assert.Same(frames[^1], svc.Latest);
+
+        for (int i = 0; i < 200 && !svc.Latest!.Rgb332.SequenceEqual(second); i++)
+        {
+            advance(17);
+            svc.TickAnimationFrame();
+        }
+        Assert.Equal(second, svc.Latest!.Rgb332);                        // hold (1 s) over: the next page
+        Assert.Equal(3 + 1, frames.Count);                               // unchanged frames are not published again
+    }
+
+    [Fact]
+    public void RealtimeMessageShowsItsSectionsAndPowerOffBlanksTheBoard()
+    {
+        var (sp, svc, frames, _) = LiveOutput();
+        using var _sp = sp;
+
+        Assert.True(svc.ShowRealtimeMessage(MessagePayloadBuilder.Build(Spec("A", 0, 0, 0, 4))));
+        Assert.Empty(frames);                                            // no fonts yet: nothing to draw
+        svc.FontProvider = () => Fonts;
+        svc.ShowRealtimeMessage(MessagePayloadBuilder.Build(Spec("AB", 1, 0, 4, 8)));
+        Assert.Equal(3 * 14 * 16, Count(svc.Latest!.Rgb332, Red));     // section 0 kept, section 1 added
+        Assert.False(svc.ShowRealtimeMessage([1, 2]));
+
+        svc.SetPower(false);
+        Assert.Equal(W * H, Count(frames[^1].Rgb332, Black));
+        svc.SetPower(true);
+        Assert.Equal(3 * 14 * 16, Count(frames[^1].Rgb332, Red));
+    }
+}
