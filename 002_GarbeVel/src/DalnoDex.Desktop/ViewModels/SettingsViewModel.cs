@@ -12,7 +12,6 @@ public partial class SettingsViewModel : ObservableObject
     private readonly SettingService _settingService;
     private string _currentNum = "1";
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(DisplayRowColumnProperty))]
     private int _displayRows = 22;
 
     partial void OnDisplayRowsChanged(int value)
@@ -24,7 +23,6 @@ public partial class SettingsViewModel : ObservableObject
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(DisplayRowColumnProperty))]
     private int _displayColumns = 64;
 
     partial void OnDisplayColumnsChanged(int value)
@@ -36,10 +34,6 @@ public partial class SettingsViewModel : ObservableObject
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(DisplayRowColumnProperty))]
-    [NotifyPropertyChangedFor(nameof(SelectedSignalName))]
-    [NotifyPropertyChangedFor(nameof(SelectedSignalTelNum))]
-    [NotifyPropertyChangedFor(nameof(SelectedSignalDescription))]
     private int _selectedSignalIndex = 19;
 
     partial void OnSelectedSignalIndexChanged(int value)
@@ -68,17 +62,11 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ScanOrderItems))]
     [NotifyPropertyChangedFor(nameof(ScanOrderEnabled))]
-    [NotifyPropertyChangedFor(nameof(ScanOrderValue))]
     private int _scanOrderIndex = 0;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(AutoTransferEnabled))]
-    [NotifyPropertyChangedFor(nameof(AutoTransferIsActive))]
-    [NotifyPropertyChangedFor(nameof(AutoTransferToggleText))]
-    [NotifyPropertyChangedFor(nameof(AutoTransferStatusText))]
-    [NotifyPropertyChangedFor(nameof(AutoTransferStatusBrush))]
-    [NotifyPropertyChangedFor(nameof(AutoTransferStatusPillBrush))]
-    [NotifyPropertyChangedFor(nameof(DisplayRowColumnProperty))]
+    [NotifyPropertyChangedFor(nameof(IsAutoTransferring))]
+    [NotifyPropertyChangedFor(nameof(AutoTransferButtonText))]
     [NotifyPropertyChangedFor(nameof(SignalMemo))]
     [NotifyPropertyChangedFor(nameof(SignalNotice))]
     private int _autoTransferInterval = 1;
@@ -90,15 +78,8 @@ public partial class SettingsViewModel : ObservableObject
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(AutoTransferEnabled))]
-    [NotifyPropertyChangedFor(nameof(AutoTransferIsActive))]
-    [NotifyPropertyChangedFor(nameof(AutoTransferTargetText))]
-    [NotifyPropertyChangedFor(nameof(AutoTransferHoverHintText))]
-    [NotifyPropertyChangedFor(nameof(AutoTransferToggleText))]
-    [NotifyPropertyChangedFor(nameof(AutoTransferStatusText))]
-    [NotifyPropertyChangedFor(nameof(AutoTransferStatusBrush))]
-    [NotifyPropertyChangedFor(nameof(AutoTransferStatusPillBrush))]
-    [NotifyPropertyChangedFor(nameof(DisplayRowColumnProperty))]
+    [NotifyPropertyChangedFor(nameof(IsAutoTransferring))]
+    [NotifyPropertyChangedFor(nameof(AutoTransferButtonText))]
     [NotifyPropertyChangedFor(nameof(SignalMemo))]
     [NotifyPropertyChangedFor(nameof(SignalNotice))]
     private string _autoTransferMode = "manual";
@@ -119,10 +100,6 @@ public partial class SettingsViewModel : ObservableObject
     }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(DisplayRowColumnProperty))]
-    [NotifyPropertyChangedFor(nameof(SelectedSignalDescription))]
-    [NotifyPropertyChangedFor(nameof(SelectedSignalName))]
-    [NotifyPropertyChangedFor(nameof(SelectedSignalTelNum))]
     private int _brightness = 10;
 
     [ObservableProperty]
@@ -233,7 +210,6 @@ public partial class SettingsViewModel : ObservableObject
     private bool _isSignalFilterActive;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(FilterRankButtonText))]
     private string _filterRankSummary = "지역 대표 순위는 전국을 포함한 실제 순위입니다.";
 
     [ObservableProperty]

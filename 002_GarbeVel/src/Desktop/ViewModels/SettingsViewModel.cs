@@ -109,7 +109,7 @@ public partial class SettingsViewModel : ObservableObject
 
         try
         {
-            await Task.Run(() => _firmwareService.UploadFirmwareAsync(FirmwareFilePath!, _firmwareKind, progress, ct, ReportUploadStatus));
+            await Task.Run(() => _firmwareService.UploadFirmwareAsync(FirmwareFilePath!, _firmwareKind, progress, ct, ReportProgress));
             DialogService.Instance.UpdateProgressMessage("컨트롤러 재부팅 대기 중…");
             await Task.Delay(2500, ct);
             DialogService.Instance.UpdateProgressMessage("펌웨어 적용 확인 중...");
