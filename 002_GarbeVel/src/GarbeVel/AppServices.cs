@@ -38,14 +38,16 @@ public static class AppServices
         services.AddSingleton<TransportRegistry>();
         services.AddSingleton<TransferSessionService>();
         services.AddSingleton<ConnectionService>();
-        // MessageService, FirmwareService — 다음 이슈
+        services.AddSingleton<MessageService>();                 // 현재 링크로 HEX/ASCII 명령, 펌웨어 캐시 채우기
+        // FirmwareService — 다음 이슈
 
         // 스케줄·콘텐츠: DCV2 콘텐츠 (ETag 캐시)
         services.AddSingleton<IDcv2Client>(_ => new Dcv2HttpClient());
         services.AddSingleton<Dcv2ContentService>();
         services.AddSingleton(_ => new DatFileService());          // 기본 이미지 폴더 (AppPaths.ImageDir)
         services.AddSingleton<ScheduleFileService>();
-        // BlockTransferService, ScheduleTransferService — 다음 이슈
+        services.AddSingleton<BlockTransferService>();
+        // ScheduleTransferService — 다음 이슈
 
         // 포트: 블루투스 COM 포트 판별(캐시), 포트 감시, BLE 시리얼
         services.AddSingleton<BleBthPortResolver>();
@@ -56,8 +58,11 @@ public static class AppServices
         services.AddSingleton<DbNetV2Service>();
         services.AddSingleton<ViewModels.DbNetV2ViewModel>();
 
+        // DCV2 모니터링 창의 뷰모델 (재생 V3/V4는 MessageService로)
+        services.AddSingleton<ViewModels.Dcv2ViewModel>();
+
         // 뷰모델 (ScheduleViewModel, SettingsViewModel + FontVm, SimulatorViewModel, LiveOutputFrameService,
-        // LiveOutputViewModel, DiagnosticsViewModel, Dcv2ViewModel, MainViewModel,
+        // LiveOutputViewModel, DiagnosticsViewModel, MainViewModel,
         // FontGroupRenderersProvider) — 빌드에 드는 대로
     }
 }

@@ -160,7 +160,7 @@ public partial class MultiMessageViewModel : ObservableObject
                             _ => DibdProtocol.Codec.EncodingConverter.ToEucKr(msgText)
                         };
 
-                        await _messageService.SendAsciiMixedAsync(callerChar, caller, msgBytes, ct, msgRaw: trimmed);
+                        await _messageService.SendAsciiMixedAsync(callerChar, caller, msgBytes, ct, messageText: trimmed);
                         return;
                     }
                 }

@@ -24,7 +24,7 @@ public partial class BlinkCountWindow : Window
     {
         int count = cbCount.SelectedIndex + 1;
         await _msg.SendCommandWithFallbackAsync(
-            _conn, "J3", "55", $"{count:D2}", $" {count,2}", friendlyName: $"깜빡임횟수({count}회)");
+            _conn, "J3", "55", $"{count:D2}", $" {count,2}", loggingLabel: $"깜빡임횟수({count}회)");
     }
 
     private void OnClose(object sender, RoutedEventArgs e)
