@@ -187,5 +187,4 @@ public partial class SettingsViewModel : ObservableObject
     }
 }
 
-/// <summary>정보판 텍스트 섹션 전송 데이터(좌표 범위, 글꼴, 코드/색상 배열)</summary>
-public record InfoTextSectionData(int XStart, int XEnd, int YStart, int YEnd, int Font, int[] Codes, int[] Colors);
+// InfoTextSectionData: ViewModels/InfoTextSectionData.cs (서비스·도우미도 쓰므로 따로 빌드)
