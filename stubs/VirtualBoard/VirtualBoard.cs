@@ -2,12 +2,15 @@
 // answers from memory what the board answers; nothing here talks to a real device or any other address.
 using System.Net;
 using System.Net.Sockets;
+using NorbeVik.Core;
+using NorbeVik.Core.Models;
 
 namespace DalnoDex.Stubs;
 
 /// <summary>
 /// The stand-in board. <see cref="Start"/> opens its HTTP side (the DCV2 content store, <see cref="Dcv2"/>)
-/// on <c>http://127.0.0.1:{HttpPort}/</c>; port 0 picks a free one.
+/// on <c>http://127.0.0.1:{HttpPort}/</c> and its host link (<see cref="HostLink"/>, HEX and ASCII commands) on
+/// TCP <c>127.0.0.1:{TcpPort}</c>; port 0 picks a free one. Display messages land in <see cref="Controller"/>.
 /// </summary>
 public sealed class VirtualBoard : IDisposable
 {
@@ -17,7 +20,17 @@ public sealed class VirtualBoard : IDisposable
     public VirtualBoard(Dcv2Endpoints? dcv2 = null)
     {
         Dcv2 = dcv2 ?? new Dcv2Endpoints();
+        Link = new HostLink(Controller);
     }
+
+    /// <summary>The board's panel: sections set by the display messages it received.</summary>
+    public VirtualControllerCore Controller { get; } = new();
+
+    public HostLink Link { get; }
+
+    public int TcpPort => Link.Port;
+
+    public ControllerState Snapshot() => Controller.Snapshot();
 
     /// <summary>The board's DCV2 content store and its HTTP endpoints.</summary>
     public Dcv2Endpoints Dcv2 { get; }
@@ -27,15 +40,17 @@ public sealed class VirtualBoard : IDisposable
     /// <summary>The host string the program's DCV2 client takes (<c>ip:port</c>).</summary>
     public string HttpHost => $"127.0.0.1:{HttpPort}";
 
-    public void Start(int httpPort = 0)
+    public void Start(int httpPort = 0, int tcpPort = 0)
     {
         if (_http is not null) throw new InvalidOperationException("이미 실행 중입니다.");
         _http = OpenHttp(httpPort);
         _httpLoop = Task.Run(() => ServeHttpAsync(_http));
+        Link.Start(tcpPort);
     }
 
     public void Stop()
     {
+        Link.Stop();
         var http = _http;
         _http = null;
         if (http is null) return;

@@ -1,0 +1,79 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using DalnoDex.Desktop.Helpers;
+using DalnoDex.Desktop.Services;
+using DibdProtocol.Model;
+using DibdProtocol.Protocol;
+
+namespace DalnoDex.Desktop.Tests.Messaging;
+
+// Issue 6 jobs 1-3 against the stand-in board over TCP on 127.0.0.1.
+public sealed class MessagingJobTests : IDisposable
+{
+    private readonly BoardLink _link = new();
+
+    public void Dispose() => _link.Dispose();
+
+    // Job 1: connect over TCP and run the echo test (MainViewModel.ConnectAsync's path).
+    [Fact]
+    public async Task ConnectAndEchoTestComesBackEqual()
+    {
+        Assert.True((await _link.ConnectAsync()).IsSuccess);
+        var echo = "0123456789"u8.ToArray();
+
+        var resp = await _link.Msg.SendHexAsync(HexCommand.ConnectTest, echo);
+
+        Assert.True(resp.IsSuccess, resp.Error);
+        Assert.Equal(echo, resp.Value!.Data);
+        Assert.Equal("TCP 127.0.0.1:" + _link.Board.TcpPort, MessageService.GetPortInfo(_link.Settings.Current));
+    }
+
+    [Fact]
+    public async Task WrongPortFailsToConnectAndSendsNothing()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int closedPort = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+
+        var result = await _link.ConnectAsync(s => s with { TcpPort = closedPort });
+        var resp = await _link.Msg.SendHexAsync(HexCommand.ConnectTest, "0123456789"u8.ToArray());
+
+        Assert.False(result.IsSuccess);                                   // MainViewModel: "연결 실패" toast, no echo test
+        Assert.Contains(_link.Log.Logs, l => l.Level == LogLevel.Error && l.Message.StartsWith("연결 실패"));
+        Assert.False(resp.IsSuccess);                                     // a send on the dead link is a failure, not a throw
+        Assert.Equal(FactoryResetOutcome.SendFailed, MessageService.ClassifyFromSendFailure(resp.Error));
+    }
+
+    // Job 2: a display message for section 1 is held by the board.
+    [Fact]
+    public async Task DisplayMessageReachesTheBoardSection()
+    {
+        await _link.ConnectAsync();
+        var header = new DisplayMessageHeader(0, 1, 99, 1, CharCode.EucKr, 3, 1, 1, 0, 20, 2, 0, 0, 0, 0, 0);
+        var spec = new DisplayMessageSpec(header, new TextRun("안녕 LED", null, 3, 0), FontGroup.Group0);
+
+        var resp = await _link.Msg.SendHexAsync(HexCommand.DisplayMessage, MessagePayloadBuilder.Build(spec));
+
+        Assert.True(resp.IsSuccess, resp.Error);
+        Assert.Equal("안녕 LED", _link.Board.Snapshot().Sections[1].Run.Text);
+    }
+
+    // Job 3: display speed J2 is unknown to the board → the legacy 54 goes out and succeeds.
+    [Fact]
+    public async Task UnsupportedCategoryFallsBackToLegacyCommand()
+    {
+        await _link.ConnectAsync();
+
+        var r = await _link.Msg.SendCommandWithFallbackAsync(_link.Conn, "J2", "54", "05", " 5", default, "표시속도");
+
+        Assert.True(r.IsSuccess, r.Error);
+        Assert.Equal(DispatchProtocol.Legacy, r.Value!.Protocol);
+        Assert.True(r.Value.IsSuccess);
+        Assert.Equal(" 5", _link.Board.Link.Settings["54"]);
+        // the warm-up probe before the choice filled the connection's firmware cache from the board's info line
+        Assert.Equal(new FirmwareVersion(4, 1, 5), _link.Conn.DetectedFirmwareVersion);
+        Assert.Equal(("DB520", "16C"), (_link.Conn.DetectedBoardModel?.ToString(), _link.Conn.DetectedBoardColorToken));
+    }
+}
