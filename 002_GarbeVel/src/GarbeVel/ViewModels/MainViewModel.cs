@@ -6,7 +6,6 @@ using DalnoDex.Desktop.Models;
 using DalnoDex.Desktop.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DibdProtocol.Core;
 using DibdProtocol.Protocol;
 using DibdProtocol.Model;
 
