@@ -1,0 +1,91 @@
+using DalnoDex.Desktop.Services;
+using DalnoDex.Desktop.ViewModels;
+
+namespace DalnoDex.Desktop.Tests.ViewModels;
+
+// DCV2 모니터링 창: the playlist is built from the board's media, reordered, sent, and read back in the same order.
+public sealed class Dcv2PlaylistTests : IDisposable
+{
+    private readonly VmHost _host = new();
+    private readonly Dcv2ViewModel _vm;
+
+    public Dcv2PlaylistTests()
+    {
+        _host.Get<SettingService>().Update(s => s with { TcpIp = _host.Board.HttpHost });
+        _vm = _host.Get<Dcv2ViewModel>();
+    }
+
+    public void Dispose() => _host.Dispose();
+
+    private async Task UploadAsync(params string[] names)
+    {
+        foreach (var name in names)
+        {
+            var path = Path.Combine(_host.Dir, name + ".gif");
+            File.WriteAllBytes(path, [.. "GIF89a"u8, .. System.Text.Encoding.ASCII.GetBytes(name)]);
+            Assert.True((await _host.Get<Dcv2ContentService>().UploadFileAsync(_host.Board.HttpHost, path, "image/gif")).IsSuccess);
+        }
+        await _vm.RefreshCommand.ExecuteAsync(null);
+    }
+
+    private void Add(string name)
+    {
+        _vm.SelectedItem = _vm.Items.Single(i => i.Name == name);
+        _vm.AddToPlaylistCommand.Execute(null);
+    }
+
+    private void Select(string name) => _vm.SelectedPlaylistItem = _vm.Playlist.Single(p => p.Name == name);
+    private string Order => string.Join(",", _vm.Playlist.Select(p => p.Name));
+
+    [Fact]
+    public async Task PlaylistIsSentInTheEditedOrderAndReadBack()
+    {
+        await UploadAsync("a", "b", "c");
+        Add("a"); Add("b"); Add("c");
+        Select("c");
+        _vm.MovePlaylistUpCommand.Execute(null);
+        _vm.Playlist.Single(p => p.Name == "c").DurationText = "5";
+
+        await _vm.SendScheduleCommand.ExecuteAsync(null);
+        Assert.StartsWith("목록 전송 완료 — 3개", _vm.StatusText);
+
+        _vm.Playlist.Clear();
+        await _vm.InitializeAsync();                              // what the window does when it opens
+        Assert.Equal("a,c,b", Order);
+        Assert.Equal(["10", "5", "10"], _vm.Playlist.Select(p => p.DurationText));
+    }
+
+    [Fact]
+    public async Task MovesStopAtTheEndsAndAddNeedsASelection()
+    {
+        await UploadAsync("a", "b");
+        _vm.AddToPlaylistCommand.Execute(null);                  // nothing selected
+        Assert.Empty(_vm.Playlist);
+        Assert.Equal(ToastType.Info, _host.Dialogs.Toasts.Single().Type);
+
+        Add("a"); Add("b"); Add("a");                             // the same media may play twice
+        Select("b");
+        _vm.MovePlaylistDownCommand.Execute(null);
+        _vm.SelectedPlaylistItem = _vm.Playlist[^1];
+        _vm.MovePlaylistDownCommand.Execute(null);                // last: stays
+        _vm.SelectedPlaylistItem = _vm.Playlist[0];
+        _vm.MovePlaylistUpCommand.Execute(null);                  // first: stays
+        Assert.Equal("a,a,b", Order);
+    }
+
+    [Theory]
+    [InlineData("0")]
+    [InlineData("3601")]
+    [InlineData("1.5")]
+    public async Task AnInvalidDurationSendsNothing(string duration)
+    {
+        await UploadAsync("a");
+        Add("a"); Add("a");
+        _vm.Playlist[1].DurationText = duration;
+
+        await _vm.SendScheduleCommand.ExecuteAsync(null);
+
+        Assert.Contains("표시시간", _vm.StatusText);
+        Assert.Empty((await _host.Get<Dcv2ContentService>().GetScheduleAsync(_host.Board.HttpHost)).Value?.Items ?? []);
+    }
+}

@@ -1,0 +1,71 @@
+using DalnoDex.Desktop.Config;
+using DalnoDex.Desktop.Services;
+using DalnoDex.Stubs;
+using DibdProtocol.Transport;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace DalnoDex.Desktop.Tests.ViewModels;
+
+/// <summary>
+/// The program's graph as AppServices joins it, settings on a temp file pointing at the stand-in board (TCP and DCV2 HTTP
+/// on 127.0.0.1). DialogService.Instance is a WPF class, so dialogs are answered by <see cref="Dialogs"/>.
+/// </summary>
+public sealed class VmHost : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("dalnodex-vms-").FullName;
+    private readonly ServiceProvider _sp;
+
+    public VmHost()
+    {
+        Board.Start();
+        _sp = AppServices.Build(s => s
+            .AddSingleton<IConfigRepository>(new JsonConfigRepository(Path.Combine(_dir, "appsettings.json")))
+            .AddSingleton<IDialogService>(Dialogs));
+        Get<SettingService>().Update(s => s with
+        {
+            ConnectType = TransportType.Tcp, TcpIp = "127.0.0.1", TcpPort = Board.TcpPort, IsAscii = true,
+        });
+    }
+
+    public VirtualBoard Board { get; } = new();
+    public ScriptedDialogs Dialogs { get; } = new();
+    public string Dir => _dir;
+    public T Get<T>() where T : notnull => _sp.GetRequiredService<T>();
+
+    /// <summary>MainViewModel.ConnectAsync's first two steps.</summary>
+    public async Task ConnectAsync()
+    {
+        var conn = Get<ConnectionService>();
+        var s = Get<SettingService>().Current;
+        await conn.SwitchTransportAsync(s.ConnectType);
+        Assert.True((await conn.ConnectAsync(s)).IsSuccess);
+    }
+
+    public void Dispose()
+    {
+        _sp.Dispose();
+        Board.Dispose();
+        Directory.Delete(_dir, recursive: true);
+    }
+}
+
+/// <summary>Answers confirmations with <see cref="Confirm"/> and records toasts.</summary>
+public sealed class ScriptedDialogs : IDialogService
+{
+    public bool Confirm { get; set; } = true;
+    public List<(string Message, ToastType Type)> Toasts { get; } = [];
+    public bool IsInitialized => true;
+    public void ShowToast(string message, ToastType type = ToastType.Info) => Toasts.Add((message, type));
+    public Task ShowAlertAsync(string title, string message, AlertType type = AlertType.Error) => Task.CompletedTask;
+    public Task<bool> ShowConfirmAsync(string title, string message, string confirmText = "확인", string cancelText = "취소",
+        bool isDestructive = false, bool defaultCancel = false) => Task.FromResult(Confirm);
+    public Task<ConfirmResult> ShowSaveConfirmAsync(string title, string message) =>
+        Task.FromResult(Confirm ? ConfirmResult.Yes : ConfirmResult.Cancel);
+    public Task<int> ShowChoiceAsync(string title, string message, IReadOnlyList<string> options, int defaultIndex = 0,
+        IReadOnlySet<int> disabledIndices = null!, IReadOnlySet<int> destructiveIndices = null!, string cancelText = "취소") =>
+        Task.FromResult(defaultIndex);
+    public (IProgress<double> Progress, CancellationToken Cancel) ShowProgressDialog(string title) =>
+        (new Progress<double>(), CancellationToken.None);
+    public void CloseProgressDialog() { }
+    public void UpdateProgressMessage(string message) { }
+}
