@@ -61,6 +61,9 @@ public static class AppServices
         // DCV2 모니터링 창의 뷰모델 (재생 V3/V4는 MessageService로)
         services.AddSingleton<ViewModels.Dcv2ViewModel>();
 
+        // 설정 탭: 폰트 그룹 설정 (SettingsViewModel.FontVm과 같은 인스턴스)
+        services.AddSingleton<ViewModels.FontSettingsViewModel>();
+
         // 뷰모델 (ScheduleViewModel, SettingsViewModel + FontVm, SimulatorViewModel, LiveOutputFrameService,
         // LiveOutputViewModel, DiagnosticsViewModel, MainViewModel,
         // FontGroupRenderersProvider) — 빌드에 드는 대로
