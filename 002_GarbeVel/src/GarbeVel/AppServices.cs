@@ -39,7 +39,7 @@ public static class AppServices
         services.AddSingleton<TransferSessionService>();
         services.AddSingleton<ConnectionService>();
         services.AddSingleton<MessageService>();                 // 현재 링크로 HEX/ASCII 명령, 펌웨어 캐시 채우기
-        // FirmwareService — 다음 이슈
+        services.AddSingleton<FirmwareService>();                // 펌웨어 정보·업로드 (설정 탭)
 
         // 스케줄·콘텐츠: DCV2 콘텐츠 (ETag 캐시)
         services.AddSingleton<IDcv2Client>(_ => new Dcv2HttpClient());
@@ -61,8 +61,11 @@ public static class AppServices
         // DCV2 모니터링 창의 뷰모델 (재생 V3/V4는 MessageService로)
         services.AddSingleton<ViewModels.Dcv2ViewModel>();
 
-        // 설정 탭: 폰트 그룹 설정 (SettingsViewModel.FontVm과 같은 인스턴스)
+        // 설정 탭: 폰트 그룹 설정 (SettingsViewModel.FontVm과 같은 인스턴스), 진단(DB720 /status 포함), 설정
         services.AddSingleton<ViewModels.FontSettingsViewModel>();
+        services.AddSingleton<Db720StatusService>();
+        services.AddSingleton<ViewModels.DiagnosticsViewModel>();
+        services.AddSingleton<ViewModels.SettingsViewModel>();
 
         // 뷰모델 (ScheduleViewModel, SettingsViewModel + FontVm, SimulatorViewModel, LiveOutputFrameService,
         // LiveOutputViewModel, DiagnosticsViewModel, MainViewModel,
