@@ -58,6 +58,9 @@ public static class AppServices
         services.AddSingleton<DbNetV2Service>();
         services.AddSingleton<ViewModels.DbNetV2ViewModel>();
 
+        // 표출창 화면 (ScheduleMirror·송출 이벤트 연결은 App — 그 클래스들이 빌드에 들 때)
+        services.AddSingleton<Services.Preview.LiveOutputFrameService>();
+
         // DCV2 모니터링 창의 뷰모델 (재생 V3/V4는 MessageService로)
         services.AddSingleton<ViewModels.Dcv2ViewModel>();
 
@@ -67,7 +70,7 @@ public static class AppServices
         services.AddSingleton<ViewModels.DiagnosticsViewModel>();
         services.AddSingleton<ViewModels.SettingsViewModel>();
 
-        // 뷰모델 (ScheduleViewModel, SettingsViewModel + FontVm, SimulatorViewModel, LiveOutputFrameService,
+        // 뷰모델 (ScheduleViewModel, SettingsViewModel + FontVm, SimulatorViewModel,
         // LiveOutputViewModel, DiagnosticsViewModel, MainViewModel,
         // FontGroupRenderersProvider) — 빌드에 드는 대로
     }
