@@ -45,6 +45,10 @@ public sealed class HostLink : IDisposable
 
     public int Port { get; private set; }
 
+    /// <summary>Transfer commands (schedule, blocks) and uploads over XMODEM: see TransferReceiver.cs and XmodemReceiver.cs.</summary>
+    public TransferReceiver Transfer { get; } = new();
+    public XmodemReceiver Xmodem { get; } = new();
+
     public void Start(int port)
     {
         _listener = new TcpListener(IPAddress.Loopback, port);
@@ -86,6 +90,12 @@ public sealed class HostLink : IDisposable
             while ((n = await stream.ReadAsync(chunk, stop).ConfigureAwait(false)) > 0)
             {
                 buffer.AddRange(chunk.AsSpan(0, n));
+                if (Xmodem.IsActive)
+                {
+                    await stream.WriteAsync(Xmodem.Feed(System.Runtime.InteropServices.CollectionsMarshal.AsSpan(buffer)), stop).ConfigureAwait(false);
+                    buffer.Clear();
+                    continue;
+                }
                 while (TakeRequest(buffer) is { } request)
                 {
                     var reply = Answer(request);
@@ -126,6 +136,8 @@ public sealed class HostLink : IDisposable
     {
         var parsed = PacketParser.ParseHex(frame);
         if (parsed is null) return [];                       // a broken frame gets no answer, as on the wire
+        if ((Transfer.TryAnswer(parsed.Address, (byte)parsed.Cmd, parsed.Data) ?? Xmodem.TryStart((byte)parsed.Cmd, parsed.Data)) is { } taken)
+            return taken;
         byte[] Status(byte s) => PacketBuilder.BuildHex(parsed.Address, HexCommand.StatusResponse, [s]);
         return parsed.Cmd switch
         {

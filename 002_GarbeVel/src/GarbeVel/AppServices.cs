@@ -39,7 +39,7 @@ public static class AppServices
         services.AddSingleton<TransferSessionService>();
         services.AddSingleton<ConnectionService>();
         services.AddSingleton<MessageService>();                 // 현재 링크로 HEX/ASCII 명령, 펌웨어 캐시 채우기
-        // FirmwareService — 다음 이슈
+        services.AddSingleton<FirmwareService>();                // 펌웨어 정보·라이선스(표시만)·XMODEM 업로드
 
         // 스케줄·콘텐츠: DCV2 콘텐츠 (ETag 캐시)
         services.AddSingleton<IDcv2Client>(_ => new Dcv2HttpClient());

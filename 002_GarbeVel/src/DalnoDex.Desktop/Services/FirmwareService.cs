@@ -23,8 +23,8 @@ public partial class FirmwareService
     /// <summary>웹 화면 이미지 전송(WwwImageViewModel: "0x9E") — 데이터 [크기 u32 LE].</summary>
     internal const HexCommand WwwImageUploadStart = (HexCommand)0x9E;
 
-    /// <summary>정함: 라이선스 조회 카테고리 명령(R5 unlock 곁). 응답 JSON {"licensed":0|1,"anchor":"…","class":"P4"}.</summary>
-    public const string LicenseQueryCommand = "R6";
+    /// <summary>정함: 라이선스 조회 카테고리 명령. 응답 JSON {"licensed":true|false(또는 1|0),"anchor":"…","class":"P4"}.</summary>
+    public const string LicenseQueryCommand = "M5";
 
     /// <summary>정함: .bin 헤더 — "DBFW", [4] 파일 종류, [5] 보드 종류 ID, [6..7] 예약, [8..71] 라벨(NUL 채움).</summary>
     public static ReadOnlySpan<byte> BinMagic => "DBFW"u8;
