@@ -64,6 +64,12 @@ public static class AppServices
         // DCV2 모니터링 창의 뷰모델 (재생 V3/V4는 MessageService로)
         services.AddSingleton<ViewModels.Dcv2ViewModel>();
 
+        // 설정 탭: 폰트 그룹 설정 (SettingsViewModel.FontVm과 같은 인스턴스), 진단(DB720 /status 포함), 설정
+        services.AddSingleton<ViewModels.FontSettingsViewModel>();
+        services.AddSingleton<Db720StatusService>();
+        services.AddSingleton<ViewModels.DiagnosticsViewModel>();
+        services.AddSingleton<ViewModels.SettingsViewModel>();
+
         // 뷰모델 (ScheduleViewModel, SettingsViewModel + FontVm, SimulatorViewModel,
         // LiveOutputViewModel, DiagnosticsViewModel, MainViewModel,
         // FontGroupRenderersProvider) — 빌드에 드는 대로
