@@ -47,7 +47,6 @@ public static class AppServices
         services.AddSingleton(_ => new DatFileService());          // 기본 이미지 폴더 (AppPaths.ImageDir)
         services.AddSingleton<ScheduleFileService>();
         services.AddSingleton<BlockTransferService>();
-        // ScheduleTransferService — 다음 이슈
 
         // 포트: 블루투스 COM 포트 판별(캐시), 포트 감시, BLE 시리얼
         services.AddSingleton<BleBthPortResolver>();
@@ -70,8 +69,50 @@ public static class AppServices
         services.AddSingleton<ViewModels.DiagnosticsViewModel>();
         services.AddSingleton<ViewModels.SettingsViewModel>();
 
-        // 뷰모델 (ScheduleViewModel, SettingsViewModel + FontVm, SimulatorViewModel,
-        // LiveOutputViewModel, DiagnosticsViewModel, MainViewModel,
-        // FontGroupRenderersProvider) — 빌드에 드는 대로
+        // 뷰모델 (§1.4 — MainViewModel과 창들이 같은 인스턴스를 쓰므로 모두 싱글턴). HubMode·WwwImage·Preview의
+        // 뷰모델은 각 창/시뮬레이터가 new로 만든다. 훅 연결은 Wire, 끝낼 때의 저장은 Shutdown.
+        services.AddSingleton<ScheduleTransferService>();
+        services.AddSingleton<ViewModels.ScheduleViewModel>();
+        services.AddSingleton<ViewModels.SimulatorViewModel>();
+        services.AddSingleton<Services.Preview.FontGroupRenderersProvider>();
+        services.AddSingleton<ViewModels.LiveOutputViewModel>();
+        services.AddSingleton<ViewModels.MainViewModel>();
+    }
+
+    /// <summary>
+    /// 시작할 때 한 번: 객체들 사이의 훅 (app-structure §1.5). 스케줄 전송은 페이지 문구·정보문구를 시뮬레이터·설정 탭에서
+    /// 읽고, 성공한 전송·실시간 문구·LED 전원·화면 채우기·섹션 효과는 표출창 화면이 따라간다. 폰트를 바꾸면 미리보기 폰트를 다시 읽는다.
+    /// </summary>
+    public static void Wire(IServiceProvider sp)
+    {
+        var schedule = sp.GetRequiredService<ScheduleTransferService>();
+        var simulator = sp.GetRequiredService<ViewModels.SimulatorViewModel>();
+        var settingsVm = sp.GetRequiredService<ViewModels.SettingsViewModel>();
+        var fonts = sp.GetRequiredService<Services.Preview.FontGroupRenderersProvider>();
+        var live = sp.GetRequiredService<Services.Preview.LiveOutputFrameService>();
+
+        schedule.PageSlotsProvider = page => simulator.SnapshotPageSlots(page)!;   // 빈 섹션은 null — 전송 쪽이 건너뛴다
+        schedule.InfoSectionProvider = settingsVm.GetInfoTextSection;
+        schedule.ScheduleMirror = live.MirrorSchedule;
+        settingsVm.FontVm.OnFontsChanged = fonts.Reload;
+
+        live.FontProvider = () => fonts.Current;
+        live.PageSectionsProvider = simulator.SnapshotPageSections;
+        simulator.HexMessageSent += payload => live.ShowRealtimeMessage(payload);
+        simulator.AsciiMessageSent += (packet, _) =>
+        {
+            if (Services.Preview.PreviewInputAdapter.FromAsciiPacket(packet).Spec is { } spec) live.ShowRealtimeSpec(spec);
+        };
+        settingsVm.LedPowerSent += live.SetPower;
+        settingsVm.ScreenFillSent += live.FillScreen;
+        settingsVm.SectionEffectSent += live.SetSimultaneousCycle;
+    }
+
+    /// <summary>끝낼 때: 자동 전송을 멈추고, 시뮬레이터 슬롯과 DCV2 창의 마지막 파일 경로를 저장한다.</summary>
+    public static void Shutdown(IServiceProvider sp)
+    {
+        sp.GetRequiredService<ViewModels.SettingsViewModel>().StopAutoTransferForShutdown();
+        sp.GetRequiredService<ViewModels.SimulatorViewModel>().SaveAllSlots();
+        sp.GetRequiredService<ViewModels.Dcv2ViewModel>().SaveSettings();
     }
 }
