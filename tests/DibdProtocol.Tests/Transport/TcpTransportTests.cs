@@ -22,7 +22,7 @@ public class TcpTransportTests
                 Assert.Equal(Request, await ReadExactlyAsync(stream, Request.Length));
                 if (round == 0) continue; // drops the link while the PC waits: reconnect and send again
                 await stream.WriteAsync(Reply.AsMemory(0, 5));
-                await Task.Delay(30);
+                await Task.Delay(5); // well inside the idle gap, even on a loaded machine
                 await stream.WriteAsync(Reply.AsMemory(5));
             } // each round closes the connection
         });
