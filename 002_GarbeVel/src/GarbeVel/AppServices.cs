@@ -47,7 +47,7 @@ public static class AppServices
         services.AddSingleton(_ => new DatFileService());          // 기본 이미지 폴더 (AppPaths.ImageDir)
         services.AddSingleton<ScheduleFileService>();
         services.AddSingleton<BlockTransferService>();
-        // ScheduleTransferService — 다음 이슈
+        // ScheduleTransferService — SimulatorViewModel이 빌드에 들면 (PreviewWindow·MultiMessageWindow·DefaultAttributeWindow 대기)
 
         // 포트: 블루투스 COM 포트 판별(캐시), 포트 감시, BLE 시리얼
         services.AddSingleton<BleBthPortResolver>();
