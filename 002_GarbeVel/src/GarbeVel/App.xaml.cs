@@ -1,6 +1,9 @@
 using System.Text;
 using System.Windows;
 using DalnoDex.Desktop.Helpers;
+using DalnoDex.Desktop.Services;
+using DalnoDex.Desktop.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace DalnoDex.Desktop;
 
@@ -18,11 +21,15 @@ public partial class App : Application
         Services = AppServices.Build();
         AppServices.Wire(Services);     // 스케줄 전송 ↔ 시뮬레이터·설정 탭 ↔ 표출창 화면, 폰트 다시 읽기
 
-        // ── 메인 창 (다음 이슈): ThemeManager 적용, ScheduleTransferService 훅 연결, 그리고
-        //    var w = new MainWindow { DataContext = Services.GetRequiredService<MainViewModel>() };
-        //    MainWindow = w; DialogService.Instance.Initialize(w); w.Show();
-        // 창이 아직 없으므로 보이지 않는 채로 남지 않게 끝낸다.
-        Shutdown();
+        // 저장된 테마를 먼저 입힌다: MainViewModel이 만들어질 때 ThemeManager.Current로 고른 견본을 표시한다.
+        var settings = Services.GetRequiredService<SettingService>();
+        ThemeManager.Apply(ThemeManager.Parse(settings.GetProperty("themeId")));
+
+        // 메인 창: 자기 DataContext를 정하지 않고 OnDataContextChanged에서 모든 것을 잇는다.
+        var window = new MainWindow { DataContext = Services.GetRequiredService<MainViewModel>() };
+        MainWindow = window;
+        DialogService.Instance.Initialize(window);   // DialogOverlay·ToastContainer가 메인 창에 있다
+        window.Show();
     }
 
     protected override void OnExit(ExitEventArgs e)
