@@ -23,7 +23,8 @@ public partial class LiveOutputWindow : Window
         InitializeComponent();
 
         // 플레이어들은 경과 시간만큼 나아가므로 틱 간격은 화면 갱신 주기 정도면 된다.
-        _tick = new DispatcherTimer(TimeSpan.FromMilliseconds(33), DispatcherPriority.Render, (_, _) => _vm.TickAnimation(), Dispatcher);
+        _tick = new DispatcherTimer(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(33) };
+        _tick.Tick += (_, _) => _vm.TickAnimation();
         _vm.PropertyChanged += OnVmPropertyChanged;
         Loaded += (_, _) => { ApplyImageSize(); _tick.Start(); };
         SizeChanged += (_, _) => ReportMetrics();
