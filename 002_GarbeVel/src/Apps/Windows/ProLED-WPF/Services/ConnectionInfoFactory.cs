@@ -35,6 +35,7 @@ public static class ConnectionInfoFactory
             MqttPort = cfg.MqttPort,
             MqttUsername = cfg.MqttUsername,
             MqttPassword = cfg.MqttPassword,
+            MqttMac = cfg.MqttMac,
             ResponseLatencyMs = cfg.ResponseLatencyMs,
             KeepOpen = keepOpenOverride ?? cfg.KeepOpen,
         };
