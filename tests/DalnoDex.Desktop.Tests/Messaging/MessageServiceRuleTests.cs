@@ -10,7 +10,7 @@ namespace DalnoDex.Desktop.Tests.Messaging;
 // Rules the jobs rest on: reply classifiers, the fallback chains' branches, factory-reset gates, no-reply handling.
 public sealed class MessageServiceRuleTests : IDisposable
 {
-    private readonly BoardLink _link = new();
+    private readonly BoardHost _link = new();
 
     public void Dispose() => _link.Dispose();
 
@@ -50,12 +50,12 @@ public sealed class MessageServiceRuleTests : IDisposable
     public async Task CategoryReplyIsKeptAndOldFirmwareGoesStraightToLegacy()
     {
         await _link.ConnectAsync();
-        var known = await _link.Msg.SendCommandWithFallbackAsync(_link.Conn, "V4", "99", " 1");
+        var known = await _link.Get<MessageService>().SendCommandWithFallbackAsync(_link.Get<ConnectionService>(), "V4", "99", " 1");
         Assert.Equal(DispatchProtocol.Category, known.Value!.Protocol);
         Assert.Equal(0, known.Value.CategoryResponse!.Json!.Fields["play"].GetInt32());
 
-        _link.Conn.SetDetectedFirmwareVersion(new FirmwareVersion(3, 5, 0));        // before category commands
-        var legacy = await _link.Msg.SendCommandWithFallbackAsync(_link.Conn, "V4", "99", " 1");
+        _link.Get<ConnectionService>().SetDetectedFirmwareVersion(new FirmwareVersion(3, 5, 0));        // before category commands
+        var legacy = await _link.Get<MessageService>().SendCommandWithFallbackAsync(_link.Get<ConnectionService>(), "V4", "99", " 1");
         Assert.Equal(DispatchProtocol.Legacy, legacy.Value!.Protocol);
         Assert.Equal(" 1", _link.Board.Link.Settings["99"]);
     }
@@ -65,32 +65,32 @@ public sealed class MessageServiceRuleTests : IDisposable
     {
         await _link.ConnectAsync();
 
-        var r = await _link.Msg.SendCjsonCommandWithFallbackAsync(_link.Conn, "H0", JsonCommand.BuildH0Input(96, 32, 0),
+        var r = await _link.Get<MessageService>().SendCjsonCommandWithFallbackAsync(_link.Get<ConnectionService>(), "H0", JsonCommand.BuildH0Input(96, 32, 0),
             "009600320", "40", "02060", category: "화면구성");
 
         Assert.Equal(DispatchProtocol.Legacy, r.Value!.Protocol);
         Assert.Equal("02060", _link.Board.Link.Settings["40"]);
-        Assert.Equal(2, _link.Log.Logs.Count(l => l.Message.StartsWith("TX[화면구성") && l.Message.Contains("H0")));
+        Assert.Equal(2, _link.Get<LogService>().Logs.Count(l => l.Message.StartsWith("TX[화면구성") && l.Message.Contains("H0")));
     }
 
     [Fact]
     public async Task FactoryResetGates()
     {
         await _link.ConnectAsync();
-        Assert.Equal(FactoryResetOutcome.Ok, await _link.Msg.SendFactoryResetAsync(FactoryResetLevel.Soft));
+        Assert.Equal(FactoryResetOutcome.Ok, await _link.Get<MessageService>().SendFactoryResetAsync(FactoryResetLevel.Soft));
 
-        _link.Conn.SetDetectedFirmwareVersion(new FirmwareVersion(3, 6, 0));
-        Assert.Equal(FactoryResetOutcome.Unsupported, await _link.Msg.SendFactoryResetAsync(FactoryResetLevel.Soft));
+        _link.Get<ConnectionService>().SetDetectedFirmwareVersion(new FirmwareVersion(3, 6, 0));
+        Assert.Equal(FactoryResetOutcome.Unsupported, await _link.Get<MessageService>().SendFactoryResetAsync(FactoryResetLevel.Soft));
 
-        _link.Settings.Update(s => s with { IsRs485 = true, Rs485AddrNum = 16 });
-        Assert.Equal(FactoryResetOutcome.AddressInvalid, await _link.Msg.SendFactoryResetAsync(FactoryResetLevel.Hard));
+        _link.Get<SettingService>().Update(s => s with { IsRs485 = true, Rs485AddrNum = 16 });
+        Assert.Equal(FactoryResetOutcome.AddressInvalid, await _link.Get<MessageService>().SendFactoryResetAsync(FactoryResetLevel.Hard));
     }
 
     [Fact]
     public async Task BoardStatusErrorIsAFailure()
     {
         await _link.ConnectAsync();
-        var r = await _link.Msg.SendHexAsync((HexCommand)0x7F, [1]);
+        var r = await _link.Get<MessageService>().SendHexAsync((HexCommand)0x7F, [1]);
         Assert.False(r.IsSuccess);
         Assert.Contains("인식하지 못하는", r.Error);
     }
@@ -104,11 +104,11 @@ public sealed class MessageServiceRuleTests : IDisposable
         {
             await _link.ConnectAsync(s => s with { TcpPort = ((IPEndPoint)silent.LocalEndpoint).Port, ResponseLatencyMs = 300 });
 
-            var r = await _link.Msg.SendAsciiCategoryAsync("H8", "");
+            var r = await _link.Get<MessageService>().SendAsciiCategoryAsync("H8", "");
             Assert.Equal(FactoryResetOutcome.SentUnconfirmed, MessageService.ClassifyFromSendFailure(r.Error));
-            Assert.Equal(FirmwareWarmupOutcome.NoResponse, await _link.Msg.WarmupFirmwareCacheAsync(_link.Conn));
-            Assert.True(_link.Conn.IsProbeCooldownActive);
-            Assert.Equal(FirmwareWarmupOutcome.Skipped, await _link.Msg.WarmupFirmwareCacheAsync(_link.Conn));
+            Assert.Equal(FirmwareWarmupOutcome.NoResponse, await _link.Get<MessageService>().WarmupFirmwareCacheAsync(_link.Get<ConnectionService>()));
+            Assert.True(_link.Get<ConnectionService>().IsProbeCooldownActive);
+            Assert.Equal(FirmwareWarmupOutcome.Skipped, await _link.Get<MessageService>().WarmupFirmwareCacheAsync(_link.Get<ConnectionService>()));
         }
         finally
         {

@@ -11,7 +11,7 @@ namespace DalnoDex.Desktop.Tests.Messaging;
 // Issue 6 jobs 1-3 against the stand-in board over TCP on 127.0.0.1.
 public sealed class MessagingJobTests : IDisposable
 {
-    private readonly BoardLink _link = new();
+    private readonly BoardHost _link = new();
 
     public void Dispose() => _link.Dispose();
 
@@ -22,11 +22,11 @@ public sealed class MessagingJobTests : IDisposable
         Assert.True((await _link.ConnectAsync()).IsSuccess);
         var echo = "0123456789"u8.ToArray();
 
-        var resp = await _link.Msg.SendHexAsync(HexCommand.ConnectTest, echo);
+        var resp = await _link.Get<MessageService>().SendHexAsync(HexCommand.ConnectTest, echo);
 
         Assert.True(resp.IsSuccess, resp.Error);
         Assert.Equal(echo, resp.Value!.Data);
-        Assert.Equal("TCP 127.0.0.1:" + _link.Board.TcpPort, MessageService.GetPortInfo(_link.Settings.Current));
+        Assert.Equal("TCP 127.0.0.1:" + _link.Board.TcpPort, MessageService.GetPortInfo(_link.Get<SettingService>().Current));
     }
 
     [Fact]
@@ -38,10 +38,10 @@ public sealed class MessagingJobTests : IDisposable
         probe.Stop();
 
         var result = await _link.ConnectAsync(s => s with { TcpPort = closedPort });
-        var resp = await _link.Msg.SendHexAsync(HexCommand.ConnectTest, "0123456789"u8.ToArray());
+        var resp = await _link.Get<MessageService>().SendHexAsync(HexCommand.ConnectTest, "0123456789"u8.ToArray());
 
         Assert.False(result.IsSuccess);                                   // MainViewModel: "연결 실패" toast, no echo test
-        Assert.Contains(_link.Log.Logs, l => l.Level == LogLevel.Error && l.Message.StartsWith("연결 실패"));
+        Assert.Contains(_link.Get<LogService>().Logs, l => l.Level == LogLevel.Error && l.Message.StartsWith("연결 실패"));
         Assert.False(resp.IsSuccess);                                     // a send on the dead link is a failure, not a throw
         Assert.Equal(FactoryResetOutcome.SendFailed, MessageService.ClassifyFromSendFailure(resp.Error));
     }
@@ -54,7 +54,7 @@ public sealed class MessagingJobTests : IDisposable
         var header = new DisplayMessageHeader(0, 1, 99, 1, CharCode.EucKr, 3, 1, 1, 0, 20, 2, 0, 0, 0, 0, 0);
         var spec = new DisplayMessageSpec(header, new TextRun("안녕 LED", null, 3, 0), FontGroup.Group0);
 
-        var resp = await _link.Msg.SendHexAsync(HexCommand.DisplayMessage, MessagePayloadBuilder.Build(spec));
+        var resp = await _link.Get<MessageService>().SendHexAsync(HexCommand.DisplayMessage, MessagePayloadBuilder.Build(spec));
 
         Assert.True(resp.IsSuccess, resp.Error);
         Assert.Equal("안녕 LED", _link.Board.Snapshot().Sections[1].Run.Text);
@@ -66,14 +66,14 @@ public sealed class MessagingJobTests : IDisposable
     {
         await _link.ConnectAsync();
 
-        var r = await _link.Msg.SendCommandWithFallbackAsync(_link.Conn, "J2", "54", "05", " 5", default, "표시속도");
+        var r = await _link.Get<MessageService>().SendCommandWithFallbackAsync(_link.Get<ConnectionService>(), "J2", "54", "05", " 5", default, "표시속도");
 
         Assert.True(r.IsSuccess, r.Error);
         Assert.Equal(DispatchProtocol.Legacy, r.Value!.Protocol);
         Assert.True(r.Value.IsSuccess);
         Assert.Equal(" 5", _link.Board.Link.Settings["54"]);
         // the warm-up probe before the choice filled the connection's firmware cache from the board's info line
-        Assert.Equal(new FirmwareVersion(4, 1, 5), _link.Conn.DetectedFirmwareVersion);
-        Assert.Equal(("DB520", "16C"), (_link.Conn.DetectedBoardModel?.ToString(), _link.Conn.DetectedBoardColorToken));
+        Assert.Equal(new FirmwareVersion(4, 1, 5), _link.Get<ConnectionService>().DetectedFirmwareVersion);
+        Assert.Equal(("DB520", "16C"), (_link.Get<ConnectionService>().DetectedBoardModel?.ToString(), _link.Get<ConnectionService>().DetectedBoardColorToken));
     }
 }

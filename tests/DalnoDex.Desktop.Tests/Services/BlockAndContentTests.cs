@@ -6,13 +6,13 @@ namespace DalnoDex.Desktop.Tests.Services;
 /// <summary>Job 4 (raw block data) and job 8 (DCV2 content through Dcv2ContentService with the registered client).</summary>
 public sealed class BlockAndContentTests : IDisposable
 {
-    private readonly SvcBoard _b = new();
+    private readonly BoardHost _b = new(responseLatencyMs: 1500);
     public void Dispose() => _b.Dispose();
 
     [Fact]
     public async Task RawDataGoesInNumberedBlocks()
     {
-        await _b.ConnectAsync();
+        Assert.True((await _b.ConnectAsync()).IsSuccess);
         var data = Enumerable.Range(0, 2500).Select(i => (byte)i).ToArray();
 
         await _b.Get<BlockTransferService>().SendRawDataAsync(data, 1, 64, 32);
@@ -26,7 +26,7 @@ public sealed class BlockAndContentTests : IDisposable
     [Fact]
     public async Task RefusedBlockStopsTheRest()
     {
-        await _b.ConnectAsync();
+        Assert.True((await _b.ConnectAsync()).IsSuccess);
         _b.Board.Link.Transfer.RefuseNext = (0x90, 0x40);
 
         await _b.Get<BlockTransferService>().SendRawDataAsync(new byte[3000], 1, 64, 32);

@@ -5,7 +5,7 @@ namespace DalnoDex.Desktop.Tests.Services;
 /// <summary>Jobs 5 and 6: firmware upload over XMODEM, firmware info and licence, against the stand-in over TCP.</summary>
 public sealed class FirmwareTests : IDisposable
 {
-    private readonly SvcBoard _b = new();
+    private readonly BoardHost _b = new(responseLatencyMs: 1500);
     public void Dispose() => _b.Dispose();
 
     private string BinFile(string name, byte kind, string label, int bodySize, bool goodHeader = true)
@@ -73,7 +73,7 @@ public sealed class FirmwareTests : IDisposable
     [InlineData(false, "DB520 V4.1.5 16C")]
     public async Task FirmwareInfoAndLicenceAreReadAsTheBoardReportsThem(bool isAscii, string expected)
     {
-        await _b.ConnectAsync();
+        Assert.True((await _b.ConnectAsync()).IsSuccess);
         var fw = _b.Get<FirmwareService>();
         var conn = _b.Get<ConnectionService>();
 

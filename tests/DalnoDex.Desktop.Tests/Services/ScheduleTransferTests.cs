@@ -9,7 +9,7 @@ namespace DalnoDex.Desktop.Tests.Services;
 /// </summary>
 public sealed class ScheduleTransferTests : IDisposable
 {
-    private readonly SvcBoard _b = new();
+    private readonly BoardHost _b = new(responseLatencyMs: 1500);
     public void Dispose() => _b.Dispose();
 
     private List<ScheduleEntryItem> TwoImages()

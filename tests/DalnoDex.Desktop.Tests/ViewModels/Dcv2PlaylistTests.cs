@@ -6,7 +6,7 @@ namespace DalnoDex.Desktop.Tests.ViewModels;
 // DCV2 모니터링 창: the playlist is built from the board's media, reordered, sent, and read back in the same order.
 public sealed class Dcv2PlaylistTests : IDisposable
 {
-    private readonly VmHost _host = new();
+    private readonly BoardHost _host = new();
     private readonly Dcv2ViewModel _vm;
 
     public Dcv2PlaylistTests()

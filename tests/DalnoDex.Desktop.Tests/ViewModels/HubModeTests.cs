@@ -13,8 +13,8 @@ public sealed class HubModeTests
     [Fact]
     public async Task ReadFromABoardWithoutHubModeShowsUnsupported()
     {
-        using var host = new VmHost();
-        await host.ConnectAsync();
+        using var host = new BoardHost();
+        Assert.True((await host.ConnectAsync()).IsSuccess);
         var vm = new HubModeViewModel(host.Get<MessageService>(), host.Get<LogService>());
 
         await vm.ReadCommand.ExecuteAsync(null);

@@ -6,7 +6,7 @@ namespace DalnoDex.Desktop.Tests.ViewModels;
 // 입력 탭의 표시목록 편집 (ScheduleViewModel, taken from the graph as MainViewModel gets it).
 public sealed class ScheduleEntryTests : IDisposable
 {
-    private readonly VmHost _host = new();
+    private readonly BoardHost _host = new();
     private readonly ScheduleViewModel _vm;
 
     public ScheduleEntryTests()

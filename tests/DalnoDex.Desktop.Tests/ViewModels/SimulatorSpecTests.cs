@@ -24,8 +24,8 @@ public sealed class SimulatorSpecTests
     [InlineData(false)]
     public async Task SentSectionIsWhatTheBoardShows(bool hex)
     {
-        using var host = new VmHost();
-        await host.ConnectAsync();
+        using var host = new BoardHost();
+        Assert.True((await host.ConnectAsync()).IsSuccess);
         var spec = SimulatorViewModel.SlotToDisplayMessageSpec(Slot(), 0, 1);
         var msg = host.Get<MessageService>();
 

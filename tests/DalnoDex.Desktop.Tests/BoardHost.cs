@@ -1,51 +1,53 @@
 using DalnoDex.Desktop.Config;
+using DalnoDex.Desktop.Helpers;
 using DalnoDex.Desktop.Services;
 using DalnoDex.Stubs;
 using DibdProtocol.Transport;
 using Microsoft.Extensions.DependencyInjection;
 
-namespace DalnoDex.Desktop.Tests.ViewModels;
+namespace DalnoDex.Desktop.Tests;
 
 /// <summary>
 /// The program's graph as AppServices joins it, settings on a temp file pointing at the stand-in board (TCP and DCV2 HTTP
 /// on 127.0.0.1). DialogService.Instance is a WPF class, so dialogs are answered by <see cref="Dialogs"/>.
 /// </summary>
-public sealed class VmHost : IDisposable
+public sealed class BoardHost : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("dalnodex-vms-").FullName;
     private readonly ServiceProvider _sp;
 
-    public VmHost()
+    public BoardHost(int responseLatencyMs = 1000)
     {
         Board.Start();
         _sp = AppServices.Build(s => s
-            .AddSingleton<IConfigRepository>(new JsonConfigRepository(Path.Combine(_dir, "appsettings.json")))
+            .AddSingleton<IConfigRepository>(new JsonConfigRepository(Path.Combine(Dir, "appsettings.json")))
             .AddSingleton<IDialogService>(Dialogs));
         Get<SettingService>().Update(s => s with
         {
             ConnectType = TransportType.Tcp, TcpIp = "127.0.0.1", TcpPort = Board.TcpPort, IsAscii = true,
+            ResponseLatencyMs = responseLatencyMs,
         });
     }
 
     public VirtualBoard Board { get; } = new();
     public ScriptedDialogs Dialogs { get; } = new();
-    public string Dir => _dir;
+    public string Dir { get; } = Directory.CreateTempSubdirectory("dalnodex-tests-").FullName;
     public T Get<T>() where T : notnull => _sp.GetRequiredService<T>();
 
-    /// <summary>MainViewModel.ConnectAsync's first two steps.</summary>
-    public async Task ConnectAsync()
+    /// <summary>MainViewModel.ConnectAsync's first two steps, after an optional settings change.</summary>
+    public async Task<Result> ConnectAsync(Func<AppSettings, AppSettings>? change = null)
     {
+        var settings = Get<SettingService>();
+        if (change is not null) settings.Update(change);
         var conn = Get<ConnectionService>();
-        var s = Get<SettingService>().Current;
-        await conn.SwitchTransportAsync(s.ConnectType);
-        Assert.True((await conn.ConnectAsync(s)).IsSuccess);
+        await conn.SwitchTransportAsync(settings.Current.ConnectType);
+        return await conn.ConnectAsync(settings.Current);
     }
 
     public void Dispose()
     {
         _sp.Dispose();
         Board.Dispose();
-        Directory.Delete(_dir, recursive: true);
+        Directory.Delete(Dir, recursive: true);
     }
 }
 
