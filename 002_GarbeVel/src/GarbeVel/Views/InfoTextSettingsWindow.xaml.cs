@@ -369,18 +369,7 @@ public partial class InfoTextSettingsWindow : Window
         return Math.Clamp(px / 4, 0, 99);
     }
 
-    private static int MapColorToAsciiCode(int colorIndex) => colorIndex switch
-    {
-        0 => 1, // 빨강
-        1 => 2, // 녹색
-        2 => 4, // 파랑
-        3 => 3, // 노랑
-        4 => 5, // 자홍
-        5 => 6, // 청록
-        6 => 7, // 흰색
-        7 => 0, // 검정
-        _ => 2
-    };
+    private static int MapColorToAsciiCode(int colorIndex) => InfoTextColorMapper.ToEditorDataColorIndex(colorIndex);
 
     private static string MapCodeNameToAsciiProtocol(string codeName) => codeName switch
     {

@@ -1,6 +1,6 @@
 namespace DalnoDex.Desktop.Helpers;
 
-/// <summary>정보문구 색 콤보(빨강, 녹색, 파랑, 노랑, 자홍, 청록, 흰색, 검정) → EditorData 색 번호(0 검정 … 7 흰색).</summary>
+/// <summary>정보문구 색 콤보(빨강, 녹색, 파랑, 노랑, 자홍, 청록, 흰색, 검정) → EditorData 색 번호(0 검정 … 7 흰색). ASCII /C 색 코드도 같은 번호다.</summary>
 public static class InfoTextColorMapper
 {
     public static int ToEditorDataColorIndex(int colorIndex) => colorIndex switch
