@@ -356,7 +356,7 @@ public partial class InfoTextSettingsWindow : Window
 
             int colorIdx = _colors[section][c].SelectedIndex;
             sb.Append($"/C{MapColorToAsciiCode(colorIdx)}");
-            string itemText = MapCodeNameToAsciiProtocol(CodeTableItems[codeIdx].Code);
+            string itemText = InfoTextCodeTable.ProtocolText(codeIdx);
             if (!string.IsNullOrEmpty(itemText))
                 sb.Append(itemText);
         }
@@ -370,64 +370,6 @@ public partial class InfoTextSettingsWindow : Window
     }
 
     private static int MapColorToAsciiCode(int colorIndex) => InfoTextColorMapper.ToEditorDataColorIndex(colorIndex);
-
-    private static string MapCodeNameToAsciiProtocol(string codeName) => codeName switch
-    {
-        "YYYY" => "20/i17",
-        "YY" => "/i17",
-        "MM" => "/i18",
-        "M" => "/i02",
-        "JAN~DEC" => "/i28",
-        "DD" => "/i19",
-        "D" => "/i03",
-        "24H-HH" => "/i20",
-        "24H-H" => "/i04",
-        "12H-HH" => "/i21",
-        "12H-H" => "/i05",
-        "NN" => "/i22",
-        "N" => "/i06",
-        "SS" => "/i23",
-        "S" => "/i07",
-        "전/후" => "/i25",
-        "일~토" => "/i26",
-        "(일)~(토)" => "(/i26)",
-        "SUN~SAT" => "/i27",
-        "D-Day" => "/i29",
-        "'C-SXX" => "/i34",
-        "'C-SXX.X" => "/i35",
-        "%-XX" => "/i36",
-        "%-XX.X" => "/i37",
-        "'F-SXXX" => "/i42",
-        "'F-SXXX.X" => "/i43",
-        "PM10수치" => "/i48",
-        "PM10문구" => "/i49",
-        "PM10ICON" => "/i50",
-        "PM2.5수치" => "/i51",
-        "PM2.5문구" => "/i52",
-        "PM2.5ICON" => "/i53",
-        "PM단위" => "/i54",
-        // Literal/static items
-        "년" => "/i10",
-        "월" => "/i11",
-        "일" => "/i12",
-        "시" => "/i13",
-        "분" => "/i14",
-        "초" => "/i15",
-        "'-'" => "/i45",
-        "/" => "/i41",
-        "':' On" => ":",
-        "':' Blink" => "/i31",
-        "' ' Space" => "/i32",
-        "요일" => "/i33",
-        "'C-1Byte" => "/i09",
-        "'C-2Byte" => "/i38",
-        "%" => "/i39",
-        "'F" => "/i44",
-        "AM/PM" => "/i24",
-        "am/pm" => "/i40",
-        "오전/오후" => "/i30/i25",
-        _ => "" // unmapped items → skip
-    };
 
     // ── Hex info text payload ──
     private byte[] BuildHexInfoPayload(int section)
@@ -450,7 +392,7 @@ public partial class InfoTextSettingsWindow : Window
             payload[offset + 2] = yPos;
             payload[offset + 3] = MapColorToHexCode(_colors[section][c].SelectedIndex);
 
-            string itemText = MapCodeNameToAsciiProtocol(CodeTableItems[codeIdx].Code);
+            string itemText = InfoTextCodeTable.ProtocolText(codeIdx);
             if (!string.IsNullOrEmpty(itemText))
             {
                 byte[] textBytes = korean.GetBytes(itemText);
