@@ -95,6 +95,7 @@ public static class AppServices
         schedule.InfoSectionProvider = settingsVm.GetInfoTextSection;
         schedule.ScheduleMirror = live.MirrorSchedule;
         settingsVm.FontVm.OnFontsChanged = fonts.Reload;
+        DbNetService.Settings = sp.GetRequiredService<SettingService>();   // dbNet·V2 명령을 보낼 주소 (설정 dbnetTarget)
 
         live.FontProvider = () => fonts.Current;
         live.PageSectionsProvider = simulator.SnapshotPageSections;

@@ -325,10 +325,10 @@ public class DbNetV2Service
                     }
 
                     // broadcast: 인터페이스별 소켓에서 전송
-                    s.SendTo(frame, new IPEndPoint(IPAddress.Broadcast, UdpBroadcastPort));
+                    s.SendTo(frame, new IPEndPoint(DbNetService.Target, UdpBroadcastPort));
                     s.ReceiveTimeout = 200;
                     sockets.Add(s);
-                    _logService.Debug($"[V2] DISCOVER TX: 어댑터 {ip} → 255.255.255.255:{UdpBroadcastPort}");
+                    _logService.Debug($"[V2] DISCOVER TX: 어댑터 {ip} → {DbNetService.Target}:{UdpBroadcastPort}");
                 }
                 catch (Exception ex)
                 {

@@ -29,6 +29,10 @@ private const int UDP_BIND_PORT = 5109;
 private const string SEARCH_CMD = "SEARCHING DIBD  B\r\n";
 private const int RECV_BUFFER = 1024;
 private const double RECV_TIMEOUT_SEC = 3;
+
+/// <summary>설정 "dbnetTarget"을 읽는 곳 (AppServices.Wire가 넣는다). 값이 없거나 IP가 아니면 255.255.255.255로 보낸다.</summary>
+public static SettingService? Settings { get; set; }
+internal static IPAddress Target => IPAddress.TryParse(Settings?.GetProperty("dbnetTarget"), out var ip) ? ip : IPAddress.Broadcast;
 #endregion
 
 #region Serial Port
@@ -176,10 +180,10 @@ public static List<DbNetDevice> Search(
                     sock.Bind(new IPEndPoint(IPAddress.Parse(ip), 0));
                 }
 
-                sock.SendTo(cmdBytes, new IPEndPoint(IPAddress.Broadcast, UDP_PORT_ETHERNET));
+                sock.SendTo(cmdBytes, new IPEndPoint(Target, UDP_PORT_ETHERNET));
                 System.Threading.Thread.Sleep(50);
-                sock.SendTo(cmdBytes, new IPEndPoint(IPAddress.Broadcast, UDP_PORT_WIFI));
-                onLog?.Invoke($"TX: {ip} → 255.255.255.255:{UDP_PORT_ETHERNET}+{UDP_PORT_WIFI}");
+                sock.SendTo(cmdBytes, new IPEndPoint(Target, UDP_PORT_WIFI));
+                onLog?.Invoke($"TX: {ip} → {Target}:{UDP_PORT_ETHERNET}+{UDP_PORT_WIFI}");
                 sockets.Add(sock);
             }
             catch (Exception ex)
@@ -381,9 +385,9 @@ public static Db300Info? SendInfoReadAndReceive(string mac, string bindIp = "0.0
             byte[] cmdBytes = EucKr.GetBytes($"INFO_R  {mac}\r\n");
             onLog?.Invoke($"TX INFO_R: {mac}");
 
-            sock.SendTo(cmdBytes, new IPEndPoint(IPAddress.Broadcast, UDP_PORT_ETHERNET));
+            sock.SendTo(cmdBytes, new IPEndPoint(Target, UDP_PORT_ETHERNET));
             System.Threading.Thread.Sleep(100);
-            sock.SendTo(cmdBytes, new IPEndPoint(IPAddress.Broadcast, UDP_PORT_WIFI));
+            sock.SendTo(cmdBytes, new IPEndPoint(Target, UDP_PORT_WIFI));
 
             sock.ReceiveTimeout = 3000;
             byte[] recvBuf = new byte[RECV_BUFFER];
@@ -760,9 +764,9 @@ private static string NormalizeIp(string padded)
                 try { sock.Bind(new IPEndPoint(IPAddress.Parse(ip), 0)); }
                 catch { sock.Bind(new IPEndPoint(IPAddress.Any, 0)); }
 
-                sock.SendTo(bytes, new IPEndPoint(IPAddress.Broadcast, UDP_PORT_ETHERNET));
+                sock.SendTo(bytes, new IPEndPoint(Target, UDP_PORT_ETHERNET));
                 System.Threading.Thread.Sleep(50);
-                sock.SendTo(bytes, new IPEndPoint(IPAddress.Broadcast, UDP_PORT_WIFI));
+                sock.SendTo(bytes, new IPEndPoint(Target, UDP_PORT_WIFI));
                 sentCount++;
             }
             catch (Exception ex)
