@@ -8,7 +8,8 @@ using DibdProtocol.Protocol;
 
 namespace DalnoDex.Desktop.Tests.Messaging;
 
-// Issue 6 jobs 1-3 against the stand-in board over TCP on 127.0.0.1.
+// Connect and echo test, a display message held by the board, and the legacy fallback of a category command —
+// against the stand-in board over TCP on 127.0.0.1.
 public sealed class MessagingJobTests : IDisposable
 {
     private readonly BoardHost _link = new();

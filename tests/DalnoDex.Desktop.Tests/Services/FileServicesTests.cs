@@ -30,7 +30,7 @@ public sealed class FileServicesTests : IDisposable
         var entries = new List<ScheduleFileEntry>
         {
             new() { Index = 0, Enabled = true, Effect = 2, EffectDirection = 1, EffectSpeed = 20, HoldTime = 6, TextContent = "안녕 LED",
-                    Colors = [1, 3], FileName = "msg000.dat", XEnd = 96, YEnd = 32, MainExitEffect = 3, SplitExitEffect = -1, BFormKind = 1,
+                    Colors = [1, 3], FileName = "msg000.dat", XEnd = 96, YEnd = 32, MainExitEffect = 3, SplitEnterEffect = -1, SplitExitEffect = -1, BFormKind = 1,
                     Blocks = [new EditorTextBlock { Text = "블록", FontIndex = 2, ColorIndex = 4, X = 8, Y = 0, Width = 64, Height = 16 }],
                     DivisionKind = 1 },
             new() { Index = 1, Enabled = true, FileType = 2, MarkerPageNumber = 3, FileName = "페이지문구" },

@@ -1,4 +1,7 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using DalnoDex.Desktop.Models;
+using DalnoDex.Desktop.Services;
 using DalnoDex.Desktop.ViewModels;
 
 namespace DalnoDex.Desktop.Tests.ViewModels;
@@ -73,5 +76,34 @@ public sealed class ScheduleEntryTests : IDisposable
         _vm.RemoveEntryCommand.Execute(null);                // now empty: removed, the rest renumbered
         Assert.Equal(("AC", 1), (Order, _vm.SelectedIndex));
         Assert.True(Numbered);
+    }
+
+    // 선택 항목 전송 (MainViewModel.SendSelected): a text entry goes as display-message sections, an image entry
+    // (its one block empty) as the raw blocks of its DAT file. MainViewModel's constructor starts a DispatcherTimer (WPF),
+    // so it is given the graph's services field by field.
+    [Fact]
+    public async Task SendSelectedSendsTextAsSectionsAndAnImageAsItsDatBlocks()
+    {
+        Assert.True((await _host.ConnectAsync()).IsSuccess);
+        var main = (MainViewModel)RuntimeHelpers.GetUninitializedObject(typeof(MainViewModel));
+        foreach (var (field, value) in new (string, object)[]
+        {
+            ("_settingService", _host.Get<SettingService>()), ("_messageService", _host.Get<MessageService>()),
+            ("_logService", _host.Get<LogService>()), ("_datFileService", _host.Get<DatFileService>()),
+            ("_blockTransferService", _host.Get<BlockTransferService>()), ("<ScheduleVm>k__BackingField", _vm),
+        })
+            typeof(MainViewModel).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(main, value);
+        var image = new DatFileService(Path.Combine(_host.Dir, "img")).SaveFromRgb888(Enumerable.Repeat((byte)200, 32 * 16 * 3).ToArray(), 1, 32, 16, 0);
+        _vm.Entries[0].Blocks = [new EditorTextBlock { Text = "글자" }];
+        _vm.Entries[1].FileName = image;
+
+        _vm.SelectedIndex = 0;
+        await main.SendSelectedCommand.ExecuteAsync(null);
+        _vm.SelectedIndex = 1;
+        await main.SendSelectedCommand.ExecuteAsync(null);
+
+        Assert.Equal("글자", _host.Board.Snapshot().Sections[0].Run.Text);
+        var blocks = _host.Board.Link.Transfer.Received.Where(r => r.Cmd == 0x90).ToList();
+        Assert.Equal(_host.Get<DatFileService>().LoadByName(image)!.Value.PixelData, blocks.SelectMany(r => r.Data[4..]));
     }
 }

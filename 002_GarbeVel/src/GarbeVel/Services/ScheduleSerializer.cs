@@ -297,7 +297,8 @@ public class ScheduleFileService
                 byte mt = data[offset++];
                 e.MainExitEffect = mt == 255 ? -1 : mt;
                 e.MainExitDirection = data[offset++];
-                e.SplitEnterEffect = data[offset++];
+                byte se = data[offset++];
+                e.SplitEnterEffect = se == 255 ? -1 : se;
                 e.SplitEnterDirection = data[offset++];
                 byte st = data[offset++];
                 e.SplitExitEffect = st == 255 ? -1 : st;

@@ -616,7 +616,7 @@ public partial class MainViewModel : ObservableObject
         }
 
         // 편집기 블록이 있으면 블록별 섹션으로 전송, 없으면 파일 블록 전송
-        if (entry.Blocks is { Length: > 0 })
+        if (entry.Blocks?.Any(b => !string.IsNullOrEmpty(b.Text?.Trim())) == true)
         {
             int sent = 0;
             for (int si = 0; si < entry.Blocks.Length; si++)

@@ -40,7 +40,7 @@ public partial class SettingsViewModel : ObservableObject
     {
         var outcome = await _messageService.SendAsciiAsync("", $"1{asciiData}",
             AsciiEncoding.EucKr, default, null, true, "정보문구");
-        return outcome.IsSuccess;
+        return outcome.IsSuccess && AsciiAck.Classify(outcome.Value!.Result + outcome.Value.Data, out _) == AsciiAckKind.Success;
     }
 
     /// <summary>정보문구 HEX 명령 전송.</summary>

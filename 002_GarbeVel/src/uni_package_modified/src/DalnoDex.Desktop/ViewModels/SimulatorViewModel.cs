@@ -914,8 +914,7 @@ public partial class SimulatorViewModel : ObservableObject
     [RelayCommand]
     private void OpenSetDefault()
     {
-        string fullCmd = BuildAsciiPayload();
-        string attrCmd = !string.IsNullOrEmpty(MessageText) ? fullCmd[..^MessageText.Length] : fullCmd;
+        string attrCmd = BuildAsciiAttributes();
         var dialog = new Views.DefaultAttributeWindow($"![0032{attrCmd}!]", _messageService, _connectionService)
         {
             Owner = Application.Current.MainWindow,
