@@ -415,6 +415,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     // ─── 우클릭 컨텍스트 메뉴 개별 다이얼로그 (⑰) ───
+    [RelayCommand]
     public void EditMainEnterEffect()
     {
         var idx = ScheduleVm.SelectedIndex;
@@ -423,6 +424,7 @@ public partial class MainViewModel : ObservableObject
         var dlg = new Views.ComboSelectDialog("메인화면효과", EditorData.EffectTypes, entry.MainEnterEffect);
         if (dlg.ShowDialog() == true) { entry.MainEnterEffect = dlg.SelectedIndex; entry.MainEnterDirection = 0; ScheduleVm.Modified = true; }
     }
+    [RelayCommand]
     public void EditMainEnterDirection()
     {
         var idx = ScheduleVm.SelectedIndex;
@@ -432,6 +434,7 @@ public partial class MainViewModel : ObservableObject
         var dlg = new Views.ComboSelectDialog("효과방향", options, entry.MainEnterDirection);
         if (dlg.ShowDialog() == true) { entry.MainEnterDirection = dlg.SelectedIndex; ScheduleVm.Modified = true; }
     }
+    [RelayCommand]
     public void EditSpeed()
     {
         var idx = ScheduleVm.SelectedIndex;
@@ -440,6 +443,7 @@ public partial class MainViewModel : ObservableObject
         var dlg = new Views.NumberInputDialog("효과속도", entry.Speed, 0, 255);
         if (dlg.ShowDialog() == true) { entry.Speed = dlg.Value; ScheduleVm.Modified = true; }
     }
+    [RelayCommand]
     public void EditHoldTime()
     {
         var idx = ScheduleVm.SelectedIndex;
@@ -448,6 +452,7 @@ public partial class MainViewModel : ObservableObject
         var dlg = new Views.NumberInputDialog("유지시간(초)", entry.HoldTime, 0, 99);
         if (dlg.ShowDialog() == true) { entry.HoldTime = dlg.Value; ScheduleVm.Modified = true; }
     }
+    [RelayCommand]
     public void EditSplitEnterEffect()
     {
         var idx = ScheduleVm.SelectedIndex;
@@ -466,6 +471,7 @@ public partial class MainViewModel : ObservableObject
             ScheduleVm.Modified = true;
         }
     }
+    [RelayCommand]
     public void EditSplitEnterDirection()
     {
         var idx = ScheduleVm.SelectedIndex;
@@ -476,6 +482,7 @@ public partial class MainViewModel : ObservableObject
         var dlg = new Views.ComboSelectDialog("분할효과방향", options, entry.SplitEnterDirection);
         if (dlg.ShowDialog() == true) { entry.SplitEnterDirection = dlg.SelectedIndex; ScheduleVm.Modified = true; }
     }
+    [RelayCommand]
     public void EditBgImageNo()
     {
         var idx = ScheduleVm.SelectedIndex;

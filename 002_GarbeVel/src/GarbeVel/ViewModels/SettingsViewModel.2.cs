@@ -41,6 +41,7 @@ public partial class SettingsViewModel : ObservableObject
 
     /* 화면구성 전송: ASCII 모드는 H0 CJSON/ASCII 경로, 그 외에는 HEX 명령으로 단·열·배치를 보내고
      * 실제 적용된 크기를 확인해 요청과 다르면 안내 후 설정을 실제 값으로 맞춘다. */
+    [RelayCommand]
     public async System.Threading.Tasks.Task SendScreenLayoutSetup()
     {
         SaveSettings();
