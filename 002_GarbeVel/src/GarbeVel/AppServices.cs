@@ -81,7 +81,8 @@ public static class AppServices
 
     /// <summary>
     /// 시작할 때 한 번: 객체들 사이의 훅 (app-structure §1.5). 스케줄 전송은 페이지 문구·정보문구를 시뮬레이터·설정 탭에서
-    /// 읽고, 성공한 전송·실시간 문구·LED 전원·화면 채우기·섹션 효과는 표출창 화면이 따라간다. 폰트를 바꾸면 미리보기 폰트를 다시 읽는다.
+    /// 읽고, 성공한 전송·실시간 문구·LED 전원·화면 채우기·섹션 효과·페이지 수·페이지 초기화·배경 이미지·화면구성은 표출창 화면이
+    /// 따라간다. 폰트를 바꾸면 미리보기 폰트를 다시 읽는다.
     /// </summary>
     public static void Wire(IServiceProvider sp)
     {
@@ -106,6 +107,10 @@ public static class AppServices
         settingsVm.LedPowerSent += live.SetPower;
         settingsVm.ScreenFillSent += live.FillScreen;
         settingsVm.SectionEffectSent += live.SetSimultaneousCycle;
+        settingsVm.PageCountSent += live.SetPageCount;
+        settingsVm.PageResetSent += _ => live.RestartPageCycle();
+        settingsVm.BackgroundImageSent += live.SetBackgroundImage;
+        settingsVm.ScreenSizeSent += live.Resize;
     }
 
     /// <summary>끝낼 때: 자동 전송을 멈추고, 시뮬레이터 슬롯과 DCV2 창의 마지막 파일 경로를 저장한다.</summary>

@@ -186,4 +186,72 @@ public sealed class PreviewTests : IDisposable
         svc.SetPower(true);
         Assert.Equal(3 * 14 * 16, Count(frames[^1].Rgb332, Red));
     }
+
+    // The page-count send: the page messages play in turn, each to its end, and the last one stays;
+    // a page reset takes the cycle back to its first page.
+    [Fact]
+    public void PageCountPlaysThePagesInTurnAndPageResetReturnsToTheFirst()
+    {
+        var (sp, svc, _, advance) = LiveOutput();
+        using var _sp = sp;
+        svc.FontProvider = () => Fonts;
+        var pages = new Dictionary<int, IReadOnlyDictionary<byte, DisplayMessageSpec>>
+        {
+            [1] = new Dictionary<byte, DisplayMessageSpec> { [0] = Spec("A", 0, 0, 0, 4) },
+            [3] = new Dictionary<byte, DisplayMessageSpec> { [0] = Spec("AB", 0, 0, 0, 4) },   // page 2 is empty
+        };
+        svc.PageSectionsProvider = page => pages.GetValueOrDefault(page);
+        int Shown() => Count(svc.Latest!.Rgb332, Red) / (14 * 16);
+        void Play(int ms)
+        {
+            for (int t = 0; t < ms; t += 17) { advance(17); svc.TickAnimationFrame(); }
+        }
+
+        svc.SetPageCount(3);
+        Assert.Equal(1, Shown());
+        Play(1900);
+        Assert.Equal(1, Shown());                                        // hold code 4 = 2 s
+        Play(300);
+        Assert.Equal(2, Shown());
+        Play(5000);
+        Assert.Equal(2, Shown());                                        // the last page stays
+
+        svc.RestartPageCycle();
+        Assert.Equal(1, Shown());
+    }
+
+    // The background-image send: the image stored under that number by the last schedule send lies under the sections.
+    [Fact]
+    public void BackgroundImageLiesUnderTheSections()
+    {
+        var (sp, svc, _, _) = LiveOutput();
+        using var _sp = sp;
+        var image = Image(0x38);
+        svc.MirrorSchedule(new LiveOutputScheduleSnapshot(false, [new LiveOutputScheduleEntry(1, 0, false, Dat(image), 1, 0, 0, 2, 0, "bg.dat")]));
+        svc.FontProvider = () => Fonts;
+        svc.ShowRealtimeSpec(Spec("A", 0, 0, 0, 4));
+        var plain = svc.Latest!.Rgb332;
+
+        svc.SetBackgroundImage(1);
+
+        Assert.Equal(plain.Select((p, i) => p == Red ? Red : image[i]), svc.Latest!.Rgb332);
+        svc.SetBackgroundImage(0);
+        Assert.Equal(plain, svc.Latest!.Rgb332);
+    }
+
+    // Screen fill paints the byte the send uses for the colour (1 → 0x07); a screen-size send draws it again at the new size.
+    [Fact]
+    public void FillPaintsTheSentColourAndAScreenSizeSendRedrawsAtTheNewSize()
+    {
+        var (sp, svc, _, _) = LiveOutput();
+        using var _sp = sp;
+
+        svc.FillScreen(1);
+        Assert.Equal(Enumerable.Repeat(Red, W * H), svc.Latest!.Rgb332);
+
+        sp.GetRequiredService<SettingService>().Update(s => s with { DisplayColumnSize = 6 });
+        svc.Resize();
+        Assert.Equal((96, H), (svc.Latest!.Width, svc.Latest.Height));
+        Assert.Equal(Enumerable.Repeat(Red, 96 * H), svc.Latest.Rgb332);
+    }
 }

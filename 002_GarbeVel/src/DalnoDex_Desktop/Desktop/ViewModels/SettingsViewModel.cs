@@ -212,17 +212,7 @@ public partial class SettingsViewModel : ObservableObject
         }
         else
         {
-            byte hexColor = colorIdx switch
-            {
-                1 => 0x07, // 녹색
-                2 => 0x38, // 적색
-                3 => 0x3F, // 황색
-                4 => 0xC0, // 청색
-                5 => 0xC7, // 자색
-                6 => 0xF8, // 시안
-                7 => 0xFF, // 백색
-                _ => 0x00  // 흑색
-            };
+            byte hexColor = FillScreenColor(colorIdx);
 
             var dataFormat = BitsPerPixel switch
             {
@@ -241,6 +231,19 @@ public partial class SettingsViewModel : ObservableObject
             ScreenFillSent?.Invoke(colorIdx);
         }
     }
+
+    /// <summary>화면채우기 색 번호 → 보드가 칠하는 바이트 (HEX 송출 값; 표출창도 이 표로 칠한다).</summary>
+    public static byte FillScreenColor(int colorIdx) => colorIdx switch
+    {
+        1 => 0x07, // 녹색
+        2 => 0x38, // 적색
+        3 => 0x3F, // 황색
+        4 => 0xC0, // 청색
+        5 => 0xC7, // 자색
+        6 => 0xF8, // 시안
+        7 => 0xFF, // 백색
+        _ => 0x00  // 흑색
+    };
 
     public event Action<bool>? SectionEffectSent;
 

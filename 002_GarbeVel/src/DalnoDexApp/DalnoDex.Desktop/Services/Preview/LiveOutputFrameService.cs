@@ -9,8 +9,9 @@ namespace DalnoDex.Desktop.Services.Preview;
 /// <summary>
 /// 표출창(Live Output)에 보낼 화면 — 전광판이 지금 보여 주는 것을 호스트에서 재현한다.
 /// 송출이 성공하면 그 내용을 따라간다: 스케줄 전송(<see cref="MirrorSchedule"/>) → 재생 리스트,
-/// 실시간 문구(<see cref="ShowRealtimeMessage"/>) → 섹션 마키, 화면 채우기 → 정지 화면, LED 전원 끔 → 검은 화면,
-/// 창 열기(<see cref="StartInitPattern"/>) → 초기화 패턴. 캔버스는 설정의 단·열 × 16px.
+/// 실시간 문구(<see cref="ShowRealtimeMessage"/>) → 섹션 마키, 페이지 수 → 페이지 문구 사이클, 배경 이미지 → 섹션 아래의
+/// 저장 이미지, 화면 채우기 → 정지 화면, LED 전원 끔 → 검은 화면, 창 열기(<see cref="StartInitPattern"/>) → 초기화 패턴.
+/// 캔버스는 설정의 단·열 × 16px (화면구성 전송 → <see cref="Resize"/>로 다시 그린다).
 /// <see cref="FramePublished"/>는 호출한 스레드에서 발화한다 (스케줄 전송 스레드일 수 있다).
 /// </summary>
 public sealed class LiveOutputFrameService
@@ -23,6 +24,11 @@ public sealed class LiveOutputFrameService
     private readonly InitPatternPlayer _init = new();
     private readonly PlaylistFramePlayer _playlist = new();
     private readonly MultiSectionMarqueePlayer _realtime = new();
+    private readonly MultiSectionMarqueePlayer _pageCycle = new();
+    private LiveOutputScheduleSnapshot? _schedule;
+    private int _pageIndex;        // 페이지 사이클에서 보이는 페이지 (PageSlots의 번호 순)
+    private int _backgroundImage;  // 배경 이미지 번호 (ImageStore의 키; 0 = 없음)
+    private byte _fillColor;
     private long _lastTickMs = -1;
 
     public LiveOutputFrameService(SettingService settings, DatFileService dat, LogService log)
@@ -71,6 +77,12 @@ public sealed class LiveOutputFrameService
                 case LiveOutputActiveContent.InitPattern: _init.TickInternal(delta); break;
                 case LiveOutputActiveContent.Playlist: _playlist.TickInternal(delta); break;
                 case LiveOutputActiveContent.Realtime: _realtime.TickInternal(delta); break;
+                case LiveOutputActiveContent.PageCycle:
+                    _pageCycle.TickInternal(delta);
+                    // 페이지의 섹션이 모두 끝에 닿으면 다음 페이지로; 마지막 페이지에는 머문다.
+                    if (_pageIndex + 1 < _content.PageSlots.Count && PageAt(_pageIndex).Keys.All(id => _pageCycle.GetPlayer(id)?.CycleCompleted ?? true))
+                        EnterPage(_pageIndex + 1);
+                    break;
                 default: return; // 정지 화면·없음: 움직이지 않는다
             }
             frame = TakeIfChanged(RenderActive());
@@ -80,26 +92,33 @@ public sealed class LiveOutputFrameService
 
     /// <summary>ScheduleTransferService.ScheduleMirror 입력: 전송에 성공한 스케줄을 재생 리스트로 재생한다.
     /// DAT는 풀어서, ANI는 첫 프레임으로, 페이지 문구는 <see cref="PageSectionsProvider"/>의 섹션을 그려서 한 페이지씩.
-    /// 정보문구는 스냅샷에 내용이 없어 빠진다.</summary>
+    /// 정보문구는 스냅샷에 내용이 없어 빠진다. DAT 이미지는 보드가 저장한 이미지로 그 번호에 둔다(배경 이미지).</summary>
     public void MirrorSchedule(LiveOutputScheduleSnapshot snapshot)
     {
         ArgumentNullException.ThrowIfNull(snapshot);
         Show(() =>
         {
-            var (w, h) = CanvasSize();
-            var pages = new List<LiveOutputPlaylistPage>();
-            foreach (var e in snapshot.Entries)
-            {
-                if (EntryCanvas(e, w, h) is { } canvas)
-                    pages.Add(new LiveOutputPlaylistPage(canvas, e.EnterEffectHex, e.ExitEffectHex, e.SpeedByte, e.HoldByte, e.SourceName));
-                else
-                    _log.Debug($"표출창: [{e.ImageNumber}] {e.SourceName} — 그릴 내용 없음, 건너뜀");
-            }
-            _content.Playlist = new LiveOutputPlaylist(pages, snapshot.IsPla ? "PLA" : "BGP");
-            _playlist.Reset(_content.Playlist, w, h);
+            _schedule = snapshot;
+            PlaySchedule();
             _content.Active = _content.BaseActive = LiveOutputActiveContent.Playlist;
             _content.RealtimeSections = null;
         });
+    }
+
+    private void PlaySchedule()
+    {
+        var (w, h) = CanvasSize();
+        var pages = new List<LiveOutputPlaylistPage>();
+        _content.ImageStore.Clear();
+        foreach (var e in _schedule!.Entries)
+        {
+            if (EntryCanvas(e, w, h) is { } canvas)
+                pages.Add(new LiveOutputPlaylistPage(canvas, e.EnterEffectHex, e.ExitEffectHex, e.SpeedByte, e.HoldByte, e.SourceName));
+            else
+                _log.Debug($"표출창: [{e.ImageNumber}] {e.SourceName} — 그릴 내용 없음, 건너뜀");
+        }
+        _content.Playlist = new LiveOutputPlaylist(pages, _schedule.IsPla ? "PLA" : "BGP");
+        _playlist.Reset(_content.Playlist, w, h);
     }
 
     /// <summary>SimulatorViewModel.HexMessageSent 입력: 보낸 표시 문구 페이로드를 섹션별로 재생한다.</summary>
@@ -127,17 +146,51 @@ public sealed class LiveOutputFrameService
             sections[spec.Header.Section] = spec;
             _content.RealtimeSections = sections;
             _content.Active = LiveOutputActiveContent.Realtime;
-            if (FontProvider?.Invoke() is { } fonts)
-            {
-                var (w, h) = CanvasSize();
-                _realtime.Reset(sections, fonts, w, h, out _);
-            }
-            else
-            {
-                _log.Warn("표출창: 폰트가 없어 문구를 그릴 수 없습니다 — 폰트 설정을 확인하세요.");
-            }
+            ResetSections(_realtime, sections);
         });
     }
+
+    /// <summary>SettingsViewModel.PageCountSent 입력: 페이지 문구 1..count(<see cref="PageSectionsProvider"/>; 빈 페이지는 빠진다)를
+    /// 차례로 보인다. 페이지 사이클에서는 섹션이 끝에서 기다리고(<see cref="IPreviewSectionPlayer.WaitAtCycleEnd"/>), 모두 끝나면
+    /// 다음 페이지로 넘어가며, 마지막 페이지에는 머문다.</summary>
+    public void SetPageCount(int count) => Show(() =>
+    {
+        _content.PageCount = count;
+        _content.PageSlots.Clear();
+        for (int page = 1; page <= count; page++)
+            if (PageSectionsProvider?.Invoke(page) is { Count: > 0 } sections)
+                _content.PageSlots[page] = new Dictionary<byte, DisplayMessageSpec>(sections);
+        _content.Active = _content.BaseActive = LiveOutputActiveContent.PageCycle;
+        EnterPage(0);
+    });
+
+    /// <summary>SettingsViewModel.PageResetSent 입력: 페이지 사이클이 첫 페이지로 돌아간다.</summary>
+    public void RestartPageCycle() => Show(() =>
+    {
+        if (_content.Active == LiveOutputActiveContent.PageCycle) EnterPage(0);
+    });
+
+    /// <summary>SettingsViewModel.BackgroundImageSent 입력: 그 번호의 저장 이미지(<see cref="LiveOutputContentState.ImageStore"/>)를
+    /// 문구 섹션 아래에 깐다. 0이나 저장되지 않은 번호는 배경 없음.</summary>
+    public void SetBackgroundImage(int number) => Show(() =>
+    {
+        _backgroundImage = number;
+        if (_content.Active == LiveOutputActiveContent.Realtime && _content.RealtimeSections is { } sections) ResetSections(_realtime, sections);
+        if (_content.Active == LiveOutputActiveContent.PageCycle) EnterPage(_pageIndex);
+    });
+
+    /// <summary>SettingsViewModel.ScreenSizeSent 입력: 설정의 새 크기로 지금 콘텐츠를 다시 그린다.</summary>
+    public void Resize() => Show(() =>
+    {
+        switch (_content.Active)
+        {
+            case LiveOutputActiveContent.InitPattern: _init.Reset(_settings.Current.DisplayRowSize, _settings.Current.DisplayColumnSize); break;
+            case LiveOutputActiveContent.Playlist when _schedule is not null: PlaySchedule(); break;
+            case LiveOutputActiveContent.Realtime when _content.RealtimeSections is { } sections: ResetSections(_realtime, sections); break;
+            case LiveOutputActiveContent.PageCycle: EnterPage(_pageIndex); break;
+            case LiveOutputActiveContent.Static: _content.StaticFrame = Filled(_fillColor); break;
+        }
+    });
 
     /// <summary>SettingsViewModel.SectionEffectSent 입력: 섹션 동시 표출(true) / 개별 표출.</summary>
     public void SetSimultaneousCycle(bool simultaneous)
@@ -148,18 +201,48 @@ public sealed class LiveOutputFrameService
     /// <summary>SettingsViewModel.LedPowerSent 입력: 끄면 검은 화면, 켜면 하던 콘텐츠.</summary>
     public void SetPower(bool on) => Show(() => _content.PowerOn = on);
 
-    /// <summary>SettingsViewModel.ScreenFillSent 입력: 색 번호(0 흑, 1 녹, 2 적, 3 황, 4 청, 5 자, 6 시안, 7 백)로 화면을 채운다.</summary>
+    /// <summary>SettingsViewModel.ScreenFillSent 입력: 색 번호를 송출과 같은 표(<see cref="ViewModels.SettingsViewModel.FillScreenColor"/>)의
+    /// 바이트로 바꿔 화면을 채운다.</summary>
     public void FillScreen(int colorIndex) => Show(() =>
     {
-        var (w, h) = CanvasSize();
-        // 색 이름대로: 비트 0 = 녹, 1 = 적, 2 = 청 (자색 = 적+청, 시안 = 녹+청).
-        int bits = colorIndex switch { 1 => 1, 2 => 2, 3 => 3, 4 => 4, 5 => 6, 6 => 5, 7 => 7, _ => 0 };
-        var color = RgbConverter.PackRgb332((byte)((bits & 2) != 0 ? 255 : 0), (byte)((bits & 1) != 0 ? 255 : 0), (byte)((bits & 4) != 0 ? 255 : 0));
-        var px = new byte[w * h];
-        Array.Fill(px, color);
-        _content.StaticFrame = new LiveOutputFrame(px, w, h);
+        _fillColor = ViewModels.SettingsViewModel.FillScreenColor(colorIndex);
+        _content.StaticFrame = Filled(_fillColor);
         _content.Active = LiveOutputActiveContent.Static;
     });
+
+    private LiveOutputFrame Filled(byte color)
+    {
+        var (w, h) = CanvasSize();
+        var px = new byte[w * h];
+        Array.Fill(px, color);
+        return new LiveOutputFrame(px, w, h);
+    }
+
+    // 페이지 사이클의 index번째 페이지(번호 순)를 처음부터.
+    private void EnterPage(int index)
+    {
+        _pageIndex = index;
+        var page = PageAt(index);
+        ResetSections(_pageCycle, page);
+        foreach (var id in page.Keys)
+            if (_pageCycle.GetPlayer(id) is { } player) player.WaitAtCycleEnd = true;
+    }
+
+    private IReadOnlyDictionary<byte, DisplayMessageSpec> PageAt(int index) =>
+        _content.PageSlots.OrderBy(p => p.Key).Select(p => p.Value).ElementAtOrDefault(index) ?? new Dictionary<byte, DisplayMessageSpec>();
+
+    // 섹션들을 처음부터, 배경 이미지가 있으면 그 위에.
+    private void ResetSections(MultiSectionMarqueePlayer player, IReadOnlyDictionary<byte, DisplayMessageSpec> sections)
+    {
+        if (FontProvider?.Invoke() is not { } fonts)
+        {
+            _log.Warn("표출창: 폰트가 없어 문구를 그릴 수 없습니다 — 폰트 설정을 확인하세요.");
+            return;
+        }
+        var (w, h) = CanvasSize();
+        var background = _content.ImageStore.TryGetValue(_backgroundImage, out var image) ? Fit(image.Rgb332, image.Width, image.Height, w, h) : null;
+        player.Reset(sections, fonts, w, h, out _, background);
+    }
 
     private void Show(Action change)
     {
@@ -190,9 +273,11 @@ public sealed class LiveOutputFrameService
             case LiveOutputActiveContent.Playlist:
                 return _playlist.RenderCurrentFrame() is { } page ? new LiveOutputFrame(page, _playlist.CanvasWidth, _playlist.CanvasHeight) : null;
             case LiveOutputActiveContent.Realtime:
+            case LiveOutputActiveContent.PageCycle:
                 // 폰트가 없으면 RenderCombined는 null; 폰트가 없는 섹션은 건너뛰고 나머지를 그린다.
-                var o = (RenderAllOutcome?)_realtime.RenderCombined();
-                return o is null || _realtime.SectionCount == 0 ? null : new LiveOutputFrame(o.Rgb332, o.Width, o.Height);
+                var sections = _content.Active == LiveOutputActiveContent.Realtime ? _realtime : _pageCycle;
+                var o = (RenderAllOutcome?)sections.RenderCombined();
+                return o is null || sections.SectionCount == 0 ? null : new LiveOutputFrame(o.Rgb332, o.Width, o.Height);
             case LiveOutputActiveContent.Static:
                 return _content.StaticFrame;
             default:
@@ -225,7 +310,9 @@ public sealed class LiveOutputFrameService
                     : null;
             default:
                 var image = e.IsAni ? AniFirstFrame(e.RawData) : _dat.Decode(e.RawData);
-                return image is { } img ? Fit(img.PixelData, img.Width, img.Height, w, h) : null;
+                if (image is not { } img) return null;
+                if (!e.IsAni) _content.ImageStore[e.ImageNumber] = new LiveOutputStoredImage(img.PixelData, img.Width, img.Height, e.SourceName);
+                return Fit(img.PixelData, img.Width, img.Height, w, h);
         }
     }
 
