@@ -50,6 +50,42 @@ public class RenderTests
         Assert.Equal((Black, Red), (Px(scroll, W, 0, 0), Px(scroll, W, W - 8, 0)));
     }
 
+    // Section bytes are 4-px units: section 1 at (8, 4) is drawn from (32, 16), beside section 0, still or moving.
+    [Fact]
+    public void A_section_away_from_the_origin_is_drawn_at_its_area()
+    {
+        const int h = 32;
+        static DisplayMessageSpec Rows(DisplayMessageSpec s, byte y0, byte y1) => s with { Header = s.Header with { StartY = y0, EndY = y1 } };
+        var sections = ImmutableDictionary<byte, DisplayMessageSpec>.Empty
+            .Add(0, Rows(Spec("A", effectIn: 6), 0, 4))                                  // red, rows 0..15; scrolls in
+            .Add(1, Rows(Spec("A", section: 1, fg: 2, x0: 8, effectOut: 6), 4, 0));      // green from (32, 16); scrolls out
+
+        var board = BoardRenderer.RenderAll(sections, Group0Only, W, h).Rgb332;
+        Assert.Equal([Red, Red, Black, Black, Green], new[] { (0, 0), (8, 4), (31, 16), (0, 16), (32, 16) }.Select(p => Px(board, W, p.Item1, p.Item2)));
+        var entering = BoardRenderer.RenderFrame(sections, Group0Only, W, h, 1).Rgb332;  // section 1 still, through its mask
+        Assert.Equal((Red, Green), (Px(entering, W, W - 8, 4), Px(entering, W, 32, 16)));
+        var leaving = BoardRenderer.RenderExitFrame(sections, Group0Only, W, h, 1).Rgb332; // section 1 8 px to the left
+        Assert.Equal((Red, Green, Black), (Px(leaving, W, 0, 0), Px(leaving, W, 24, 16), Px(leaving, W, 38, 16)));
+    }
+
+    // Curtain 25 (inward) closes in from both edges and ends full, and its exit closes onto the centre and ends empty;
+    // zoom 35 at half size keeps its left anchor; a move-left entrance is blank at frame 0.
+    [Fact]
+    public void Inward_curtain_left_zoom_and_move_left_start_and_end_as_named()
+    {
+        static byte[] In(byte fx, int frame) => BoardRenderer.RenderFrame(One(Spec("AAAA", effectIn: fx)), Group0Only, W, H, frame).Rgb332;
+        static byte[] Out(byte fx, int frame) => BoardRenderer.RenderExitFrame(One(Spec("AAAA", effectOut: fx)), Group0Only, W, H, frame).Rgb332;
+        static (byte, byte, byte, byte) Cols(byte[] px) => (Px(px, W, 0, 0), Px(px, W, 16, 0), Px(px, W, 32, 0), Px(px, W, 56, 0));
+
+        Assert.Equal((Red, Black, Black, Red), Cols(In(25, 1)));      // 16 px a frame: 8 from each edge
+        Assert.Equal((Red, Red, Red, Red), Cols(In(25, 4)));
+        Assert.Equal((Black, Red, Red, Black), Cols(Out(25, 1)));
+        Assert.Equal((Black, Black, Black, Black), Cols(Out(25, 4)));
+        Assert.Equal((Red, Red, Black, Red), Cols(Out(24, 1)));       // the outward exit opens from the centre
+        Assert.Equal((Red, Red, Black), (Px(In(35, 10), W, 0, 8), Px(In(35, 10), W, 24, 8), Px(In(35, 10), W, 32, 8)));
+        Assert.DoesNotContain(Red, In(6, 0));
+    }
+
     [Theory]
     [InlineData(1, 0)]    // static, no direction: no entrance
     [InlineData(2, 11)]   // static, brighten

@@ -53,10 +53,7 @@ public static class BoardRenderer
                 continue;
             }
 
-            int xStart = spec.Header.XStart;
-            int yStart = spec.Header.YStart;
-            int subW = canvasWidth - xStart;
-            int subH = canvasHeight - yStart;
+            var (xStart, yStart, subW, subH) = GetTextArea(spec, canvasWidth, canvasHeight);
             if (subW <= 0 || subH <= 0)
                 continue;
 
@@ -83,7 +80,7 @@ public static class BoardRenderer
         if (canvasWidth <= 0 || canvasHeight <= 0)
             return new RenderAllOutcome(Array.Empty<byte>(), canvasWidth, canvasHeight, RenderError.InvalidCanvasSize, System.Collections.Immutable.ImmutableDictionary<byte, RenderError>.Empty);
 
-        if (frameIndex <= 0)
+        if (frameIndex < 0)
             return RenderAll(sections, renderers, canvasWidth, canvasHeight);
 
         bool anyMotion = false;
@@ -119,7 +116,7 @@ public static class BoardRenderer
                     errs[key] = RenderError.UnsupportedFontGroup;
                     continue;
                 }
-                int subH = canvasHeight - spec.Header.YStart;
+                var (_, areaY, _, subH) = GetTextArea(spec, canvasWidth, canvasHeight);
                 if (subH <= 0) continue;
 
                 int textWMove = MeasureTextWidthForMove(spec, renderers, canvasWidth, canvasHeight);
@@ -131,7 +128,7 @@ public static class BoardRenderer
                     var buf = MeasureMoveSpan(spec, r, subH, canvasWidth);
                     int p = PxPerFrame(spec.Header.Speed);
                     int dstX = canvasWidth - p * frameIndex;
-                    BlitScrollBuffer(canvas, canvasWidth, canvasHeight, buf, dstX, spec.Header.YStart);
+                    BlitScrollBuffer(canvas, canvasWidth, canvasHeight, buf, dstX, areaY);
                 }
                 else
                 {
@@ -220,7 +217,7 @@ public static class BoardRenderer
                     errs[key] = RenderError.UnsupportedFontGroup;
                     continue;
                 }
-                int subH = canvasHeight - spec.Header.YStart;
+                var (areaX, areaY, _, subH) = GetTextArea(spec, canvasWidth, canvasHeight);
                 if (subH <= 0) continue;
 
                 int textWMove = MeasureTextWidthForMove(spec, renderers, canvasWidth, canvasHeight);
@@ -231,8 +228,8 @@ public static class BoardRenderer
                 {
                     var buf = MeasureMoveSpan(spec, r, subH, canvasWidth);
                     int p = PxPerFrame(spec.Header.Speed);
-                    int dstX = spec.Header.XStart - p * frameIndex;
-                    BlitScrollBuffer(canvas, canvasWidth, canvasHeight, buf, dstX, spec.Header.YStart);
+                    int dstX = areaX - p * frameIndex;
+                    BlitScrollBuffer(canvas, canvasWidth, canvasHeight, buf, dstX, areaY);
                 }
                 continue;
             }
@@ -646,7 +643,8 @@ public static class BoardRenderer
         DisplayMessageSpec spec,
         EffectMaskResult mask)
     {
-        ComposeMaskedFrame(canvas, canvasW, canvasH, sub, spec.Header.XStart, spec.Header.YStart, mask);
+        var (x, y, _, _) = GetTextArea(spec, canvasW, canvasH);
+        ComposeMaskedFrame(canvas, canvasW, canvasH, sub, x, y, mask);
     }
 
     /// <summary>마스크를 적용해 소스 버퍼를 캔버스에 합성한다.</summary>
@@ -842,8 +840,8 @@ public static class BoardRenderer
     {
         int dstW = Math.Max(1, (int)(canvasW * scale));
         int dstH = Math.Max(1, (int)(canvasH * scale));
-        int dstX0 = anchor.Ax - dstW / 2;
-        int dstY0 = anchor.Ay - dstH / 2;
+        int dstX0 = anchor.Ax - (int)(anchor.Ax * scale);
+        int dstY0 = anchor.Ay - (int)(anchor.Ay * scale);
 
         int secX0 = sectionRect.X;
         int secY0 = sectionRect.Y;
@@ -1276,10 +1274,7 @@ public static class BoardRenderer
             return EmptyOutcome(canvasWidth, canvasHeight, RenderError.UnsupportedFontGroup);
 
         // 2. 섹션 영역
-        int xStart = spec.Header.XStart;
-        int yStart = spec.Header.YStart;
-        int subW = canvasWidth - xStart;
-        int subH = canvasHeight - yStart;
+        var (xStart, yStart, subW, subH) = GetTextArea(spec, canvasWidth, canvasHeight);
 
         // 3. 섹션 시작 좌표가 캔버스를 벗어나면 아무것도 그리지 않는다 (배경만 채움)
         byte bgIdx = LedPalette.ToRgb332(spec.Run.DefaultBg);

@@ -65,7 +65,7 @@ public static class EffectMask
         {
             EffectType.Move => CalculateMoveExit(dir, speed, frame, canvasW, canvasH, textW, textH),
             EffectType.Wipe => CalculateWipeExit(dir, speed, frame, canvasW, canvasH),
-            EffectType.Curtain => CalculateCurtain(OppositeCurtain(dir), speed, frame, canvasW, canvasH),
+            EffectType.Curtain => CalculateCurtain(OppositeCurtain(dir), speed, CalculateExitDuration(type, dir, speed, canvasW, canvasH) - 1 - frame, canvasW, canvasH),
             EffectType.Blind => CalculateBlindExit(dir, speed, frame),
             EffectType.Zoom => CalculateZoomExit(dir, frame, canvasW, canvasH),
             EffectType.BgFlash => CalculateBgFlash(dir, frame),
@@ -321,14 +321,14 @@ public static class EffectMask
             0 => EffectMaskResult.Static with { Reveal1 = new Rect((W - span) / 2, 0, span, H) },
             1 => EffectMaskResult.Static with 
             { 
-                Reveal1 = new Rect(0, 0, (W - span) / 2, H),
-                Reveal2 = new Rect((W + span) / 2, 0, W - (W + span) / 2, H),
+                Reveal1 = new Rect(0, 0, span / 2, H),
+                Reveal2 = new Rect(W - span + span / 2, 0, span - span / 2, H),
             },
             2 => EffectMaskResult.Static with { Reveal1 = new Rect(0, (H - span) / 2, W, span) },
             3 => EffectMaskResult.Static with 
             { 
-                Reveal1 = new Rect(0, 0, W, (H - span) / 2),
-                Reveal2 = new Rect(0, (H + span) / 2, W, H - (H + span) / 2),
+                Reveal1 = new Rect(0, 0, W, span / 2),
+                Reveal2 = new Rect(0, H - span + span / 2, W, span - span / 2),
             },
             _ => EffectMaskResult.Static,
         };
