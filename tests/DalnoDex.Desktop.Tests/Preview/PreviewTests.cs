@@ -133,6 +133,19 @@ public sealed class PreviewTests : IDisposable
 
     private static byte[] Dat(byte[] px) => [.. LegacyDatHeader.Build(W, H, 3, 1, TextImageColorFormat.Rgb332), .. px];
 
+    // Job: a new install draws with the default fonts that ship beside the exe (Font/, copied by the csproj).
+    [Fact]
+    public void ShippedDefaultFontsLoadAtStartAndDrawAsciiAndHangul()
+    {
+        using var sp = AppServices.Build(s => s.AddSingleton<IConfigRepository>(new JsonConfigRepository(Path.Combine(_dir, "appsettings.json"))));
+        var fonts = sp.GetRequiredService<FontGroupRenderersProvider>();
+        Assert.Null(fonts.LoadError);
+
+        var px = fonts.Current!.Group0.RenderText("A가", 24, 16, Red, Black, 16);   // 8×16 and 16×16 cells
+        Assert.Equal((true, true), (Enumerable.Range(0, 16 * 24).Any(i => i % 24 < 8 && px[i] == Red),
+            Enumerable.Range(0, 16 * 24).Any(i => i % 24 >= 8 && px[i] == Red)));
+    }
+
     // Job 3: the Live Output window shows the init pattern, then what a schedule send put on the board.
     [Fact]
     public void LiveOutputPlaysInitPatternThenTheMirroredSchedule()
