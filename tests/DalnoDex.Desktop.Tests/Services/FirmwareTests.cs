@@ -41,6 +41,22 @@ public sealed class FirmwareTests : IDisposable
         Assert.Equal("펌웨어 전송 완료", status[^1]);
     }
 
+    // The upload's session ends by disconnecting the link; the link the user had connected is up again for the
+    // confirm read that SettingsViewModel makes right after the upload (ReadFirmwareInfoWithRetryAsync).
+    [Fact]
+    public async Task AfterTheUploadTheConnectedLinkConfirmsTheVersion()
+    {
+        Assert.True((await _b.ConnectAsync()).IsSuccess);
+        var fw = _b.Get<FirmwareService>();
+        var path = BinFile("DB520_fw.bin", 1, "<3> DB520 V4.1.5 16C", 300);
+
+        await fw.UploadFirmwareAsync(path, 1, new Reports<double>(), default, _ => { });
+        var info = await fw.ReadFirmwareInfoAsync(isAscii: true, retryOnDiagnosticAck: true);
+
+        Assert.Equal("V4.1.5", FirmwareService.ExtractVersion(info ?? ""));
+        Assert.True(_b.Get<ConnectionService>().IsConnected);
+    }
+
     [Fact]
     public async Task BadHeaderIsRefusedBeforeAnythingIsSent()
     {

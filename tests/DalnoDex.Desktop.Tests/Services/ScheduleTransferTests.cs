@@ -1,5 +1,6 @@
 using DalnoDex.Desktop.Services;
 using DalnoDex.Desktop.ViewModels;
+using DibdProtocol.Protocol;
 
 namespace DalnoDex.Desktop.Tests.Services;
 
@@ -45,6 +46,20 @@ public sealed class ScheduleTransferTests : IDisposable
             Assert.Equal(f, blocks[0].Data[8]);                                  // file sequence number
         }
         Assert.Equal(1.0, progress[^1]);
+    }
+
+    // The send-all's session disconnects at its end; a command on the link the user had connected still goes through.
+    [Fact]
+    public async Task ACommandAfterSendAllGoesThroughTheConnectedLink()
+    {
+        Assert.True((await _b.ConnectAsync()).IsSuccess);
+        Assert.True(await _b.Get<ScheduleTransferService>().SendAllAsync(TwoImages()));
+
+        var echo = "0123456789"u8.ToArray();
+        var resp = await _b.Get<MessageService>().SendHexAsync(HexCommand.ConnectTest, echo);
+
+        Assert.True(resp.IsSuccess, resp.Error);
+        Assert.Equal(echo, resp.Value!.Data);
     }
 
     [Theory]

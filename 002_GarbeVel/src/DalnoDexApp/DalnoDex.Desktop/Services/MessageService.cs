@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using DalnoDex.Desktop.Config;
 using DalnoDex.Desktop.Helpers;
+using DalnoDex.Desktop.Services.Transfer;
 using DibdProtocol.Codec;
 using DibdProtocol.Model;
 using DibdProtocol.Protocol;
@@ -43,11 +44,30 @@ public partial class MessageService
     private readonly SettingService _settings;
     private readonly LogService _log;
 
-    public MessageService(ConnectionService connection, SettingService settings, LogService log)
+    public MessageService(ConnectionService connection, SettingService settings, LogService log, TransferSessionService sessions)
     {
         _connection = connection;
         _settings = settings;
         _log = log;
+        sessions.SessionEnded += RestoreLinkAfterSession;
+    }
+
+    /// <summary>
+    /// 전송 세션은 끝날 때 링크를 끊는다(TransferSession.DisposeAsync). 사용자가 연결해 둔 그 링크였으면 곧바로 다시 잇는다 —
+    /// 다시 잇는 동안 링크가 다음 명령을 기다리게 하므로(한 번에 한 교환) 세션 뒤의 명령이 그대로 나간다.
+    /// </summary>
+    private async void RestoreLinkAfterSession()
+    {
+        var s = _settings.Current;
+        if (_connection.IsConnected || _connection.AppliedTargetSignature != ConnectionService.BuildEndpointSignature(s)) return;
+        try
+        {
+            await _connection.GetCurrentTransport().ConnectAsync(ConnectionInfoFactory.Create(s)).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            _log.Warn($"전송 뒤 다시 연결 실패: {ex.Message}");
+        }
     }
 
     // ─── HEX ───
