@@ -1157,6 +1157,7 @@ public partial class MainWindow : Window
         if (rbTcpClient.IsChecked == true) connectType = DibdProtocol.Transport.TransportType.Tcp;
         else if (rbTcpServer.IsChecked == true) connectType = DibdProtocol.Transport.TransportType.Server;
         else if (rbUdp.IsChecked == true) connectType = DibdProtocol.Transport.TransportType.Udp;
+        else if (rbMqtt.IsChecked == true) connectType = DibdProtocol.Transport.TransportType.Mqtt;
 
         var selectedBaud = 115200;
         if (cmbBaud.SelectedItem is ComboBoxItem bi)
@@ -1922,6 +1923,7 @@ public partial class MainWindow : Window
             case DibdProtocol.Transport.TransportType.Tcp: rbTcpClient.IsChecked = true; break;
             case DibdProtocol.Transport.TransportType.Server: rbTcpServer.IsChecked = true; break;
             case DibdProtocol.Transport.TransportType.Udp: rbUdp.IsChecked = true; break;
+            case DibdProtocol.Transport.TransportType.Mqtt: rbMqtt.IsChecked = true; break;
             default: rbSerial.IsChecked = true; break;
         }
 
