@@ -817,6 +817,7 @@ public partial class MainViewModel : ObservableObject
         try
         {
             var response = await transport.SendAndReceiveAsync(payload, TimeSpan.FromSeconds(3));
+            if (response.Length == 0) throw new TimeoutException();   // 링크는 시간 초과를 빈 응답으로 알린다
             _logService.Info($"RX: {BitConverter.ToString(response).Replace("-", " ")}");
             DialogService.Instance.ShowToast("연결 테스트 성공", ToastType.Success);
         }
