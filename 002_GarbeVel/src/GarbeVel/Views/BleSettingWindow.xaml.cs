@@ -293,12 +293,12 @@ public partial class BleSettingWindow : Window
             {
                 try
                 {
-                    _ = await _bleClient.SendAndReceiveAsync(
+                    var reply = await _bleClient.SendAndReceiveAsync(
                         port, cmd,
                         expectedMinLength: 0,
                         idleGap: TimeSpan.FromMilliseconds(150),
                         timeout: TimeSpan.FromSeconds(2));
-                    usable.Add(port);
+                    if (reply.Length > 0) usable.Add(port);   // 시간 초과는 빈 응답
                 }
                 catch { /* 다음 포트로 진행 */ }
             }
