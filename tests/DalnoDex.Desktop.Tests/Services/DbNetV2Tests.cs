@@ -74,6 +74,24 @@ public sealed class DbNetV2Tests
         Assert.Empty(module.Fields);
     }
 
+    // 쓰기 is offered (the window's one FID list, the command's CanExecute) only for the fields the write command converts.
+    [Fact]
+    public void WriteIsOfferedOnlyForFieldsItConverts()
+    {
+        using var host = new BoardHost();
+        var vm = host.Get<DalnoDex.Desktop.ViewModels.DbNetV2ViewModel>();
+        vm.IsV2Mode = true;
+        vm.TargetIp = "127.0.0.1";
+        vm.FieldValue = "1";
+
+        var offered = vm.AllFids.Where(f => { vm.SelectedFidItem = f; return vm.WriteFieldCommand.CanExecute(null); }).Select(f => f.Fid).ToList();
+
+        Assert.Contains(DibdNetV2FieldId.Fid_IP, offered);
+        Assert.DoesNotContain(DibdNetV2FieldId.TcpPort, offered);          // a module field: no conversion
+        Assert.DoesNotContain(DibdNetV2FieldId.Fid_BoardID, offered);      // read-only
+        Assert.All(offered, fid => Assert.NotNull(DalnoDex.Desktop.ViewModels.DbNetV2ViewModel.ConvertValueToBytes(fid, "1")));
+    }
+
     [Theory]
     [InlineData("255.255.255.255")]
     [InlineData("127.0.0.255")]

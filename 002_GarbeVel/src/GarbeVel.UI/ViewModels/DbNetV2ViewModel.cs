@@ -149,7 +149,7 @@ public partial class DbNetV2ViewModel : ObservableObject
         var readonlySet = DibdNetV2FieldDestructive.ReadOnly;
         foreach (var fid in Enum.GetValues<DibdNetV2FieldId>())
         {
-            if (readonlySet.Contains(fid)) continue;
+            if (readonlySet.Contains(fid) || ConvertValueToBytes(fid, "0") is null) continue;   // 쓰기 명령이 값을 바꿀 수 있는 FID만
             WritableFids.Add(new FidDisplayItem(fid));
         }
         SelectedFid = DibdNetV2FieldId.Fid_IP;
@@ -415,7 +415,7 @@ public partial class DbNetV2ViewModel : ObservableObject
     private bool CanExecuteWrite() => IsV2Mode && !IsBusy
         && IsTargetIpValid              // 유효한 IP만 허용
         && !String.IsNullOrWhiteSpace(FieldValue)
-        && !DibdNetV2FieldDestructive.ReadOnly.Contains(SelectedFid);
+        && WritableFids.Any(f => f.Fid == SelectedFid);
 
     // ── FID 값 변환 및 포맷 ──
     public static byte[]? ConvertValueToBytes(DibdNetV2FieldId fid, string valueStr)
