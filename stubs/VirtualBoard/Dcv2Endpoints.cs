@@ -35,6 +35,12 @@ public sealed class Dcv2Endpoints
     public long CapacityKb { get; }
     public int MaxEntries { get; }
 
+    /// <summary>Whether the store holds a media item with this id (what V3 may play).</summary>
+    public bool Holds(string id)
+    {
+        lock (_gate) return _entries.Any(e => e.Id == id);
+    }
+
     /// <summary>Id of the item last asked to show by a preview request.</summary>
     public string? PreviewId { get; private set; }
 

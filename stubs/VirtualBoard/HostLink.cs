@@ -1,8 +1,9 @@
 // Part of the stand-in board (see VirtualBoard.cs): its host link — the TCP port the program's "TCP" connection
-// talks to — on 127.0.0.1 only. It answers HEX frames and ASCII packets the way DibdProtocol's parser reads them.
-using System.Collections.Concurrent;
+// talks to — on 127.0.0.1 only. It answers HEX frames and ASCII packets the way DibdProtocol's parser reads them;
+// the MQTT side (MqttLink.cs) hands its requests to the same handler (HostLink.Receive).
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using DibdProtocol.Codec;
 using DibdProtocol.Protocol;
 using NorbeVik.Core;
@@ -13,35 +14,36 @@ namespace DalnoDex.Stubs;
 /// Replies, one per request:
 /// <list type="bullet">
 /// <item>HEX (<c>FE … FF FF</c>): Echo → the same payload back; DisplayMessage → applied to <see cref="Controller"/>,
-/// status 0x00 (0x40 when the payload does not parse); ReadVersion → the firmware-info line; any other known command →
-/// status 0x00; an unknown command byte → status 0x10.</item>
-/// <item>ASCII (<c>![AA…!]</c>), replied as <c>![AA{first two characters}{body}!]</c>: <c>81</c> → <c>0 </c> + the firmware-info
-/// line; messages (<c>0/…</c>, <c>1/…</c>) → applied to <see cref="Controller"/>, <c>0</c>; legacy commands (two digits or
-/// <c>B</c>+digit) → kept in <see cref="Settings"/>, <c>0</c>; the category commands it knows: <c>M9</c> soft reset,
-/// <c>V3</c>/<c>V4</c> DCV2 play/stop (<c>{"play":1|0}</c>), <see cref="LicenseCommand"/> (unlicensed); every other
-/// category command → <c>F3</c> (unsupported), so the program falls back to the legacy command.</item>
+/// status 0x00 (0x40 when the payload does not parse); transfer data and upload starts → TransferReceiver / XmodemReceiver;
+/// reads (version line, time, CdS) → answered from <see cref="State"/>; any other known command → kept, status 0x00;
+/// an unknown command byte → status 0x10.</item>
+/// <item>ASCII (<c>![AA…!]</c>), replied as <c>![AA{first two characters}{body}!]</c>: info text (<c>1/P00…</c>) → kept per
+/// section; messages (<c>0/…</c>, <c>1/…</c>) → applied to <see cref="Controller"/>, <c>0</c>; commands → <see cref="BoardState"/>
+/// (writes kept, reads answered from it; category commands <c>F3</c> on an older firmware line).</item>
 /// </list>
 /// </summary>
 public sealed class HostLink : IDisposable
 {
-    /// <summary>Model, firmware version and colour token, as the board's firmware-info line gives them.</summary>
-    public const string FirmwareInfoLine = "DB520 V4.1.5 16C";
-
-    /// <summary>Licence query (category command chosen here; the program names none). Always answers unlicensed.</summary>
-    public const string LicenseCommand = "M5";
-
-    public const string LicenseReply = """{"licensed":false,"anchor":"VB-0001","class":"P4"}""";
-
-    private readonly ConcurrentDictionary<string, string> _settings = new();
+    private readonly object _gate = new();
+    private readonly Func<string, bool> _holdsMedia;
     private TcpListener? _listener;
     private CancellationTokenSource? _stop;
 
-    public HostLink(VirtualControllerCore controller) => Controller = controller;
+    /// <param name="holdsMedia">Whether the board's DCV2 store holds a media id (what V3 may play).</param>
+    public HostLink(VirtualControllerCore controller, Func<string, bool>? holdsMedia = null)
+    {
+        Controller = controller;
+        _holdsMedia = holdsMedia ?? (_ => false);
+        Xmodem.Completed = State.Uploaded;
+    }
 
     public VirtualControllerCore Controller { get; }
 
-    /// <summary>Last data of each legacy command received (e.g. <c>54</c> → display speed).</summary>
-    public IReadOnlyDictionary<string, string> Settings => _settings;
+    /// <summary>What the board holds and its reads answer from.</summary>
+    public BoardState State { get; } = new();
+
+    /// <summary>Last data of each set-only command (see <see cref="BoardState.Settings"/>).</summary>
+    public IReadOnlyDictionary<string, string> Settings => State.Settings;
 
     public int Port { get; private set; }
 
@@ -82,25 +84,15 @@ public sealed class HostLink : IDisposable
     {
         using var _ = client;
         var stream = client.GetStream();
-        var buffer = new List<byte>();
+        var pending = new List<byte>();
         var chunk = new byte[4096];
         try
         {
             int n;
             while ((n = await stream.ReadAsync(chunk, stop).ConfigureAwait(false)) > 0)
             {
-                buffer.AddRange(chunk.AsSpan(0, n));
-                if (Xmodem.IsActive)
-                {
-                    await stream.WriteAsync(Xmodem.Feed(System.Runtime.InteropServices.CollectionsMarshal.AsSpan(buffer)), stop).ConfigureAwait(false);
-                    buffer.Clear();
-                    continue;
-                }
-                while (TakeRequest(buffer) is { } request)
-                {
-                    var reply = Answer(request);
-                    await stream.WriteAsync(reply, stop).ConfigureAwait(false);
-                }
+                var reply = Receive(pending, chunk.AsSpan(0, n));
+                if (reply.Length > 0) await stream.WriteAsync(reply, stop).ConfigureAwait(false);
             }
         }
         catch (Exception e) when (e is OperationCanceledException or IOException or ObjectDisposedException)
@@ -109,10 +101,39 @@ public sealed class HostLink : IDisposable
         }
     }
 
+    /// <summary>
+    /// The replies to bytes received on one connection (TCP or MQTT): answers each whole request, or feeds an upload in
+    /// progress to <see cref="Xmodem"/>. <paramref name="pending"/> keeps what is not whole yet, for the next call.
+    /// </summary>
+    public byte[] Receive(List<byte> pending, ReadOnlySpan<byte> bytes)
+    {
+        pending.AddRange(bytes);
+        lock (_gate)                                           // one board: TCP and MQTT requests take turns
+        {
+            if (Xmodem.IsActive)
+            {
+                var acks = Xmodem.Feed(CollectionsMarshal.AsSpan(pending));
+                pending.Clear();
+                return acks;
+            }
+            var replies = new List<byte>();
+            while (TakeRequest(pending) is { } request)
+            {
+                try { replies.AddRange(Answer(request)); }
+                catch (Exception e) when (e is FormatException or OverflowException or InvalidOperationException
+                                              or ArgumentException or System.Text.Json.JsonException)
+                {
+                    replies.AddRange(BadData(request));            // data the board cannot read: refused, not a crash
+                }
+            }
+            return replies.ToArray();
+        }
+    }
+
     /// <summary>Removes and returns the first whole HEX frame or ASCII packet; null while it is still incomplete.</summary>
     private static byte[]? TakeRequest(List<byte> buffer)
     {
-        var span = System.Runtime.InteropServices.CollectionsMarshal.AsSpan(buffer);
+        var span = CollectionsMarshal.AsSpan(buffer);
         int hex = span.IndexOf(DleFramer.Start);
         int ascii = span.IndexOf("!["u8);
         int start = hex < 0 ? ascii : ascii < 0 ? hex : Math.Min(hex, ascii);
@@ -132,10 +153,22 @@ public sealed class HostLink : IDisposable
     private byte[] Answer(byte[] request) =>
         request[0] == DleFramer.Start ? AnswerHex(request) : AnswerAscii(EncodingConverter.EucKr.GetString(request)[2..^2]);
 
+    private static byte[] BadData(byte[] request)
+    {
+        if (request[0] != DleFramer.Start)
+        {
+            var inner = EncodingConverter.EucKr.GetString(request)[2..^2];
+            return byte.TryParse(inner[..2], out byte a) ? PacketBuilder.BuildAscii(a, inner[2..4], "F1") : [];
+        }
+        return PacketParser.ParseHex(request) is { } p ? PacketBuilder.BuildHex(p.Address, HexCommand.StatusResponse, [0x40]) : [];
+    }
+
     private byte[] AnswerHex(byte[] frame)
     {
         var parsed = PacketParser.ParseHex(frame);
         if (parsed is null) return [];                       // a broken frame gets no answer, as on the wire
+        if (parsed.Cmd is HexCommand.InfoMessage or HexCommand.SetScreenSize)  // transfer data the board also keeps: info text, screen size
+            State.AnswerHex(parsed.Cmd, parsed.Data);
         if ((Transfer.TryAnswer(parsed.Address, (byte)parsed.Cmd, parsed.Data) ?? Xmodem.TryStart((byte)parsed.Cmd, parsed.Data)) is { } taken)
             return taken;
         byte[] Status(byte s) => PacketBuilder.BuildHex(parsed.Address, HexCommand.StatusResponse, [s]);
@@ -143,9 +176,7 @@ public sealed class HostLink : IDisposable
         {
             HexCommand.Echo => PacketBuilder.BuildHex(parsed.Address, HexCommand.Echo, parsed.Data),
             HexCommand.DisplayMessage => Status(Controller.ApplyHexParsed(parsed).Status == ApplyStatus.Ok ? (byte)0x00 : (byte)0x40),
-            HexCommand.ReadVersion or HexCommand.ReadVersionV5 =>
-                PacketBuilder.BuildHex(parsed.Address, parsed.Cmd, EncodingConverter.ToEucKr(FirmwareInfoLine)),
-            var c when Enum.IsDefined(c) => Status(0x00),
+            var c when Enum.IsDefined(c) => State.AnswerHex(c, parsed.Data) is { } data ? PacketBuilder.BuildHex(parsed.Address, c, data) : Status(0x00),
             _ => Status(0x10),
         };
     }
@@ -155,28 +186,13 @@ public sealed class HostLink : IDisposable
         if (inner.Length < 4 || !byte.TryParse(inner[..2], out byte address)) return [];
         string rest = inner[2..], code = rest[..2], data = rest[2..];
         string body;
-        if (rest[0] is '0' or '1' && rest[1] == '/')
+        if (State.TryKeepInfoText(rest)) body = "0";
+        else if (rest[0] is '0' or '1' && rest[1] == '/')
         {
             body = AttributeCodeParser.TryParse(rest[1..], out var spec, out _, out _) && Controller.ApplyDisplayMessage(spec).Status == ApplyStatus.Ok
                 ? "0" : "F2";
         }
-        else if (code == "81") body = "0 " + FirmwareInfoLine;
-        else if (char.IsAsciiDigit(code[0]) || code[0] == 'B' && char.IsAsciiDigit(code[1]))
-        {
-            _settings[code] = data;
-            body = "0";
-        }
-        else
-        {
-            body = code switch
-            {
-                "M9" => "0",
-                "V3" => """{"play":1}""",
-                "V4" => """{"play":0}""",
-                LicenseCommand => LicenseReply,
-                _ => "F3",
-            };
-        }
+        else body = State.AnswerAscii(code, data, _holdsMedia);
         return PacketBuilder.BuildAscii(address, code, body);
     }
 }

@@ -10,7 +10,8 @@ namespace DalnoDex.Stubs;
 /// <summary>
 /// The stand-in board. <see cref="Start"/> opens its HTTP side (the DCV2 content store, <see cref="Dcv2"/>)
 /// on <c>http://127.0.0.1:{HttpPort}/</c> and its host link (<see cref="HostLink"/>, HEX and ASCII commands) on
-/// TCP <c>127.0.0.1:{TcpPort}</c>; port 0 picks a free one. Display messages land in <see cref="Controller"/>.
+/// TCP <c>127.0.0.1:{TcpPort}</c>; port 0 picks a free one. Display messages land in <see cref="Controller"/>, every other
+/// value written in <see cref="State"/>. <see cref="StartMqttAsync"/> adds the MQTT side (a broker on 127.0.0.1).
 /// </summary>
 public sealed class VirtualBoard : IDisposable
 {
@@ -20,13 +21,17 @@ public sealed class VirtualBoard : IDisposable
     public VirtualBoard(Dcv2Endpoints? dcv2 = null)
     {
         Dcv2 = dcv2 ?? new Dcv2Endpoints();
-        Link = new HostLink(Controller);
+        Link = new HostLink(Controller, Dcv2.Holds);
     }
 
     /// <summary>The board's panel: sections set by the display messages it received.</summary>
     public VirtualControllerCore Controller { get; } = new();
 
     public HostLink Link { get; }
+
+    public BoardState State => Link.State;
+
+    public MqttLink? Mqtt { get; private set; }
 
     public int TcpPort => Link.Port;
 
@@ -48,8 +53,18 @@ public sealed class VirtualBoard : IDisposable
         Link.Start(tcpPort);
     }
 
+    /// <summary>Answers on the MQTT topics of <paramref name="mac"/> through the broker at <paramref name="broker"/>:<paramref name="port"/>.</summary>
+    public async Task StartMqttAsync(string broker, int port, string mac)
+    {
+        var mqtt = new MqttLink(Link);
+        await mqtt.StartAsync(broker, port, mac).ConfigureAwait(false);
+        Mqtt = mqtt;
+    }
+
     public void Stop()
     {
+        Mqtt?.Dispose();
+        Mqtt = null;
         Link.Stop();
         var http = _http;
         _http = null;
@@ -82,7 +97,8 @@ public sealed class VirtualBoard : IDisposable
         }
     }
 
-    private static int FreeLoopbackPort()
+    /// <summary>A loopback port nothing listens on (taken from the system, then freed).</summary>
+    public static int FreeLoopbackPort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

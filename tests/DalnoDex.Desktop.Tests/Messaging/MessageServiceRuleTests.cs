@@ -60,10 +60,13 @@ public sealed class MessageServiceRuleTests : IDisposable
         Assert.Equal(" 1", _link.Board.Link.Settings["99"]);
     }
 
+    // A board on an older firmware than the program believes (a stale cache): CJSON and positional H0 get F3, legacy 40 goes.
     [Fact]
     public async Task CjsonFallsToPositionalThenLegacy()
     {
+        _link.Board.State.FirmwareInfoLine = DalnoDex.Stubs.BoardState.LegacyFirmwareLine;
         await _link.ConnectAsync();
+        _link.Get<ConnectionService>().SetDetectedFirmwareVersion(new FirmwareVersion(4, 1, 5));
 
         var r = await _link.Get<MessageService>().SendCjsonCommandWithFallbackAsync(_link.Get<ConnectionService>(), "H0", JsonCommand.BuildH0Input(96, 32, 0),
             "009600320", "40", "02060", category: "화면구성");

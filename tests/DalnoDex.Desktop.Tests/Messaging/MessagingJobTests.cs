@@ -1,14 +1,16 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using DalnoDex.Desktop.Helpers;
 using DalnoDex.Desktop.Services;
+using DalnoDex.Stubs;
 using DibdProtocol.Model;
 using DibdProtocol.Protocol;
+using DibdProtocol.Transport;
+using MQTTnet.Server;
 
 namespace DalnoDex.Desktop.Tests.Messaging;
 
-// Issue 6 jobs 1-3 against the stand-in board over TCP on 127.0.0.1.
+// Issue 6 jobs 1-3 against the stand-in board over TCP (and MQTT) on 127.0.0.1.
 public sealed class MessagingJobTests : IDisposable
 {
     private readonly BoardHost _link = new();
@@ -29,13 +31,36 @@ public sealed class MessagingJobTests : IDisposable
         Assert.Equal("TCP 127.0.0.1:" + _link.Board.TcpPort, MessageService.GetPortInfo(_link.Get<SettingService>().Current));
     }
 
+    // Job 1 over MQTT: the stand-in answers on its MAC's topics through a broker on 127.0.0.1 (MQTTnet.Server here,
+    // Debian's mosquitto for a user), and reads come from the same board state as over TCP.
+    [Fact]
+    public async Task ConnectAndEchoOverMqtt()
+    {
+        int port = VirtualBoard.FreeLoopbackPort();
+        using var broker = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder().WithDefaultEndpoint()
+            .WithDefaultEndpointBoundIPAddress(IPAddress.Loopback).WithDefaultEndpointPort(port).Build());
+        await broker.StartAsync();
+        await _link.Board.StartMqttAsync("127.0.0.1", port, "A1:B2:C3:D4:E5:F6");
+
+        var connected = await _link.ConnectAsync(s => s with
+        {
+            ConnectType = TransportType.Mqtt, MqttBroker = "127.0.0.1", MqttPort = port, MqttMac = "a1-b2-c3-d4-e5-f6",
+        });
+        var echo = "0123456789"u8.ToArray();
+        var resp = await _link.Get<MessageService>().SendHexAsync(HexCommand.ConnectTest, echo);
+        var info = await _link.Get<FirmwareService>().ReadFirmwareInfoAsync(isAscii: true);
+
+        Assert.True(connected.IsSuccess, connected.Error);
+        Assert.Equal(echo, resp.Value?.Data);
+        Assert.Equal("0 " + _link.Board.State.FirmwareInfoLine, info);
+        await _link.Get<ConnectionService>().DisconnectAsync();
+        await broker.StopAsync();
+    }
+
     [Fact]
     public async Task WrongPortFailsToConnectAndSendsNothing()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int closedPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int closedPort = VirtualBoard.FreeLoopbackPort();
 
         var result = await _link.ConnectAsync(s => s with { TcpPort = closedPort });
         var resp = await _link.Get<MessageService>().SendHexAsync(HexCommand.ConnectTest, "0123456789"u8.ToArray());
@@ -60,18 +85,18 @@ public sealed class MessagingJobTests : IDisposable
         Assert.Equal("안녕 LED", _link.Board.Snapshot().Sections[1].Run.Text);
     }
 
-    // Job 3: display speed J2 is unknown to the board → the legacy 54 goes out and succeeds.
+    // Job 3: display speed goes out as the category command J2 the board's firmware has, and the board keeps it.
     [Fact]
-    public async Task UnsupportedCategoryFallsBackToLegacyCommand()
+    public async Task CategoryCommandOfTheBoardsFirmwareIsKept()
     {
         await _link.ConnectAsync();
 
         var r = await _link.Get<MessageService>().SendCommandWithFallbackAsync(_link.Get<ConnectionService>(), "J2", "54", "05", " 5", default, "표시속도");
 
         Assert.True(r.IsSuccess, r.Error);
-        Assert.Equal(DispatchProtocol.Legacy, r.Value!.Protocol);
+        Assert.Equal(DispatchProtocol.Category, r.Value!.Protocol);
         Assert.True(r.Value.IsSuccess);
-        Assert.Equal(" 5", _link.Board.Link.Settings["54"]);
+        Assert.Equal("05", _link.Board.Link.Settings["J2"]);
         // the warm-up probe before the choice filled the connection's firmware cache from the board's info line
         Assert.Equal(new FirmwareVersion(4, 1, 5), _link.Get<ConnectionService>().DetectedFirmwareVersion);
         Assert.Equal(("DB520", "16C"), (_link.Get<ConnectionService>().DetectedBoardModel?.ToString(), _link.Get<ConnectionService>().DetectedBoardColorToken));

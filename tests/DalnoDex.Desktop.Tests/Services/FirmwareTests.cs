@@ -21,7 +21,8 @@ public sealed class FirmwareTests : IDisposable
         return path;
     }
 
-    // Job 5: the board holds the same bytes, progress reaches 100 %.
+    // Job 5: the board holds the same bytes, progress reaches 100 %, and then reports the file's version
+    // (the confirm step of SettingsViewModel.StartFirmwareUploadAsync).
     [Fact]
     public async Task FirmwareUploadOverXmodemArrivesWhole()
     {
@@ -39,6 +40,10 @@ public sealed class FirmwareTests : IDisposable
         Assert.Equal(1.0, progress.Values[^1]);
         Assert.Equal(progress.Values.Order(), progress.Values);
         Assert.Equal("펌웨어 전송 완료", status[^1]);
+
+        Assert.True((await _b.ConnectAsync()).IsSuccess);              // the transfer session closed the link (issue 13)
+        var info = await fw.ReadFirmwareInfoAsync(isAscii: true, retryOnDiagnosticAck: true);
+        Assert.Equal(FirmwareService.ExtractVersion(label), FirmwareService.ExtractVersion(info!));
     }
 
     [Fact]

@@ -92,6 +92,28 @@ public sealed class Dcv2PlaylistTests : IDisposable
         Assert.Equal("a,a,b", Order);
     }
 
+    // 재생 / 중지 (V3 / V4 over TCP): a media id the board no longer holds is refused; a held one plays until stopped.
+    [Fact]
+    public async Task PlaysOnlyMediaTheBoardHoldsUntilStopped()
+    {
+        await UploadAsync("a", "b");
+        Assert.True((await _host.ConnectAsync(s => s with { TcpIp = "127.0.0.1" })).IsSuccess);
+        _host.Get<SettingService>().Update(s => s with { TcpIp = _host.Board.HttpHost });
+        var b = _vm.Items.Single(i => i.Name == "b");
+        Assert.True((await _host.Get<Dcv2ContentService>().DeleteAsync(_host.Board.HttpHost, b.Id)).IsSuccess);   // deleted elsewhere; the list still shows it
+
+        _vm.SelectedItem = b;
+        await _vm.PlayCommand.ExecuteAsync(null);
+        Assert.Equal(("", "전광판이 재생 요청을 거부했습니다."), (_vm.PlayingText, _host.Dialogs.Toasts[^1].Message));
+
+        _vm.SelectedItem = _vm.Items.Single(i => i.Name == "a");
+        await _vm.PlayCommand.ExecuteAsync(null);
+        Assert.Equal(("재생 중: a", _vm.SelectedItem.Id), (_vm.PlayingText, _host.Board.State.PlayingId));
+
+        await _vm.StopCommand.ExecuteAsync(null);
+        Assert.Equal(("", null), (_vm.PlayingText, _host.Board.State.PlayingId));
+    }
+
     [Theory]
     [InlineData("0")]
     [InlineData("3601")]

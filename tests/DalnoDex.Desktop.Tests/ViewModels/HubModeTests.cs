@@ -9,11 +9,32 @@ public sealed class HubModeTests
     private static AsciiCategoryResult Reply(string body, string msgType = "H8", bool network = true) =>
         new(new AsciiParsedResponse(msgType, body, ""), network);
 
-    // Job: 「읽기」 over TCP; the stand-in board does not know H8 (F3), which is an answer, not a failure.
+    // Job: 「읽기」, then the mode the apply writes (the view model's own H8 write and classification; its confirm step ends in a
+    // WPF toast), then 「읽기」 again: the board reports what was saved and now runs.
+    [Fact]
+    public async Task ReadApplyAndReadBack()
+    {
+        using var host = new BoardHost();
+        Assert.True((await host.ConnectAsync()).IsSuccess);
+        var vm = new HubModeViewModel(host.Get<MessageService>(), host.Get<LogService>());
+
+        await vm.ReadCommand.ExecuteAsync(null);
+        Assert.Equal((0, 0, HubModeViewModel.DirectMode), (vm.SavedMode, vm.AppliedMode, vm.SelectedMode));
+
+        var write = await host.Get<MessageService>().SendAsciiCategoryAsync("H8", HubModeViewModel.HubMode.ToString(), acceptAck: true);
+        Assert.Equal(HubModeWriteOutcome.Success, HubModeViewModel.ClassifyHubModeWrite(write.Value!, write.Error));
+        await vm.ReadCommand.ExecuteAsync(null);
+
+        Assert.Equal((1, 1, HubModeViewModel.HubMode), (vm.SavedMode, vm.AppliedMode, vm.SelectedMode));
+        Assert.Equal(HubModeViewModel.ModeLabel(HubModeViewModel.HubMode), vm.BoardValueText);
+    }
+
+    // 「읽기」 on an older firmware, which does not know H8 (F3): an answer, not a failure.
     [Fact]
     public async Task ReadFromABoardWithoutHubModeShowsUnsupported()
     {
         using var host = new BoardHost();
+        host.Board.State.FirmwareInfoLine = DalnoDex.Stubs.BoardState.LegacyFirmwareLine;
         Assert.True((await host.ConnectAsync()).IsSuccess);
         var vm = new HubModeViewModel(host.Get<MessageService>(), host.Get<LogService>());
 
