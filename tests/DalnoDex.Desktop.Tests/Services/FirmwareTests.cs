@@ -21,10 +21,13 @@ public sealed class FirmwareTests : IDisposable
         return path;
     }
 
-    // Job 5: the board holds the same bytes, progress reaches 100 %.
+    // Job 5: the board holds the same bytes, progress reaches 100 %, and then, over the link the user had connected
+    // (the session disconnects it when it ends), reports the file's version: the confirm step that
+    // SettingsViewModel.StartFirmwareUploadAsync makes right after the upload.
     [Fact]
     public async Task FirmwareUploadOverXmodemArrivesWhole()
     {
+        Assert.True((await _b.ConnectAsync()).IsSuccess);
         var fw = _b.Get<FirmwareService>();
         var path = BinFile("DB520_fw.bin", 1, "<3> DB520 V4.1.6 16C", 2500);   // 3 XMODEM-1K blocks, the last one padded
         var (kind, board, label) = fw.ParseBinHeader(path);
@@ -39,21 +42,9 @@ public sealed class FirmwareTests : IDisposable
         Assert.Equal(1.0, progress.Values[^1]);
         Assert.Equal(progress.Values.Order(), progress.Values);
         Assert.Equal("펌웨어 전송 완료", status[^1]);
-    }
 
-    // The upload's session ends by disconnecting the link; the link the user had connected is up again for the
-    // confirm read that SettingsViewModel makes right after the upload (ReadFirmwareInfoWithRetryAsync).
-    [Fact]
-    public async Task AfterTheUploadTheConnectedLinkConfirmsTheVersion()
-    {
-        Assert.True((await _b.ConnectAsync()).IsSuccess);
-        var fw = _b.Get<FirmwareService>();
-        var path = BinFile("DB520_fw.bin", 1, "<3> DB520 V4.1.5 16C", 300);
-
-        await fw.UploadFirmwareAsync(path, 1, new Reports<double>(), default, _ => { });
         var info = await fw.ReadFirmwareInfoAsync(isAscii: true, retryOnDiagnosticAck: true);
-
-        Assert.Equal("V4.1.5", FirmwareService.ExtractVersion(info ?? ""));
+        Assert.Equal(FirmwareService.ExtractVersion(label), FirmwareService.ExtractVersion(info ?? ""));
         Assert.True(_b.Get<ConnectionService>().IsConnected);
     }
 

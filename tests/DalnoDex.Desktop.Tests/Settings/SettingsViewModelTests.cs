@@ -89,7 +89,7 @@ public sealed class SettingsViewModelTests : IDisposable
         }
     }
 
-    // 정보문구 ASCII send: a section the board takes is reported sent, one it refuses (F2: no display section 5) is not.
+    // 정보문구 ASCII send: a section the board takes is reported sent, one it refuses (F2: it has info sections 0..3) is not.
     [Fact]
     public async Task InfoTextSectionTheBoardRefusesIsNotReportedSent()
     {
