@@ -42,9 +42,6 @@ public sealed class HostLink : IDisposable
     /// <summary>What the board holds and its reads answer from.</summary>
     public BoardState State { get; } = new();
 
-    /// <summary>Last data of each set-only command (see <see cref="BoardState.Settings"/>).</summary>
-    public IReadOnlyDictionary<string, string> Settings => State.Settings;
-
     public int Port { get; private set; }
 
     /// <summary>Transfer commands (schedule, blocks) and uploads over XMODEM: see TransferReceiver.cs and XmodemReceiver.cs.</summary>

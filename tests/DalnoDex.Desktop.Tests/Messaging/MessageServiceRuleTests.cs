@@ -57,7 +57,7 @@ public sealed class MessageServiceRuleTests : IDisposable
         _link.Get<ConnectionService>().SetDetectedFirmwareVersion(new FirmwareVersion(3, 5, 0));        // before category commands
         var legacy = await _link.Get<MessageService>().SendCommandWithFallbackAsync(_link.Get<ConnectionService>(), "V4", "99", " 1");
         Assert.Equal(DispatchProtocol.Legacy, legacy.Value!.Protocol);
-        Assert.Equal(" 1", _link.Board.Link.Settings["99"]);
+        Assert.Equal(" 1", _link.Board.State.Settings["99"]);
     }
 
     // A board on an older firmware than the program believes (a stale cache): CJSON and positional H0 get F3, legacy 40 goes.
@@ -72,7 +72,7 @@ public sealed class MessageServiceRuleTests : IDisposable
             "009600320", "40", "02060", category: "화면구성");
 
         Assert.Equal(DispatchProtocol.Legacy, r.Value!.Protocol);
-        Assert.Equal("02060", _link.Board.Link.Settings["40"]);
+        Assert.Equal("02060", _link.Board.State.Settings["40"]);
         Assert.Equal(2, _link.Get<LogService>().Logs.Count(l => l.Message.StartsWith("TX[화면구성") && l.Message.Contains("H0")));
     }
 

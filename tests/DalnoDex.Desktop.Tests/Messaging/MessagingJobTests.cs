@@ -97,7 +97,7 @@ public sealed class MessagingJobTests : IDisposable
         Assert.True(r.IsSuccess, r.Error);
         Assert.Equal(DispatchProtocol.Category, r.Value!.Protocol);
         Assert.True(r.Value.IsSuccess);
-        Assert.Equal("05", _link.Board.Link.Settings["J2"]);
+        Assert.Equal("05", _link.Board.State.Settings["J2"]);
         // the warm-up probe before the choice filled the connection's firmware cache from the board's info line
         Assert.Equal(new FirmwareVersion(4, 1, 5), _link.Get<ConnectionService>().DetectedFirmwareVersion);
         Assert.Equal(("DB520", "16C"), (_link.Get<ConnectionService>().DetectedBoardModel?.ToString(), _link.Get<ConnectionService>().DetectedBoardColorToken));
