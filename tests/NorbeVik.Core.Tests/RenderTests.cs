@@ -68,6 +68,21 @@ public class RenderTests
         Assert.Equal((Red, Green, Black), (Px(leaving, W, 0, 0), Px(leaving, W, 24, 16), Px(leaving, W, 38, 16)));
     }
 
+    // A move-left text in a 16-px section (rows 0..15) scrolls the same on a 16-px board as on a taller one.
+    [Fact]
+    public void Move_left_in_a_section_is_measured_by_its_area_not_the_board()
+    {
+        const int w = 128;
+        var spec = Spec(new string('A', 32), effectIn: 6, effectOut: 6); // 4 pages of 128 px
+        spec = spec with { Header = spec.Header with { StartY = 0, EndY = 4 } };
+        int exit = BoardRenderer.CalculateExitFramesAuto(spec, Group0Only, w, 16);
+        Assert.Equal((exit, BoardRenderer.CalculateEffectFramesAuto(spec, Group0Only, w, 16)),
+            (BoardRenderer.CalculateExitFramesAuto(spec, Group0Only, w, 32), BoardRenderer.CalculateEffectFramesAuto(spec, Group0Only, w, 32)));
+        for (int f = 1; f < exit; f += 8)
+            Assert.Equal(BoardRenderer.RenderExitFrame(One(spec), Group0Only, w, 16, f).Rgb332,
+                BoardRenderer.RenderExitFrame(One(spec), Group0Only, w, 32, f).Rgb332[..(w * 16)]);
+    }
+
     // Curtain 25 (inward) closes in from both edges and ends full, and its exit closes onto the centre and ends empty;
     // zoom 35 at half size keeps its left anchor; a move-left entrance is blank at frame 0.
     [Fact]

@@ -1191,7 +1191,7 @@ public static class BoardRenderer
             return r.MeasureText(text, h, 0).Width;
         }
 
-        int areaH = canvasH > 0 ? canvasH - spec.Header.YStart : canvasW;
+        int areaH = GetTextArea(spec, canvasW, canvasH).H;
         if (areaH <= 0) areaH = canvasW;
 
         int naturalH = FontSizeCodeHelper.ToPixels(spec.Header.FontSize);
