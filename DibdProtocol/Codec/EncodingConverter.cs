@@ -19,7 +19,5 @@ public static class EncodingConverter
     public static byte[] ToUtf8(string text) => Encoding.UTF8.GetBytes(text ?? string.Empty);
 
     /// <summary>Upper-case hex, one space between bytes: <c>94 00 63</c>.</summary>
-    public static string BytesToHex(byte[] data) => Convert.ToHexString(data ?? []) is { Length: > 0 } hex
-        ? string.Join(' ', Enumerable.Range(0, hex.Length / 2).Select(i => hex.Substring(i * 2, 2)))
-        : string.Empty;
+    public static string BytesToHex(byte[] data) => BitConverter.ToString(data ?? []).Replace('-', ' ');
 }

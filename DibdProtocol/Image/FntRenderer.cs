@@ -1,3 +1,5 @@
+using DibdProtocol.Font;
+
 namespace DibdProtocol.Image;
 
 /// <summary>
@@ -131,7 +133,7 @@ public sealed class FntRenderer
             int w = file[0], h = file[1];
             if (w is < 1 or > 64 || h is < 1 or > 64)
                 throw new InvalidDataException($"{kind} 폰트 헤더의 글자 크기가 잘못되었습니다 ({w}x{h}).");
-            int stride = (w + 7) / 8 * h;
+            int stride = FontFileNameParser.ComputeFontSize(w, h);
             int bodyLength = file.Length - HeaderLength;
             int count = file[4] | (file[5] << 8);
             if (count == 0) count = bodyLength / stride;

@@ -27,8 +27,7 @@ public sealed record FirmwareVersion(int Major, int Minor, int Patch) : ICompara
         var numbers = new int[3];
         for (int i = 0; i < parts.Length; i++)
         {
-            if (parts[i].Length == 0 || !parts[i].All(char.IsAsciiDigit)
-                || !int.TryParse(parts[i], NumberStyles.None, CultureInfo.InvariantCulture, out numbers[i]))
+            if (!int.TryParse(parts[i], NumberStyles.None, CultureInfo.InvariantCulture, out numbers[i]))
                 return null;
         }
         return new FirmwareVersion(numbers[0], numbers[1], numbers[2]);

@@ -1,4 +1,3 @@
-using System.Text;
 using DibdProtocol.Codec;
 
 namespace DibdProtocol.Protocol;
@@ -10,7 +9,6 @@ namespace DibdProtocol.Protocol;
 public static class BleCommandBuilder
 {
     public const string Prefix = "![DIBD BLE ";
-    public const string OkReply = "![DIBD BLE OK!]";
 
     public static byte[] Search() => Build("SEARCH");
 
@@ -21,6 +19,4 @@ public static class BleCommandBuilder
     public static byte[] End(string password) => Build($"END,{password}");
 
     private static byte[] Build(string body) => EncodingConverter.EucKr.GetBytes(Prefix + body + "!]");
-
-    internal static Encoding Ms949 => EncodingConverter.EucKr;
 }

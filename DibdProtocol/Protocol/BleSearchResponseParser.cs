@@ -1,3 +1,5 @@
+using DibdProtocol.Codec;
+
 namespace DibdProtocol.Protocol;
 
 /// <summary>
@@ -16,7 +18,7 @@ public static class BleSearchResponseParser
     {
         parsed = new BleSearchResult(0, "", "");
         if (response is null) return false;
-        byte[] tag = BleCommandBuilder.Ms949.GetBytes(Tag);
+        byte[] tag = EncodingConverter.EucKr.GetBytes(Tag);
         int at = response.AsSpan().IndexOf(tag);
         if (at < 0 || response.Length - at < Length) return false;
         var r = response.AsSpan(at + tag.Length, Length - tag.Length);
@@ -26,5 +28,5 @@ public static class BleSearchResponseParser
     }
 
     private static string Field(ReadOnlySpan<byte> bytes) =>
-        BleCommandBuilder.Ms949.GetString(bytes).TrimEnd('\0', ' ');
+        EncodingConverter.EucKr.GetString(bytes).TrimEnd('\0', ' ');
 }

@@ -64,14 +64,7 @@ internal sealed class TcpServerTransport : TransportBase
                 _client = client;
                 Replies = replies;
             }
-            var stream = client.GetStream();
-            var buffer = new byte[4096];
-            _ = PumpAsync(async s =>
-            {
-                int n = await stream.ReadAsync(buffer, s).ConfigureAwait(false);
-                replies.Append(buffer.AsSpan(0, n));
-                return n > 0;
-            }, replies, "보드가 TCP 연결을 끊었습니다", stop);
+            _ = PumpTcpAsync(client, replies, stop);
         }
     }
 

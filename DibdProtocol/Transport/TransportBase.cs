@@ -106,4 +106,17 @@ internal abstract class TransportBase : ITransport
             replies.Fault(new IOException($"{lostMessage}: {ex.Message}", ex));
         }
     }
+
+    /// <summary>Reads a connected TCP board's stream into <paramref name="replies"/> until it closes or <paramref name="stop"/>.</summary>
+    protected static Task PumpTcpAsync(System.Net.Sockets.TcpClient client, ReplyCollector replies, CancellationToken stop)
+    {
+        var stream = client.GetStream();
+        var buffer = new byte[4096];
+        return PumpAsync(async s =>
+        {
+            int n = await stream.ReadAsync(buffer, s).ConfigureAwait(false);
+            replies.Append(buffer.AsSpan(0, n));
+            return n > 0;
+        }, replies, "보드가 TCP 연결을 끊었습니다", stop);
+    }
 }

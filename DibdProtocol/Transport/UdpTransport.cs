@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using DibdProtocol.Protocol;
 
 namespace DibdProtocol.Transport;
 
@@ -12,7 +13,6 @@ namespace DibdProtocol.Transport;
 internal sealed class UdpTransport : TransportBase
 {
     public const int ReplyPort = 5109;
-    private const byte DbNetV2Marker = 0xDB;
 
     private Socket? _socket;
     private IPEndPoint? _target;
@@ -51,7 +51,7 @@ internal sealed class UdpTransport : TransportBase
                 return true; // Windows reports an ICMP "port unreachable" here; the next datagram may still come
             }
             if (got.RemoteEndPoint is IPEndPoint from && from.Address.Equals(target.Address)
-                && got.ReceivedBytes > 0 && buffer[0] != DbNetV2Marker)
+                && got.ReceivedBytes > 0 && buffer[0] != DibdNetV2Framer.Version)
             {
                 replies.Append(buffer.AsSpan(0, got.ReceivedBytes));
             }

@@ -116,7 +116,7 @@ public sealed partial class BoardState
                 if (!read && data.StartsWith('{') && JsonNode.Parse(data) is { } s)
                     Screen = (s["h"]?.GetValue<int>() ?? Screen.H, s["v"]?.GetValue<int>() ?? Screen.V, s["layout"]?.GetValue<int>() ?? Screen.Layout);
                 else if (!read && data.Length >= 10) Screen = (int.Parse(data[..4]), int.Parse(data[4..8]), int.Parse(data[8..10]));
-                return new JsonObject { ["h"] = Screen.H, ["v"] = Screen.V, ["layout"] = Screen.Layout }.ToJsonString();
+                return JsonCommand.BuildH0Input(Screen.H, Screen.V, Screen.Layout);
             case "H2":
                 if (!read) Signal = data.Trim();
                 return Signal;

@@ -9,8 +9,6 @@ namespace DalnoDex.Stubs;
 /// </summary>
 public sealed class TransferReceiver
 {
-    public const byte StatusResponse = 0x5B;
-
     /// <summary>Commands this board takes as transfer data (HexCommand values of the program).</summary>
     public static readonly IReadOnlySet<byte> Commands = new HashSet<byte>
     {
@@ -40,6 +38,6 @@ public sealed class TransferReceiver
                 RefuseNext = null;
             }
         }
-        return DibdProtocol.Codec.DleFramer.Frame(address, StatusResponse, [status]);
+        return DibdProtocol.Protocol.PacketBuilder.BuildHex(address, DibdProtocol.Protocol.HexCommand.StatusResponse, [status]);
     }
 }
