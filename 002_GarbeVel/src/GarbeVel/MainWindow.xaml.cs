@@ -587,17 +587,7 @@ public partial class MainWindow : Window
     private static string DescribeConnectionTarget(MainViewModel vm)
     {
         var s = vm.SettingServiceInstance.Current;
-        string link;
-        link = s.ConnectType switch
-        {
-            DibdProtocol.Transport.TransportType.Serial => $"시리얼 {s.OpenPortName} ({s.SerialBaudRate}bps)",
-            DibdProtocol.Transport.TransportType.Tcp => $"TCP {s.TcpIp}:{s.TcpPort}",
-            DibdProtocol.Transport.TransportType.Server => $"TCP 서버 :{s.ServerTcpPort}",
-            DibdProtocol.Transport.TransportType.Udp => $"UDP {s.UdpIp}:{s.UdpPort}",
-            DibdProtocol.Transport.TransportType.Mqtt => $"MQTT {s.MqttBroker}:{s.MqttPort}",
-            DibdProtocol.Transport.TransportType.Ble => "블루투스 " + s.BlePortName,
-            _ => s.ConnectType.ToString(),
-        };
+        string link = DalnoDex.Desktop.Services.MessageService.DescribeLink(s);
         if (s.IsRs485)
             link += $", RS485 주소 {s.Rs485AddrNum & 15}";
         return link;

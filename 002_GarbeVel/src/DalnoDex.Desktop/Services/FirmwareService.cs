@@ -219,12 +219,12 @@ public partial class FirmwareService
 
     /// <summary>모델 id(예: DB520, PD318SE) — 보드 정보 줄과 파일 라벨 모두에 쓴다.</summary>
     public static string? ExtractModel(string info) =>
-        Tokens(info).FirstOrDefault(t => !VersionPattern().IsMatch(t) && !ColorTokenPattern().IsMatch(t) && !GenerationPattern().IsMatch(t)
+        Tokens(info).FirstOrDefault(t => !VersionPattern().IsMatch(t) && !MessageService.ColorTokenPattern().IsMatch(t) && !GenerationPattern().IsMatch(t)
             && BoardModel.TryParse(t) is not null);
 
     /// <summary>색 토큰("16C", "24C", "08B" …), 대문자로.</summary>
     public static string? ExtractColorToken(string info) =>
-        Tokens(info).FirstOrDefault(t => ColorTokenPattern().IsMatch(t))?.ToUpperInvariant();
+        Tokens(info).FirstOrDefault(t => MessageService.ColorTokenPattern().IsMatch(t))?.ToUpperInvariant();
 
     /// <summary>버전 토큰("V4.1.5").</summary>
     public static string? ExtractVersion(string info) =>
@@ -247,9 +247,6 @@ public partial class FirmwareService
 
     [GeneratedRegex(@"^[Vv]\d+\.\d+(\.\d+)?$")]
     private static partial Regex VersionPattern();
-
-    [GeneratedRegex(@"^\d{2}[A-Za-z]$")]
-    private static partial Regex ColorTokenPattern();
 
     [GeneratedRegex(@"^[vV][12]$")]
     private static partial Regex GenerationPattern();

@@ -10,9 +10,6 @@ namespace DalnoDex.Desktop.ViewModels;
 /// <summary>폰트 전송: 추출한 슬롯 데이터를 전송 세션 하나로 보드에 올린다.</summary>
 public partial class FontSettingsViewModel
 {
-    /// <summary>블록 하나의 데이터 크기 — 프로그램의 원시 블록 전송(BlockTransferService)과 같은 1024바이트.</summary>
-    internal const int FontBlockSize = 1024;
-
     /// <summary>
     /// 폰트 이미지 = 그룹 표(4그룹 × [사용 1B + 슬롯 3개 × (있음 1B, 종류 1B, 폭 1B, 높이 1B, 길이 4B LE)]) + 있는 슬롯의
     /// 데이터(그룹·슬롯 순). 보드가 무엇을 어디에 쓸지 표에서 읽는다. 프로그램 안에 이 형식을 정한 곳이 없어 고른 가장 단순한 배치.
@@ -43,18 +40,6 @@ public partial class FontSettingsViewModel
         return [.. table, .. body];
     }
 
-    /// <summary>원시 블록(0x90) 하나: [전체 블록 수 LE16, 블록 번호 LE16, 데이터].</summary>
-    internal static byte[] BuildFontBlock(byte[] image, int blockIndex, int totalBlocks)
-    {
-        int offset = blockIndex * FontBlockSize;
-        int len = Math.Min(FontBlockSize, image.Length - offset);
-        var block = new byte[4 + len];
-        BinaryPrimitives.WriteUInt16LittleEndian(block.AsSpan(0, 2), (ushort)totalBlocks);
-        BinaryPrimitives.WriteUInt16LittleEndian(block.AsSpan(2, 2), (ushort)blockIndex);
-        Array.Copy(image, offset, block, 4, len);
-        return block;
-    }
-
     private async Task<bool> UploadFontOverSessionAsync(
         List<(int groupNum, int slotIdx, byte[] data)> fonts,
         Action<double, string> report, CancellationToken ct, string fontSizeText)
@@ -63,7 +48,7 @@ public partial class FontSettingsViewModel
         byte address = cfg.IsRs485 ? (byte)cfg.Rs485AddrNum : (byte)0x00;
         var timeout = TimeSpan.FromMilliseconds(Math.Max(1000, cfg.ResponseLatencyMs));
         byte[] image = BuildFontImage(BuildGroupSpecs(fonts), fonts);
-        int totalBlocks = (image.Length + FontBlockSize - 1) / FontBlockSize;
+        int totalBlocks = (image.Length + BlockTransferService.BlockSize - 1) / BlockTransferService.BlockSize;
         _logService.Info($"폰트 전송 시작: {fonts.Count}개 슬롯, {image.Length:N0}B, {totalBlocks}블록");
 
         try
@@ -73,7 +58,7 @@ public partial class FontSettingsViewModel
             for (int i = 0; i < totalBlocks; i++)
             {
                 ct.ThrowIfCancellationRequested();
-                byte[] packet = PacketBuilder.BuildHex(address, HexCommand.TransmitAddRawData, BuildFontBlock(image, i, totalBlocks));
+                byte[] packet = PacketBuilder.BuildHex(address, HexCommand.TransmitAddRawData, BlockTransferService.BuildBlock(image, i, totalBlocks));
                 await SendFontBlockAsync(session, packet, timeout, i, totalBlocks, report, cfg.ConnectType, cfg.ResponseLatencyMs, ct);
                 report((i + 1) / (double)totalBlocks, $"폰트 전송 {i + 1}/{totalBlocks} ({fontSizeText})");
             }

@@ -153,12 +153,7 @@ public partial class MultiMessageViewModel : ObservableObject
                         string caller = payload[..msgStart];
                         string msgText = payload[msgStart..];
 
-                        byte[] msgBytes = encoding switch
-                        {
-                            AsciiEncoding.Utf16Be => DibdProtocol.Codec.EncodingConverter.ToUtf16Be(msgText),
-                            AsciiEncoding.Utf8 or AsciiEncoding.Utf8Unicode => DibdProtocol.Codec.EncodingConverter.ToUtf8(msgText),
-                            _ => DibdProtocol.Codec.EncodingConverter.ToEucKr(msgText)
-                        };
+                        byte[] msgBytes = MessageService.Encode(msgText, encoding);
 
                         await _messageService.SendAsciiMixedAsync(callerChar, caller, msgBytes, ct, messageText: trimmed);
                         return;

@@ -88,7 +88,7 @@ public partial class MessageService
         if (parsed is null)
             return Result<HexParsedResponse>.Failure($"응답 해석 실패: {Dump(reply.Value!)}");
         if (parsed.Cmd == HexCommand.StatusResponse && parsed.Data.Length > 0 && parsed.Data[0] != 0)
-            return Result<HexParsedResponse>.Failure(DescribeStatus(parsed.Data[0]));
+            return Result<HexParsedResponse>.Failure(ScheduleTransferService.DescribeLegacyStatus(parsed.Data[0]));
         return Result<HexParsedResponse>.Success(parsed);
     }
 
@@ -348,7 +348,7 @@ public partial class MessageService
     }
 
     [GeneratedRegex(@"^\d{2}[A-Za-z]$")]
-    private static partial Regex ColorTokenPattern();
+    internal static partial Regex ColorTokenPattern();
 
     // ─── 정적 도우미 ───
 
@@ -358,19 +358,21 @@ public partial class MessageService
     /// <summary>링크 설명(로그·연결 이벤트): "TCP 127.0.0.1:5000" 등, RS485면 주소를 덧붙인다.</summary>
     public static string GetPortInfo(AppSettings settings)
     {
-        var s = settings;
-        string link = s.ConnectType switch
-        {
-            TransportType.Serial => $"시리얼 {s.OpenPortName} ({s.SerialBaudRate}bps)",
-            TransportType.Tcp => $"TCP {s.TcpIp}:{s.TcpPort}",
-            TransportType.Server => $"TCP 서버 :{s.ServerTcpPort}",
-            TransportType.Udp => $"UDP {s.UdpIp}:{s.UdpPort}",
-            TransportType.Mqtt => $"MQTT {s.MqttBroker}:{s.MqttPort}",
-            TransportType.Ble => "블루투스 " + s.BlePortName,
-            _ => s.ConnectType.ToString(),
-        };
-        return s.IsRs485 ? $"{link}, RS485 주소 {s.Rs485AddrNum}" : link;
+        var link = DescribeLink(settings);
+        return settings.IsRs485 ? $"{link}, RS485 주소 {settings.Rs485AddrNum}" : link;
     }
+
+    /// <summary>연결 방식과 대상 (RS485 주소 없이).</summary>
+    public static string DescribeLink(AppSettings s) => s.ConnectType switch
+    {
+        TransportType.Serial => $"시리얼 {s.OpenPortName} ({s.SerialBaudRate}bps)",
+        TransportType.Tcp => $"TCP {s.TcpIp}:{s.TcpPort}",
+        TransportType.Server => $"TCP 서버 :{s.ServerTcpPort}",
+        TransportType.Udp => $"UDP {s.UdpIp}:{s.UdpPort}",
+        TransportType.Mqtt => $"MQTT {s.MqttBroker}:{s.MqttPort}",
+        TransportType.Ble => "블루투스 " + s.BlePortName,
+        _ => s.ConnectType.ToString(),
+    };
 
     /// <summary>ASCII 명령의 주소 범위 0~15 (보드는 주소의 아래 4비트만 읽는다).</summary>
     public static bool IsFactoryResetAddressValid(AppSettings s) => s.Rs485AddrNum is >= 0 and <= 15;
@@ -433,7 +435,7 @@ public partial class MessageService
 
     private static string Body(AsciiParsedResponse p) => (p.Result + p.Data).Trim();
 
-    private static byte[] Encode(string text, AsciiEncoding encoding) => encoding switch
+    internal static byte[] Encode(string text, AsciiEncoding encoding) => encoding switch
     {
         AsciiEncoding.Utf16Be => EncodingConverter.ToUtf16Be(text),
         AsciiEncoding.Utf8 or AsciiEncoding.Utf8Unicode => EncodingConverter.ToUtf8(text),
@@ -442,15 +444,6 @@ public partial class MessageService
 
     private static string Dump(byte[] bytes) =>
         bytes.Length <= 48 ? EncodingConverter.BytesToHex(bytes) : EncodingConverter.BytesToHex(bytes[..48]) + $" …({bytes.Length}B)";
-
-    private static string DescribeStatus(byte status) => status switch
-    {
-        0x10 => "보드가 인식하지 못하는 명령입니다.",
-        0x20 => "보드가 지원하지 않는 기능입니다.",
-        0x40 => "전송 데이터가 보드 허용 범위를 벗어났습니다.",
-        0x80 => "보드가 요청을 처리하지 못했습니다.",
-        _ => $"보드가 요청을 거부했습니다(0x{status:X2}).",
-    };
 
     // WPF 타입(DialogService)은 팝업을 띄울 때만 불러온다 — 이 메서드만 그 타입에 닿는다.
     [MethodImpl(MethodImplOptions.NoInlining)]

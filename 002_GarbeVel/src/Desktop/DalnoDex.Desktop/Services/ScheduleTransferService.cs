@@ -624,7 +624,7 @@ public partial class ScheduleTransferService
     }
 
     /// <summary>비정상 status를 사람이 읽을 수 있는 문구로 번역.</summary>
-    private static string DescribeLegacyStatus(byte status) => status switch
+    internal static string DescribeLegacyStatus(byte status) => status switch
     {
         LEGACY_STATUS_NO_COMMAND => "보드가 인식하지 못하는 명령입니다.",
         LEGACY_STATUS_NO_FUNCTION => "보드가 지원하지 않는 기능입니다.",

@@ -8,7 +8,7 @@ public class BlockTransferService
     private readonly MessageService _messageService;
     private readonly LogService _logService;
 
-    const int BlockSize = 1024;
+    internal const int BlockSize = 1024;
 
     public BlockTransferService(MessageService messageService, LogService logService)
     {
@@ -25,15 +25,7 @@ public class BlockTransferService
         {
             ct.ThrowIfCancellationRequested();
 
-            var offset = i * BlockSize;
-            var len = Math.Min(BlockSize, data.Length - offset);
-
-            var blockData = new byte[4 + len];
-            blockData[0] = (byte)(totalBlocks & 0xFF);
-            blockData[1] = (byte)((totalBlocks >> 8) & 0xFF);
-            blockData[2] = (byte)(i & 0xFF);
-            blockData[3] = (byte)((i >> 8) & 0xFF);
-            Array.Copy(data, offset, blockData, 4, len);
+            var blockData = BuildBlock(data, i, totalBlocks);
 
             var result = await _messageService.SendHexAsync(
                 HexCommand.TransmitAddRawData, blockData, ct);
@@ -47,6 +39,21 @@ public class BlockTransferService
         }
 
         _logService.Info($"블록 전송 완료: {totalBlocks}블록");
+    }
+
+    /// <summary>원시 블록(0x90) 하나: [전체 블록 수 LE16, 블록 번호 LE16, 데이터].</summary>
+    internal static byte[] BuildBlock(byte[] data, int i, int totalBlocks)
+    {
+        var offset = i * BlockSize;
+        var len = Math.Min(BlockSize, data.Length - offset);
+
+        var blockData = new byte[4 + len];
+        blockData[0] = (byte)(totalBlocks & 0xFF);
+        blockData[1] = (byte)((totalBlocks >> 8) & 0xFF);
+        blockData[2] = (byte)(i & 0xFF);
+        blockData[3] = (byte)((i >> 8) & 0xFF);
+        Array.Copy(data, offset, blockData, 4, len);
+        return blockData;
     }
 
     public async Task<bool> SendScheduleEntryAsync(int index, ScheduleEntryItem entry, CancellationToken ct = default)

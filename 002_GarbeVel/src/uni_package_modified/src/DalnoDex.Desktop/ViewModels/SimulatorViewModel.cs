@@ -885,12 +885,7 @@ public partial class SimulatorViewModel : ObservableObject
                             var attrTotal = lastSlash + 2 + 1; // "/T" + 1 digit
                             var attr = rest.Substring(0, attrTotal);
                             var payload = rest[attrTotal..];
-                            byte[] b = enc switch
-                            {
-                                Services.AsciiEncoding.Utf16Be => EncodingConverter.ToUtf16Be(payload),
-                                Services.AsciiEncoding.Utf8 or Services.AsciiEncoding.Utf8Unicode => EncodingConverter.ToUtf8(payload),
-                                _ => EncodingConverter.ToEucKr(payload),
-                            };
+                            byte[] b = MessageService.Encode(payload, enc);
                             await _messageService.SendAsciiMixedAsync(type, attr, b, messageText: packet);
                             return;
                         }
