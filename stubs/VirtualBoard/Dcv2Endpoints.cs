@@ -24,7 +24,6 @@ public sealed class Dcv2Endpoints
     private List<(string Id, int DurationMs)> _schedule = [];
     private string? _scheduleId;
     private int _nextId = 1, _version = 1, _scheduleSeq;
-    private DateTime _switchingUntil;
 
     public Dcv2Endpoints(long capacityKb = 8192, int maxEntries = 64)
     {
@@ -43,15 +42,6 @@ public sealed class Dcv2Endpoints
 
     /// <summary>Id of the item last asked to show by a preview request.</summary>
     public string? PreviewId { get; private set; }
-
-    /// <summary>
-    /// The board starts switching its content store: until <paramref name="duration"/> has passed, uploads and schedule
-    /// posts are refused with 503 <c>store_switching</c> and the time left (<c>retry_after_ms</c> and Retry-After).
-    /// </summary>
-    public void BeginStoreSwitch(TimeSpan duration)
-    {
-        lock (_gate) _switchingUntil = DateTime.UtcNow + duration;
-    }
 
     private sealed record Entry(string Id, string Name, string FileName, string Mime, string Class, byte[] Bytes, string Sha256)
     {
@@ -187,7 +177,6 @@ public sealed class Dcv2Endpoints
         var sha = Convert.ToHexString(SHA256.HashData(file.Data)).ToLowerInvariant();
         lock (_gate)
         {
-            if (Switching(ctx)) return;
             // Files are told apart by file name: a new upload under the same name replaces the old file and keeps its id.
             var old = _entries.FindIndex(e => string.Equals(e.FileName, fileName, StringComparison.OrdinalIgnoreCase));
             long usedKb = _entries.Where((_, i) => i != old).Sum(e => e.SizeKb);
@@ -285,7 +274,6 @@ public sealed class Dcv2Endpoints
         }
         lock (_gate)
         {
-            if (Switching(ctx)) return;
             if (items.Any(i => !_entries.Any(e => e.Id == i.Id)))
             {
                 Error(ctx, 404, Dcv2Api.ContentNotFound); // an unknown id: the order stays as it was
@@ -361,20 +349,6 @@ public sealed class Dcv2Endpoints
         return ext is ".mjpg" or ".mjpeg" || string.Equals(mime, "video/x-motion-jpeg", StringComparison.OrdinalIgnoreCase)
             ? "mjpeg"
             : "jpeg";
-    }
-
-    // Under _gate. Refuses the write while the store is switching.
-    private bool Switching(HttpListenerContext ctx)
-    {
-        var left = _switchingUntil - DateTime.UtcNow;
-        if (left <= TimeSpan.Zero) return false;
-        ctx.Response.AddHeader("Retry-After", Math.Ceiling(left.TotalSeconds).ToString(CultureInfo.InvariantCulture));
-        Json(ctx, 503, w =>
-        {
-            w.WriteString("error", Dcv2Api.StoreSwitching);
-            w.WriteNumber("retry_after_ms", (long)Math.Ceiling(left.TotalMilliseconds));
-        });
-        return true;
     }
 
     private sealed record Part(string? Name, string? FileName, string? ContentType, byte[] Data);

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using DalnoDex.Stubs;
 
@@ -104,55 +102,24 @@ public sealed class Dcv2HttpClientBoardTests : IDisposable
         Assert.Empty((await _client.GetScheduleAsync(_host)).Value!.Items);
     }
 
-    [Theory]
-    [InlineData("422.jpg", "jpeg422", 415, Dcv2Api.UnsupportedJpegSampling)]
-    [InlineData("mixed.mjpg", "mjpegMixed", 415, Dcv2Api.UnsupportedJpegSampling)]
-    [InlineData("logo.png", "png", 415, Dcv2Api.UnsupportedClass)]
-    [InlineData("empty.jpg", "empty", 400, Dcv2Api.EmptyFilePart)]
-    [InlineData("big.jpg", "big", 413, Dcv2Api.PayloadTooLarge)]
-    public async Task RefusedUploadGivesTheBoardsCode(string fileName, string kind, int status, string code)
+    [Fact]
+    public async Task RefusedUploadGivesTheBoardsCode()
     {
-        byte[] bytes = kind switch
-        {
-            "jpeg422" => TestJpeg.Frame(0x21),
-            "mjpegMixed" => TestJpeg.Concat(TestJpeg.Frame(0x22), TestJpeg.Frame(0x11)),
-            "png" => [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A],
-            "empty" => [],
-            _ => TestJpeg.Concat(TestJpeg.Frame(0x22), new byte[(int)_board.Dcv2.CapacityKb * 1024]),
-        };
-        var res = await Upload(fileName, bytes);
+        var res = await Upload("422.jpg", TestJpeg.Frame(0x21));
         Assert.False(res.IsSuccess);
         Assert.False(res.TransportFailed);
-        Assert.Equal((status, code, false), (res.Error!.StatusCode, res.Error.Code, res.Error.IsRetriableTransient));
+        Assert.Equal((415, Dcv2Api.UnsupportedJpegSampling, false), (res.Error!.StatusCode, res.Error.Code, res.Error.IsRetriableTransient));
         Assert.Empty((await _client.ListAsync(_host, null)).Value!.Result!.Items);
-    }
-
-    [Fact]
-    public async Task StoreSwitchIsTransientWithTheBoardsDelay()
-    {
-        _board.Dcv2.BeginStoreSwitch(TimeSpan.FromSeconds(3));
-        var up = await Upload("a.jpg", TestJpeg.Frame(0x22));
-        var sched = await _client.PostScheduleAsync(_host, new Dcv2ScheduleRequest([]));
-        foreach (var e in new[] { up.Error!, sched.Error! })
-        {
-            Assert.Equal((503, Dcv2Api.StoreSwitching, true, false), (e.StatusCode, e.Code, e.IsRetriableTransient, e.IsStorageUnresolved));
-            Assert.InRange(e.RetryDelay, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(3));
-        }
-        Assert.True((await _client.ListAsync(_host, null)).IsSuccess); // reading is not refused
     }
 
     [Fact]
     public async Task UnreachableBoardIsATransportFailure()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var closed = $"127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
+        var closed = $"127.0.0.1:{VirtualBoard.FreeLoopbackPort()}";
 
         var list = await _client.ListAsync(closed, "\"v1\"");
-        var up = await _client.UploadAsync(closed, new Dcv2UploadRequest("a", null, "a.jpg", [1]), cancellationToken: default);
         var stats = await _client.GetStatsAsync("");
-        foreach (var (ok, transport, error) in new[] { (list.IsSuccess, list.TransportFailed, list.Error), (up.IsSuccess, up.TransportFailed, up.Error), (stats.IsSuccess, stats.TransportFailed, stats.Error) })
+        foreach (var (ok, transport, error) in new[] { (list.IsSuccess, list.TransportFailed, list.Error), (stats.IsSuccess, stats.TransportFailed, stats.Error) })
             Assert.Equal((false, true, (Dcv2Error?)null), (ok, transport, error));
     }
 

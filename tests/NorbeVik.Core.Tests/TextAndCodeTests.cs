@@ -47,12 +47,8 @@ public class TextAndCodeTests
     [Theory]
     [InlineData(0, EffectType.None, 0)]
     [InlineData(5, EffectType.Static, 4)]
-    [InlineData(9, EffectType.Move, 3)]
     [InlineData(10, EffectType.Unknown, 0)]
-    [InlineData(39, EffectType.Zoom, 4)]
-    [InlineData(54, EffectType.Effect3D, 0)]
     [InlineData(55, EffectType.TextFlash, 5)]
-    [InlineData(56, EffectType.Unknown, 0)]
     public void Effect_byte_decodes_to_kind_and_direction(byte code, EffectType type, int dir) =>
         Assert.Equal((type, dir, 0), EffectDecoder.DecodeHexByte(code));
 

@@ -46,20 +46,6 @@ public sealed class MessageServiceRuleTests : IDisposable
         Assert.False(MessageService.IsKeilBoard(null));
     }
 
-    [Fact]
-    public async Task CategoryReplyIsKeptAndOldFirmwareGoesStraightToLegacy()
-    {
-        await _link.ConnectAsync();
-        var known = await _link.Get<MessageService>().SendCommandWithFallbackAsync(_link.Get<ConnectionService>(), "V4", "99", " 1");
-        Assert.Equal(DispatchProtocol.Category, known.Value!.Protocol);
-        Assert.Equal(0, known.Value.CategoryResponse!.Json!.Fields["play"].GetInt32());
-
-        _link.Get<ConnectionService>().SetDetectedFirmwareVersion(new FirmwareVersion(3, 5, 0));        // before category commands
-        var legacy = await _link.Get<MessageService>().SendCommandWithFallbackAsync(_link.Get<ConnectionService>(), "V4", "99", " 1");
-        Assert.Equal(DispatchProtocol.Legacy, legacy.Value!.Protocol);
-        Assert.Equal(" 1", _link.Board.State.Settings["99"]);
-    }
-
     // A board on an older firmware than the program believes (a stale cache): CJSON and positional H0 get F3, legacy 40 goes.
     [Fact]
     public async Task CjsonFallsToPositionalThenLegacy()

@@ -6,34 +6,12 @@ using DibdProtocol.Model;
 using DibdProtocol.Protocol;
 using Microsoft.Extensions.DependencyInjection;
 using NorbeVik.Core.Rendering;
+using static NorbeVik.Core.Tests.Fx;
 
 namespace DalnoDex.Desktop.Tests.Preview;
 
 public sealed class PreviewTests : IDisposable
 {
-    // ENG 8×8 solid blocks (x 0..6 lit; space blank), KOR 16×8 — at font-size code 3 (16 px) an ASCII cell is 16×16, lit x 0..13.
-    private static byte[] Fnt(int w, int h, int first, int count)
-    {
-        int rowBytes = (w + 7) / 8;
-        var f = new byte[FntRenderer.HeaderLength + count * rowBytes * h];
-        (f[0], f[1], f[2], f[3], f[4]) = ((byte)w, (byte)h, (byte)first, (byte)(first >> 8), (byte)count);
-        for (int g = 0; g < count; g++)
-            if (first + g != ' ')
-                for (int y = 0; y < h; y++)
-                    for (int x = 0; x < w - 1; x++)
-                        f[FntRenderer.HeaderLength + (g * h + y) * rowBytes + x / 8] |= (byte)(0x80 >> (x % 8));
-        return f;
-    }
-
-    private static readonly FontGroupRenderers Fonts = MakeFonts();
-    private static FontGroupRenderers MakeFonts()
-    {
-        var r = new FntRenderer();
-        r.LoadFonts(Fnt(8, 8, 0x20, 96), Fnt(16, 8, 0xAC00, 4));
-        return new FontGroupRenderers(r); // group 0 only
-    }
-
-    private const byte Red = 0x07, Black = 0x00; // LedPalette codes 1 and 0 in RGB332
     private const int W = 64, H = 32;
 
     // Area in 4-px units (end 0 = to the canvas edge); fg code 1 = red; speed 0; hold code 4 = 2 s.
@@ -48,7 +26,7 @@ public sealed class PreviewTests : IDisposable
     [Fact]
     public void PageEntryRendersTextInItsAreaAndColour()
     {
-        var px = SectionFrameRenderer.Render(new Dictionary<byte, DisplayMessageSpec> { [1] = Spec("AB", 1, 4, 4, 8) }, W, H, Fonts);
+        var px = SectionFrameRenderer.Render(new Dictionary<byte, DisplayMessageSpec> { [1] = Spec("AB", 1, 4, 4, 8) }, W, H, Group0Only);
 
         Assert.Equal((Red, Red, Black, Red), (px[16 * W + 16], px[31 * W + 29], px[16 * W + 30], px[16 * W + 32]));
         Assert.Equal(2 * 14 * 16, Count(px, Red));                       // nothing outside x 16.., y 16..
@@ -59,7 +37,7 @@ public sealed class PreviewTests : IDisposable
     public void IncrementalRenderKeepsTheBaseCanvasUnderTheSectionBackground()
     {
         var baseCanvas = Enumerable.Repeat((byte)0x55, W * H).ToArray();
-        var px = SectionFrameRenderer.Render(new Dictionary<byte, DisplayMessageSpec> { [0] = Spec("A", 0, 0, 0, 4) }, W, H, Fonts, baseCanvas);
+        var px = SectionFrameRenderer.Render(new Dictionary<byte, DisplayMessageSpec> { [0] = Spec("A", 0, 0, 0, 4) }, W, H, Group0Only, baseCanvas);
 
         Assert.Equal(14 * 16, Count(px, Red));
         Assert.Equal(W * H - 14 * 16, Count(px, 0x55));                  // the black section background is see-through
@@ -74,7 +52,7 @@ public sealed class PreviewTests : IDisposable
         {
             [0] = Spec("A", 0, 0, 0, 4),                // static (code 1)
             [1] = Spec("B", 1, 0, 4, 8, effectIn: 6),    // move left
-        }, Fonts, W, H, out _);
+        }, Group0Only, W, H, out _);
 
         var frames = new List<byte[]>();
         for (int i = 0; i < 3; i++)
@@ -101,7 +79,7 @@ public sealed class PreviewTests : IDisposable
         {
             [0] = Spec("A", 0, 0, 0, 4),
             [1] = Spec("B", 1, 0, 4, 8, effectIn, FontGroup.Group2),
-        }, Fonts, W, H, out _);
+        }, Group0Only, W, H, out _);
 
         var o = player.RenderCombined();
         Assert.Equal(RenderError.UnsupportedFontGroup, o.SectionErrors[1]);
@@ -189,7 +167,7 @@ public sealed class PreviewTests : IDisposable
 
         Assert.True(svc.ShowRealtimeMessage(MessagePayloadBuilder.Build(Spec("A", 0, 0, 0, 4))));
         Assert.Empty(frames);                                            // no fonts yet: nothing to draw
-        svc.FontProvider = () => Fonts;
+        svc.FontProvider = () => Group0Only;
         svc.ShowRealtimeMessage(MessagePayloadBuilder.Build(Spec("AB", 1, 0, 4, 8)));
         Assert.Equal(3 * 14 * 16, Count(svc.Latest!.Rgb332, Red));     // section 0 kept, section 1 added
         Assert.False(svc.ShowRealtimeMessage([1, 2]));
@@ -207,7 +185,7 @@ public sealed class PreviewTests : IDisposable
     {
         var (sp, svc, _, advance) = LiveOutput();
         using var _sp = sp;
-        svc.FontProvider = () => Fonts;
+        svc.FontProvider = () => Group0Only;
         var pages = new Dictionary<int, IReadOnlyDictionary<byte, DisplayMessageSpec>>
         {
             [1] = new Dictionary<byte, DisplayMessageSpec> { [0] = Spec("A", 0, 0, 0, 4) },
@@ -241,7 +219,7 @@ public sealed class PreviewTests : IDisposable
         using var _sp = sp;
         var image = Image(0x38);
         svc.MirrorSchedule(new LiveOutputScheduleSnapshot(false, [new LiveOutputScheduleEntry(1, 0, false, Dat(image), 1, 0, 0, 2, 0, "bg.dat")]));
-        svc.FontProvider = () => Fonts;
+        svc.FontProvider = () => Group0Only;
         svc.ShowRealtimeSpec(Spec("A", 0, 0, 0, 4));
         var plain = svc.Latest!.Rgb332;
 

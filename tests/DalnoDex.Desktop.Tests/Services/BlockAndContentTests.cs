@@ -41,8 +41,7 @@ public sealed class BlockAndContentTests : IDisposable
         var content = _b.Get<Dcv2ContentService>();
         var host = _b.Board.HttpHost;
         var path = Path.Combine(_b.Dir, "간판.jpg");
-        File.WriteAllBytes(path, [0xFF, 0xD8, 0xFF, 0xE0, 0x00, 0x04, 0x4A, 0x46, 0xFF, 0xC0, 0x00, 0x11, 8, 0, 16, 0, 16, 3,
-            1, 0x22, 0, 2, 0x11, 0, 3, 0x11, 0, 0xFF, 0xDA, 0x00, 0x08, 1, 1, 0x00, 0, 0x3F, 0, 0x12, 0x34, 0xFF, 0xD9]);
+        File.WriteAllBytes(path, DibdProtocol.Dcv2.Tests.TestJpeg.Frame(0x22));
 
         Assert.True(await content.ProbeSupportedAsync(host));
         var up = await content.UploadFileAsync(host, path, "image/jpeg");

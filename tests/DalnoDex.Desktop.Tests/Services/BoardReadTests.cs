@@ -137,7 +137,7 @@ public sealed class BoardReadTests : IDisposable
         Assert.Equal("자동: ON, 센서: 73%, 밝기: 80%", await Read());
     }
 
-    // 정보문구 창: ASCII sections 0 and 2 (SendInfoTextAsciiAsync), then HEX 0x96 (SendInfoTextHexAsync) — kept as info text, never shown as a message.
+    // 정보문구 창: ASCII sections 0 and 2 (SendInfoTextAsciiAsync; section 5 is refused, not reported sent), then HEX 0x96 (SendInfoTextHexAsync) — kept as info text, never shown as a message.
     [Fact]
     public async Task InfoTextIsKeptPerSection()
     {
@@ -146,6 +146,7 @@ public sealed class BoardReadTests : IDisposable
 
         Assert.True(await vm.SendInfoTextAsciiAsync(0, "/P0000/X0010/Y0004/F0003/C1" + InfoTextCodeTable.ProtocolText(1) + "/C2" + InfoTextCodeTable.ProtocolText(3)));
         Assert.True(await vm.SendInfoTextAsciiAsync(2, "/P0002/X0010/Y0004/F0003/C7" + InfoTextCodeTable.ProtocolText(8)));
+        Assert.False(await vm.SendInfoTextAsciiAsync(5, "/P0005/X0024/Y0004/F0002/C1날짜")); // F2: the board has info sections 0..3
         Assert.Equal(new BoardState.InfoItem[] { new(1, "20/i17"), new(2, "/i18") }, _b.Board.State.InfoText[0]);
         Assert.Equal([new BoardState.InfoItem(7, "/i20")], _b.Board.State.InfoText[2]);
 

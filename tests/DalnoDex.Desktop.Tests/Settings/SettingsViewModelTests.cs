@@ -89,18 +89,6 @@ public sealed class SettingsViewModelTests : IDisposable
         }
     }
 
-    // 정보문구 ASCII send: a section the board takes is reported sent, one it refuses (F2: it has info sections 0..3) is not.
-    [Fact]
-    public async Task InfoTextSectionTheBoardRefusesIsNotReportedSent()
-    {
-        using var host = new BoardHost();
-        await host.ConnectAsync();
-        var vm = host.Get<SettingsViewModel>();
-
-        Assert.True(await vm.SendInfoTextAsciiAsync(0, "/P0000/X0024/Y0004/F0002/C1날짜"));
-        Assert.False(await vm.SendInfoTextAsciiAsync(5, "/P0005/X0024/Y0004/F0002/C1날짜"));
-    }
-
     [Theory]
     [InlineData("PD318SD", "PD318SD", false, FirmwareModelCheckDecision.Proceed)]
     [InlineData("PD318SD", null, false, FirmwareModelCheckDecision.Proceed)]          // file model unknown: no check

@@ -65,9 +65,9 @@ public sealed class Dcv2PlaylistTests : IDisposable
         Assert.Equal("전송 완료", _vm.StatusText);
         Assert.Contains(_vm.Items, i => i.Name == "logo");
 
-        // SOI, SOF0 with luma sampling 2×1 (4:2:2), EOI: the board plays 4:2:0 only, so nothing is sent.
+        // luma sampling 2×1 (4:2:2): the board plays 4:2:0 only, so nothing is sent.
         var video = Path.Combine(_host.Dir, "clip.mjpeg");
-        File.WriteAllBytes(video, [0xFF, 0xD8, 0xFF, 0xC0, 0, 17, 8, 0, 16, 0, 16, 3, 1, 0x21, 0, 2, 0x11, 0, 3, 0x11, 0, 0xFF, 0xD9]);
+        File.WriteAllBytes(video, DibdProtocol.Dcv2.Tests.TestJpeg.Frame(0x21));
         _vm.SelectedFilePath = video;
         await _vm.UploadCommand.ExecuteAsync(null);
         Assert.Contains("4:2:0", _vm.StatusText);

@@ -56,7 +56,6 @@ public sealed class HubModeTests
     {
         Assert.Equal(expected, HubModeViewModel.ClassifyHubModeRead(Reply(body, msgType), out var s, out var a));
         Assert.Equal((saved, applied), (s, a));
-        Assert.Equal(HubModeReadOutcome.NoResponseOrUnknown, HubModeViewModel.ClassifyHubModeRead(null!, out _, out _));
     }
 
     [Theory]
@@ -76,6 +75,7 @@ public sealed class HubModeTests
             HubModeViewModel.ClassifyHubModeWrite(null!, MessageService.NoResponseError + " (3초)"));
         Assert.Equal(HubModeWriteOutcome.TransportFailure, HubModeViewModel.ClassifyHubModeWrite(null!, "연결되지 않음"));
         Assert.Equal(HubModeWriteOutcome.SentUnconfirmed, HubModeViewModel.ClassifyHubModeWrite(Reply("", "M9"), null));
+        Assert.Equal(HubModeReadOutcome.NoResponseOrUnknown, HubModeViewModel.ClassifyHubModeRead(null!, out _, out _));
         Assert.True(HubModeViewModel.IsAppliedConfirmed(1, 1) && !HubModeViewModel.IsAppliedConfirmed(0, 1)
             && !HubModeViewModel.IsAppliedConfirmed(null, 0));
     }

@@ -18,19 +18,16 @@ public sealed class SimulatorSpecTests
         new(repeat, method, 0, "16", group, enter, enterDir, exit, exitDir, "20", hold,
             "16", "96", "4", "32", bg, 1, 0, colors, "0", text);
 
-    // Job: a realtime message sent from the simulator lands in the board's section as set (HEX 0x94 and ASCII).
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public async Task SentSectionIsWhatTheBoardShows(bool hex)
+    // Job: a realtime message sent from the simulator lands in the board's section as set (ASCII; the HEX 0x94 send is MessagingJobTests').
+    [Fact]
+    public async Task SentSectionIsWhatTheBoardShows()
     {
         using var host = new BoardHost();
         Assert.True((await host.ConnectAsync()).IsSuccess);
         var spec = SimulatorViewModel.SlotToDisplayMessageSpec(Slot(), 0, 1);
         var msg = host.Get<MessageService>();
 
-        if (hex) Assert.True((await msg.SendHexAsync(HexCommand.DisplayMessage, MessagePayloadBuilder.Build(spec))).IsSuccess);
-        else Assert.True((await msg.SendAsciiAsync("0", AttributeCodeBuilder.Build(spec))).IsSuccess);
+        Assert.True((await msg.SendAsciiAsync("0", AttributeCodeBuilder.Build(spec))).IsSuccess);
 
         var shown = host.Board.Snapshot().Sections[1];
         Assert.Equal(spec.Header, shown.Header);

@@ -5,10 +5,14 @@ namespace NorbeVik.Core.Tests.Protocol;
 
 public class AttributeCodeTests
 {
+    private static DisplayMessageSpec Spec(NormalizedCharColors? colors, string text = "가A/b") => new(
+        new DisplayMessageHeader(3, 1, 20, 1, CharCode.EucKr, 3, 6, 0, 2, 30, 4, 2, 1, 10, 4, 7),
+        new TextRun(text, colors, 2, 5), FontGroup.Group2);
+
     [Fact]
     public void Attributes_and_colour_codes_build_and_parse_back()
     {
-        var spec = HexFrameTests.Spec(new NormalizedCharColors("가A/b", [2, 2, 0x105, 7]));
+        var spec = Spec(new NormalizedCharColors("가A/b", [2, 2, 0x105, 7]));
         string attrs = AttributeCodeBuilder.BuildAttributes(spec);
         string body = AttributeCodeBuilder.Build(spec);
 
