@@ -643,8 +643,8 @@ public static class BoardRenderer
         DisplayMessageSpec spec,
         EffectMaskResult mask)
     {
-        var (x, y, _, _) = GetTextArea(spec, canvasW, canvasH);
-        ComposeMaskedFrame(canvas, canvasW, canvasH, sub, x, y, mask);
+        var (x, y, w, h) = GetTextArea(spec, canvasW, canvasH);
+        ComposeMaskedFrame(canvas, canvasW, canvasH, sub, x, y, w, h, mask);
     }
 
     /// <summary>마스크를 적용해 소스 버퍼를 캔버스에 합성한다.</summary>
@@ -657,9 +657,23 @@ public static class BoardRenderer
         int yStart,
         EffectMaskResult mask)
     {
+        ComposeMaskedFrame(canvas, canvasW, canvasH, src, xStart, yStart, canvasW - xStart, canvasH - yStart, mask);
+    }
+
+    private static void ComposeMaskedFrame(
+        byte[] canvas,
+        int canvasW,
+        int canvasH,
+        byte[] src,
+        int xStart,
+        int yStart,
+        int secW,
+        int secH,
+        EffectMaskResult mask)
+    {
         var sub = src;
-        int subW = canvasW - xStart;
-        int subH = canvasH - yStart;
+        int subW = Math.Min(secW, canvasW - xStart);
+        int subH = Math.Min(secH, canvasH - yStart);
         if (subW <= 0 || subH <= 0) return;
 
         var sectionRect = new Rect(xStart, yStart, subW, subH);
