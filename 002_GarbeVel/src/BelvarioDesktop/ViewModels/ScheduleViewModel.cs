@@ -341,6 +341,7 @@ public partial class ScheduleViewModel : ObservableObject
             Text = source.Text,
             FileName = source.FileName,
             FileType = source.FileType,
+            MarkerPageNumber = source.MarkerPageNumber,
             MainEnterEffect = source.MainEnterEffect,
             MainEnterDirection = source.MainEnterDirection,
             MainExitEffect = source.MainExitEffect,
