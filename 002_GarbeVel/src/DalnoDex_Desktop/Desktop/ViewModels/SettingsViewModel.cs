@@ -475,6 +475,12 @@ public partial class SettingsViewModel : ObservableObject
             return;
         }
 
+        if (!Directory.Exists(FontFilePath))
+        {
+            DialogService.Instance.ShowToast("폰트 폴더를 찾을 수 없습니다.", ToastType.Warning);
+            return;
+        }
+
         // 선택 폴더 내 폰트명 최대 2개 추출
         var fonts = Directory.EnumerateFiles(FontFilePath, "*.fnt")
             .Select(Path.GetFileNameWithoutExtension)
