@@ -19,7 +19,7 @@ public partial class ComboSelectDialog : Window
         foreach (var item in items)
             lstItems.Items.Add(item);
 
-        lstItems.SelectedIndex = Math.Clamp(selectedIndex, 0, items.Length - 1);
+        lstItems.SelectedIndex = Math.Clamp(selectedIndex, Math.Min(0, items.Length - 1), items.Length - 1);
         lstItems.ScrollIntoView(lstItems.SelectedItem);
     }
 
