@@ -553,6 +553,7 @@ public partial class ImageEditorWindow : Window
             File.WriteAllBytes(dlg.FileName, datData);
             DialogService.Instance.ShowToast("DAT 파일 저장 완료 (" + ColorDepthLabel + ")", ToastType.Success);
             ResultDatPath = dlg.FileName;
+            _isClosing = true;
             DialogResult = true;
         }
         catch (Exception ex) { DialogService.Instance.ShowAlertAsync("저장 실패", ex.Message, AlertType.Error); }
@@ -629,7 +630,6 @@ public partial class ImageEditorWindow : Window
         if (composite == null) return;
         try
         {
-            _modified = false;
             var bmp = new System.Windows.Media.Imaging.WriteableBitmap(_canvasWidth, _canvasHeight, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null);
             var pixels = new byte[_canvasWidth * _canvasHeight * 4];
             for (int i = 0; i < _canvasWidth * _canvasHeight; i++)
@@ -650,6 +650,7 @@ public partial class ImageEditorWindow : Window
             enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmp));
             using var fs = new System.IO.FileStream(path, System.IO.FileMode.Create);
             enc.Save(fs);
+            _modified = false;
             DialogService.Instance.ShowToast("이미지 저장 완료", ToastType.Success);
         }
         catch (Exception ex) { DialogService.Instance.ShowAlertAsync("저장 실패", ex.Message, AlertType.Error); }
@@ -669,6 +670,7 @@ public partial class ImageEditorWindow : Window
         {
             File.WriteAllBytes(imgPath, datData);
             ResultDatPath = imgPath;
+            _isClosing = true;
             DialogResult = true;
         }
         catch (Exception ex) { DialogService.Instance.ShowAlertAsync("DAT 변환 실패", ex.Message, AlertType.Error); }
@@ -811,6 +813,7 @@ public partial class ImageEditorWindow : Window
     {
         SaveOverlay.Visibility = Visibility.Collapsed;
         OnSaveImage(this, new RoutedEventArgs());
+        if (_modified) return;
         _isClosing = true;
         _modified = false;
         Close();
