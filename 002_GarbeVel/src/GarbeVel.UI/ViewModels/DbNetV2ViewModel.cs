@@ -480,7 +480,7 @@ public partial class DbNetV2ViewModel : ObservableObject
 
     public static byte[] ConvertStringToFixedAscii(string str, int fixedSize)
     {
-        var src = System.Text.Encoding.ASCII.GetBytes(str);
+        var src = System.Text.Encoding.GetEncoding("us-ascii", new System.Text.EncoderExceptionFallback(), new System.Text.DecoderExceptionFallback()).GetBytes(str);
         if (src.Length > fixedSize)
             throw new ArgumentException($"문자열이 {fixedSize}B를 초과합니다.");
         var buf = new byte[fixedSize];
