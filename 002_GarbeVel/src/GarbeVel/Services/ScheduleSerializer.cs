@@ -381,7 +381,7 @@ public class ScheduleFileService
             int rawLtcOut = 0, divisionKind = 0;
             if (baseOff + 280 <= raw.Length)
             {
-                divisionKind = BitConverter.ToInt32(raw, baseOff + 221);
+                divisionKind = BitConverter.ToInt16(raw, baseOff + 221);
                 rawMainEffect = raw[baseOff + 223];
                 rawMainDir = raw[baseOff + 224];
                 int v2split = raw[baseOff + 229];
