@@ -505,7 +505,7 @@ public partial class MainViewModel : ObservableObject
         switch (entry.FileType)
         {
             case 0:
-                OpenImageEditor();
+                OpenImageEditor(inPlace: true);
                 return;
             case 1:
                 SelectFileType(1);
@@ -545,7 +545,7 @@ public partial class MainViewModel : ObservableObject
         var editFormKind = entry.BFormKind;
 
         var editor = new Views.TextEditorWindow(
-            new[] { new EditorTextBlock() },
+            entry.Blocks is { Length: > 0 } existingBlocks ? existingBlocks : new[] { new EditorTextBlock() },
             bFormKind:       editFormKind,
             bFormSize:       entry.BFormSize,
             ledWidth:        modLedW,
@@ -665,7 +665,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     // ─── 이미지 에디터 열기 ───
-    public void OpenImageEditor()
+    public void OpenImageEditor(bool inPlace = false)
     {
         var idx = ScheduleVm.SelectedIndex;
         if (idx < 0 || idx >= ScheduleVm.Entries.Count)
@@ -682,7 +682,7 @@ public partial class MainViewModel : ObservableObject
         if (editorWindow.ShowDialog() == true && !string.IsNullOrEmpty(editorWindow.ResultDatPath))
         {
             var targetEntry = entry;
-            if (!string.IsNullOrEmpty(entry.FileName))
+            if (!inPlace && !string.IsNullOrEmpty(entry.FileName))
             {
                 var emptyEntry = ScheduleVm.Entries.FirstOrDefault(e => string.IsNullOrEmpty(e.FileName));
                 if (emptyEntry != null)
