@@ -335,6 +335,12 @@ public partial class SettingsViewModel : ObservableObject
             return;
         }
 
+        if (SelectedSignalIndex < 0)
+        {
+            DialogService.Instance.ShowToast("표출신호를 먼저 선택하세요", ToastType.Warning);
+            return;
+        }
+
         _autoTransferCurrentIndex = SelectedSignalIndex;
         IsAutoTransferring = true;
         AutoTransferButtonText = "중지";
