@@ -42,7 +42,7 @@ public partial class TextEditorWindow : Window
     private const int Gap = 1;
 
     private readonly EditorTextBlock[] _blocks = new EditorTextBlock[MaxBlocks];
-    private int _activeBlockIndex;
+    private int _activeBlockIndex = -1;
     private int _bFormKind;
     private int _bFormSize = 3;
     private bool _isLoading;
@@ -67,6 +67,8 @@ public partial class TextEditorWindow : Window
     // GIF 재생
     private byte[][]? _gifFrames;        // 프레임별 Rgb332 픽셀 데이터
     private int _gifFrameCount;
+    private int _gifWidth;               // 프레임 생성 시 캔버스 크기
+    private int _gifHeight;
 
     // 출력 파라미터
     public int ResultHMultiplier { get; private set; } = 1;
@@ -591,7 +593,7 @@ public partial class TextEditorWindow : Window
     {
         _splitActive = true;
         _bFormKind = 2; // 기본: 오른쪽 분할
-        _bFormSize = CanvasWidth / 16 / 2; // 반반
+        _bFormSize = LedWidth / 16 / 2; // 반반
         ShowSplitUI(true);
         Width = Math.Max(Width, ActualWidth + 300);
         RecalcBlockLayout();
@@ -989,6 +991,8 @@ public partial class TextEditorWindow : Window
 
         _gifFrames = outputFrames.ToArray();
         _gifFrameCount = _gifFrames.Length;
+        _gifWidth = W;
+        _gifHeight = H;
     }
 
     private void StartGifAnimation()
@@ -1027,7 +1031,7 @@ public partial class TextEditorWindow : Window
     private void RenderGifFrame()
     {
         if (_gifFrames == null || _gifCurrentFrame >= _gifFrameCount) return;
-        LedRenderer.RenderRgb332(PreviewCanvas, CanvasWidth, CanvasHeight, _gifFrames[_gifCurrentFrame]);
+        LedRenderer.RenderRgb332(PreviewCanvas, _gifWidth, _gifHeight, _gifFrames[_gifCurrentFrame]);
         DrawSelectionOverlay();
     }
 
@@ -1040,7 +1044,7 @@ public partial class TextEditorWindow : Window
         string aniPath = Path.ChangeExtension(path, ".ani");
         try
         {
-            byte[] aniData = AniFileBuilder.Build(CanvasWidth, CanvasHeight, _gifFps, _gifFrames);
+            byte[] aniData = AniFileBuilder.Build(_gifWidth, _gifHeight, _gifFps, _gifFrames);
             File.WriteAllBytes(aniPath, aniData);
             SaveBlocksSidecar(aniPath);
             _currentDatPath = aniPath; _modified = false; UpdateTitle();
@@ -1571,6 +1575,7 @@ public partial class TextEditorWindow : Window
         };
         if (dlg.ShowDialog(this) != true) return;
 
+        ClearGif();
         _activeBlockIndex = -1;
 
         // 1순위: .blocks.json 사이드카 (이 프로그램이 저장한 파일 — 가장 정확)
@@ -1741,6 +1746,7 @@ public partial class TextEditorWindow : Window
         }
         _currentDatPath = "";
         _modified = false;
+        ClearGif();
         RecalcBlockLayout();
         UpdateTitle();
     }
@@ -1778,6 +1784,9 @@ public partial class TextEditorWindow : Window
                 DialogService.Instance.ShowToast("애니메이션(ANI)은 256색으로 저장됩니다.", ToastType.Info);
             return DoSaveAni(path);
         }
+
+        if (Path.GetExtension(path).Equals(".ani", StringComparison.OrdinalIgnoreCase))
+            path = Path.ChangeExtension(path, ".dat");
 
         var blockReason = GetColorDepthBlockReason(_colorDepthIndex, IsGifMode, _bFormKind, _hMultiplier, _vMultiplier);
         if (blockReason != null)
