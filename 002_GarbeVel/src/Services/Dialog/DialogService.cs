@@ -493,6 +493,7 @@ namespace DalnoDex.Desktop.Services
                 var host = CurrentHost;
                 if (host is null) return;
                 hostUsed = host;
+                if (_isDialogOpen) _tcs?.TrySetResult(ConfirmResult.Cancel);
 
                 host.TitleBlock.Text = title;
                 host.MessageBlock.Text = "";
