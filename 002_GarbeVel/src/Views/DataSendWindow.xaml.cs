@@ -37,6 +37,7 @@ public partial class DataSendWindow : Window
     private readonly TextBox[] _delayBoxes = new TextBox[8];
     private readonly ToggleButton[] _sendButtons = new ToggleButton[8];
     private readonly bool[] _txActive = new bool[8];
+    private readonly int[] _txGen = new int[8];
     private readonly ObservableCollection<string>[] _sendHistory =
         Enumerable.Range(0, 8).Select(_ => new ObservableCollection<string>()).ToArray();
 
@@ -267,6 +268,7 @@ public partial class DataSendWindow : Window
             : text;
 
         _txActive[idx] = true;
+        int gen = ++_txGen[idx];
         btn.Content = "중지";
 
         Task.Run(() =>
@@ -275,7 +277,7 @@ public partial class DataSendWindow : Window
             {
                 for (int i = 0; i < repeat; i++)
                 {
-                    if (!_txActive[idx]) break;
+                    if (!_txActive[idx] || System.Threading.Volatile.Read(ref _txGen[idx]) != gen) break;
                     int sent = WriteDataCallback?.Invoke(data) ?? 0;
                     if (sent > 0)
                     {
@@ -292,9 +294,10 @@ public partial class DataSendWindow : Window
             }
             finally
             {
-                _txActive[idx] = false;
                 Dispatcher.Invoke(() =>
                 {
+                    if (_txGen[idx] != gen) return;
+                    _txActive[idx] = false;
                     btn.IsChecked = false;
                     btn.Content = "전송";
                 });
