@@ -83,19 +83,27 @@ public partial class SerialMonitorWindow
                 });
 
                 var buf = new byte[4096];
-                while (!ct.IsCancellationRequested)
+                try
                 {
-                    int n = await stream.ReadAsync(buf, ct);
-                    if (n == 0) break;
-                    var data = new byte[n];
-                    Array.Copy(buf, data, n);
-                    OnDataReceived(data);
+                    while (!ct.IsCancellationRequested)
+                    {
+                        int n = await stream.ReadAsync(buf, ct);
+                        if (n == 0) break;
+                        var data = new byte[n];
+                        Array.Copy(buf, data, n);
+                        OnDataReceived(data);
+                    }
+                }
+                catch (Exception readEx) when (readEx is not OperationCanceledException)
+                {
+                    Dispatcher.Invoke(() => AppendText($"오류: {readEx.Message}"));
                 }
 
                 Dispatcher.Invoke(() =>
                 {
                     AppendText($"--- Client disconnected: {ep} ---");
                 });
+                client.Dispose();
                 _tcpServerStream = null;
                 _tcpServerClient = null;
             }
@@ -142,7 +150,7 @@ public partial class SerialMonitorWindow
     internal static string? ConvertHexToAscii(string hexText)
     {
         if (string.IsNullOrEmpty(hexText)) return null;
-        var clean = hexText.Replace(" ", "").Replace("\n", "");
+        var clean = hexText.Replace(" ", "").Replace("\r", "").Replace("\n", "");
         if (clean.Length % 2 != 0) clean += "0";
         var bytes = Convert.FromHexString(clean);
         return EucKr.GetString(bytes);
