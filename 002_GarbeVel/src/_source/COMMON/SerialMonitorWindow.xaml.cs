@@ -289,7 +289,7 @@ public partial class SerialMonitorWindow : Window
         {
             if (isHex)
             {
-                var clean = text.Replace(" ", "").Replace("\n", "");
+                var clean = text.Replace(" ", "").Replace("\r", "").Replace("\n", "");
                 if (clean.Length % 2 != 0) clean += "0";
                 return Convert.FromHexString(clean);
             }
