@@ -211,7 +211,7 @@ public partial class DataSendWindow : Window
             }
             else
             {
-                string hex = text.Replace(" ", "").Replace("\n", "");
+                string hex = text.Replace(" ", "").Replace("\r", "").Replace("\n", "");
                 if (hex.Length % 2 != 0) hex += "0";
                 byte[] raw = Convert.FromHexString(hex);
                 input.Text = EucKr.GetString(raw);
