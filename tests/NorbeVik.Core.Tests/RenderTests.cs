@@ -66,6 +66,12 @@ public class RenderTests
         Assert.Equal((Red, Green), (Px(entering, W, W - 8, 4), Px(entering, W, 32, 16)));
         var leaving = BoardRenderer.RenderExitFrame(sections, Group0Only, W, h, 1).Rgb332; // section 1 8 px to the left
         Assert.Equal((Red, Green, Black), (Px(leaving, W, 0, 0), Px(leaving, W, 24, 16), Px(leaving, W, 38, 16)));
+
+        var stacked = ImmutableDictionary<byte, DisplayMessageSpec>.Empty                   // section 1 above section 0
+            .Add(0, Rows(Spec("A", fg: 2, x0: 8, effectIn: 12), 4, 0))                     // green from (32, 16); wiped in
+            .Add(1, Rows(Spec("A", section: 1), 0, 4));                                    // red, rows 0..15; still
+        var wiped = BoardRenderer.RenderFrame(stacked, Group0Only, W, h, 8).Rgb332;        // section 1 keeps to its rows
+        Assert.Equal((Red, Green), (Px(wiped, W, 0, 0), Px(wiped, W, 32, 16)));
     }
 
     // A move-left text in a 16-px section (rows 0..15) scrolls the same on a 16-px board as on a taller one.
