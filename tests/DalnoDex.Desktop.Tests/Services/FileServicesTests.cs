@@ -60,6 +60,26 @@ public sealed class FileServicesTests : IDisposable
         Assert.Contains("너무 짧", error.Message);
     }
 
+    // TG v2.1.9.5 files: 288 bytes an entry, the division kind in bytes 221..222, the main effect and direction after it.
+    [Fact]
+    public void LegacyScheduleEntriesKeepTheirDivisionKindApartFromTheEffect()
+    {
+        var raw = new byte[2 * 288];
+        for (int i = 0; i < 2; i++)
+        {
+            raw[i * 288 + 12] = 1;
+            "a.dat"u8.CopyTo(raw.AsSpan(i * 288 + 15));
+            (raw[i * 288 + 223], raw[i * 288 + 224]) = (1, 2);
+        }
+        raw[221] = 1;                                                      // only the first entry is divided
+        var path = Path.Combine(_dir, "legacy.pla");
+        File.WriteAllBytes(path, raw);
+
+        var loaded = _sp.GetRequiredService<ScheduleFileService>().Load(path);
+
+        Assert.Equal([1, 0], loaded.Take(2).Select(e => e.DivisionKind));
+    }
+
     [Theory]
     [InlineData(0, 3)]    // RGB332, one byte a pixel
     [InlineData(1, 16)]   // RGB565, two bytes a pixel; loaded back as RGB332
