@@ -55,13 +55,14 @@ public sealed class ScheduleEntryTests : IDisposable
         _vm.SelectedIndex = 0;
         _vm.Entries[0].Blocks = [new EditorTextBlock { Text = "A", ColorIndex = 3 }];
         _vm.Entries[0].Speed = 9;
+        _vm.Entries[0].MarkerPageNumber = 3;
 
         _vm.DuplicateEntryCommand.Execute(null);
 
         Assert.Equal(("AABC", 1), (Order, _vm.SelectedIndex));
         Assert.True(Numbered);
         var (src, copy) = (_vm.Entries[0], _vm.Entries[1]);
-        Assert.Equal((9, 3), (copy.Speed, copy.Blocks[0].ColorIndex));
+        Assert.Equal((9, 3, 3), (copy.Speed, copy.Blocks[0].ColorIndex, copy.MarkerPageNumber));
         copy.Blocks[0].Text = "changed";
         Assert.Equal("A", src.Blocks[0].Text);                // blocks are cloned, not shared
     }
