@@ -340,7 +340,7 @@ public partial class MainWindow : Window
         _dcv2Window.Show();
     }
 
-    // #19: Live Output 창 토글 — 입력탭에서 메인화면 출력을 실시간 확인
+    // Live Output 창 토글 — 입력탭에서 메인화면 출력을 실시간 확인
     private void OnLiveOutputToggle(object sender, RoutedEventArgs e)
     {
         if (_liveOutputWindow is { IsVisible: true })

@@ -8,7 +8,7 @@ namespace DalnoDex.Desktop.Tests;
 
 public class LogServiceTests
 {
-    // Job 5: log lines reach LogService.Logs with their levels (one instance from the container).
+    // Log lines reach LogService.Logs with their levels (one instance from the container).
     [Fact]
     public void LinesReachLogsWithTheirLevels()
     {

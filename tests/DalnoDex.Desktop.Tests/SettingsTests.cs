@@ -14,7 +14,7 @@ public sealed class SettingsTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
-    // Job 4: a value set through SettingService is there after a new repository loads the file.
+    // A value set through SettingService is there after a new repository loads the file.
     [Fact]
     public void SettingsSetThroughTheServicePersistToTheFile()
     {

@@ -101,7 +101,7 @@ public partial class MainViewModel : ObservableObject
         _settingService.SetProperty("themeId", ThemeManager.Serialize(id));
     }
 
-    // ─── 상단 메뉴/툴바 명령 (⑤) ───
+    // ─── 상단 메뉴/툴바 명령 ───
     [RelayCommand]
     private void NewFile() => ScheduleVm.NewFileCommand.Execute(null);
     [RelayCommand]
@@ -193,7 +193,7 @@ public partial class MainViewModel : ObservableObject
         SettingsVm.RefreshColorModeGate();
     }
 
-    // ─── 스케줄: 파일 종류 선택 (④) ───
+    // ─── 스케줄: 파일 종류 선택 ───
     public void SelectFileType(int fileType)
     {
         var idx = ScheduleVm.SelectedIndex;
@@ -345,7 +345,7 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    // ─── 텍스트 편집기 열기 (①) ───
+    // ─── 텍스트 편집기 열기 ───
     public void OpenNewTextEditor()
     {
         var idx = ScheduleVm.SelectedIndex;
@@ -414,7 +414,7 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    // ─── 우클릭 컨텍스트 메뉴 개별 다이얼로그 (⑰) ───
+    // ─── 우클릭 컨텍스트 메뉴 개별 다이얼로그 ───
     [RelayCommand]
     public void EditMainEnterEffect()
     {
@@ -495,7 +495,7 @@ public partial class MainViewModel : ObservableObject
         if (dlg.ShowDialog() == true) { entry.BgImageNo = dlg.SelectedIndex; ScheduleVm.Modified = true; }
     }
 
-    // ─── 스케줄: 현재 항목 수정 (⑳ 수정) ───
+    // ─── 스케줄: 현재 항목 수정 ───
     public void ModifyEntry()
     {
         var idx = ScheduleVm.SelectedIndex;
@@ -608,7 +608,7 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    // ─── 수동: 선택 항목 전송 (④) ───
+    // ─── 수동: 선택 항목 전송 ───
     [RelayCommand]
     private async Task SendSelectedAsync()
     {
@@ -736,7 +736,7 @@ public partial class MainViewModel : ObservableObject
         catch { return null; }
     }
 
-    // ─── 수동: LED ON/OFF (⑭) ───
+    // ─── 수동: LED ON/OFF ───
     [RelayCommand]
     private async Task LedOnAsync() => await _messageService.SendCommandWithFallbackAsync(_connectionService, "P3", "21", "1", null, default, "LED ON");
 

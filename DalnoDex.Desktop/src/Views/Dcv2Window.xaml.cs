@@ -20,7 +20,7 @@ public partial class Dcv2Window : Window
         DataContext = vm;
         InitializeComponent();
 
-        // [v2.6 Phase 3] 윈도우 내 전용 ModalHost 등록 — MessageBox 를 대체하는
+        // 윈도우 내 전용 ModalHost 등록 — MessageBox 를 대체하는
         // 오버레이 기반 대화상자가 이 창 안에서만 뜨도록.
         DialogService.Instance.RegisterHost(this);
 
@@ -36,7 +36,7 @@ public partial class Dcv2Window : Window
     {
         base.OnSourceInitialized(e);
 
-        // [v2.3] 폴리곤 창 크기 = 메인 창의 2/3 로 동적 세팅.
+        // 폴리곤 창 크기 = 메인 창의 2/3 로 동적 세팅.
         //   부모 창이 있고 크기가 잡혀 있을 때만 적용하며, MinWidth/MinHeight 아래로는 줄이지 않는다.
         if (Owner is { ActualWidth: > 0, ActualHeight: > 0 } parent)
         {
@@ -64,7 +64,7 @@ public partial class Dcv2Window : Window
         }
     }
 
-    // [v2.3] 아이템 더블클릭 = 재생
+    // 아이템 더블클릭 = 재생
     private void OnItemsDoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (e.ChangedButton != MouseButton.Left)
@@ -80,7 +80,7 @@ public partial class Dcv2Window : Window
         _vm.PlayCommand.Execute(null);
     }
 
-    // [v2.3 F5 / #6] 재생목록 내 LED표출시간 편집 — 포커스 시 자동 항목 선택.
+    // 재생목록 내 LED표출시간 편집 — 포커스 시 자동 항목 선택.
     private void OnPlaylistDurationGotFocus(object sender, RoutedEventArgs e)
     {
         // sender(TextBox) 에서 ListBoxItem 조상을 찾아 IsSelected = true.

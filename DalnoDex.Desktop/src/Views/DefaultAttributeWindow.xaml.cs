@@ -16,7 +16,7 @@ public partial class DefaultAttributeWindow : Window
         TxtPacket.Text = defaultPacket;
     }
 
-    // [v2.5 BLE 종합] 기본값 설정(32) 은 J1 컨텍스트를 보장하는 폴백 전송을 쓴다.
+    // 기본값 설정(32) 은 J1 컨텍스트를 보장하는 폴백 전송을 쓴다.
     private async void OnSend(object sender, RoutedEventArgs e)
     {
         var packet = TxtPacket.Text.Trim();

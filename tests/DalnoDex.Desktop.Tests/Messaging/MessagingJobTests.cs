@@ -18,7 +18,7 @@ public sealed class MessagingJobTests : IDisposable
 
     public void Dispose() => _link.Dispose();
 
-    // Job 1: connect over TCP and run the echo test (MainViewModel.ConnectAsync's path).
+    // Connect over TCP and run the echo test (MainViewModel.ConnectAsync's path).
     [Fact]
     public async Task ConnectAndEchoTestComesBackEqual()
     {
@@ -32,7 +32,7 @@ public sealed class MessagingJobTests : IDisposable
         Assert.Equal("TCP 127.0.0.1:" + _link.Board.TcpPort, MessageService.GetPortInfo(_link.Get<SettingService>().Current));
     }
 
-    // Job 1 over MQTT: the stand-in answers on its MAC's topics through a broker on 127.0.0.1 (MQTTnet.Server here,
+    // Over MQTT: the stand-in answers on its MAC's topics through a broker on 127.0.0.1 (MQTTnet.Server here,
     // Debian's mosquitto for a user), and reads come from the same board state as over TCP.
     [Fact]
     public async Task ConnectAndEchoOverMqtt()
@@ -72,7 +72,7 @@ public sealed class MessagingJobTests : IDisposable
         Assert.Equal(FactoryResetOutcome.SendFailed, MessageService.ClassifyFromSendFailure(resp.Error));
     }
 
-    // Job 2: a display message for section 1 is held by the board.
+    // A display message for section 1 is held by the board.
     [Fact]
     public async Task DisplayMessageReachesTheBoardSection()
     {
@@ -86,7 +86,7 @@ public sealed class MessagingJobTests : IDisposable
         Assert.Equal("안녕 LED", _link.Board.Snapshot().Sections[1].Run.Text);
     }
 
-    // Job 3: display speed goes out as the category command J2 the board's firmware has, and the board keeps it.
+    // Display speed goes out as the category command J2 the board's firmware has, and the board keeps it.
     [Fact]
     public async Task CategoryCommandOfTheBoardsFirmwareIsKept()
     {

@@ -22,7 +22,7 @@ public sealed class PreviewTests : IDisposable
 
     private static int Count(byte[] px, byte v) => px.Count(p => p == v);
 
-    // Job 1: the schedule page preview draws the page's text in its section area, in its colour.
+    // The schedule page preview draws the page's text in its section area, in its colour.
     [Fact]
     public void PageEntryRendersTextInItsAreaAndColour()
     {
@@ -43,7 +43,7 @@ public sealed class PreviewTests : IDisposable
         Assert.Equal(W * H - 14 * 16, Count(px, 0x55));                  // the black section background is see-through
     }
 
-    // Job 2: two sections on one board — the moving one changes frame to frame, the static one holds.
+    // Two sections on one board — the moving one changes frame to frame, the static one holds.
     [Fact]
     public void SimulatorPreviewScrollsOneSectionAndHoldsTheOther()
     {
@@ -111,7 +111,7 @@ public sealed class PreviewTests : IDisposable
 
     private static byte[] Dat(byte[] px) => [.. LegacyDatHeader.Build(W, H, 3, 1, TextImageColorFormat.Rgb332), .. px];
 
-    // Job: a new install draws with the default fonts that ship beside the exe (Font/, copied by the csproj).
+    // A new install draws with the default fonts that ship beside the exe (Font/, copied by the csproj).
     [Fact]
     public void ShippedDefaultFontsLoadAtStartAndDrawAsciiAndHangul()
     {
@@ -124,7 +124,7 @@ public sealed class PreviewTests : IDisposable
             Enumerable.Range(0, 16 * 24).Any(i => i % 24 >= 8 && px[i] == Red)));
     }
 
-    // Job 3: the Live Output window shows the init pattern, then what a schedule send put on the board.
+    // The Live Output window shows the init pattern, then what a schedule send put on the board.
     [Fact]
     public void LiveOutputPlaysInitPatternThenTheMirroredSchedule()
     {

@@ -3,7 +3,7 @@ using DibdProtocol.Dcv2;
 
 namespace DalnoDex.Desktop.Tests.Services;
 
-/// <summary>Job 4 (raw block data) and job 8 (DCV2 content through Dcv2ContentService with the registered client).</summary>
+/// <summary>Raw block data, and DCV2 content through Dcv2ContentService with the registered client.</summary>
 public sealed class BlockAndContentTests : IDisposable
 {
     private readonly BoardHost _b = new(responseLatencyMs: 1500);

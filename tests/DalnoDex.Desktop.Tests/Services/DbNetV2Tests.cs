@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace DalnoDex.Desktop.Tests.Services;
 
 /// <summary>
-/// Job 7: dbNet V2 read / write of one field to a unicast address, against the stand-in module (stubs/DbNetModule) on
+/// dbNet V2 read / write of one field to a unicast address, against the stand-in module (stubs/DbNetModule) on
 /// 127.0.0.1:5108 (the port the service sends to). The discover is in DbNetNetworkTests.
 /// </summary>
 [Collection(DbNetNetworkTests.DbNetModuleUse)]

@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace DalnoDex.Desktop.Tests.Services;
 
-/// <summary>Jobs 1 and 2: schedule files (.pla/.bgp) and DAT images, through the services the container gives.</summary>
+/// <summary>Schedule files (.pla/.bgp) and DAT images, through the services the container gives.</summary>
 public sealed class FileServicesTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("dalnodex-files-").FullName;

@@ -2,7 +2,7 @@ using DalnoDex.Desktop.Services;
 
 namespace DalnoDex.Desktop.Tests.Services;
 
-/// <summary>Jobs 5 and 6: firmware upload over XMODEM, firmware info and licence, against the stand-in over TCP.</summary>
+/// <summary>Firmware upload over XMODEM, firmware info and licence, against the stand-in over TCP.</summary>
 public sealed class FirmwareTests : IDisposable
 {
     private readonly BoardHost _b = new(responseLatencyMs: 1500);
@@ -21,7 +21,7 @@ public sealed class FirmwareTests : IDisposable
         return path;
     }
 
-    // Job 5: the board holds the same bytes, progress reaches 100 %, and then, over the link the user had connected
+    // The board holds the same bytes, progress reaches 100 %, and then, over the link the user had connected
     // (the session disconnects it when it ends), reports the file's version: the confirm step that
     // SettingsViewModel.StartFirmwareUploadAsync makes right after the upload.
     [Fact]
@@ -74,7 +74,7 @@ public sealed class FirmwareTests : IDisposable
         Assert.Equal(image, _b.Board.Link.Xmodem.WwwImage);
     }
 
-    // Job 6: the info line fills the connection cache; the stand-in's unlicensed answer shows as unlicensed.
+    // The info line fills the connection cache; the stand-in's unlicensed answer shows as unlicensed.
     [Theory]
     [InlineData(true, "0 DB520 V4.1.5 16C")]
     [InlineData(false, "DB520 V4.1.5 16C")]

@@ -4,7 +4,7 @@ using ImageMagick;
 
 namespace DalnoDex.Desktop.Tests.Services;
 
-/// <summary>Job 9: a GIF's frames into an ANI file (GifConvertService → AniFileBuilder); the GIF is made with Magick.NET.</summary>
+/// <summary>A GIF's frames into an ANI file (GifConvertService → AniFileBuilder); the GIF is made with Magick.NET.</summary>
 public sealed class GifTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("dalnodex-gif-").FullName;

@@ -5,7 +5,7 @@ using DibdProtocol.Protocol;
 namespace DalnoDex.Desktop.Tests.Services;
 
 /// <summary>
-/// Job 3: the whole schedule to the board through a transfer session (ScheduleTransferService.SendAllAsync).
+/// The whole schedule to the board through a transfer session (ScheduleTransferService.SendAllAsync).
 /// Compiled once ScheduleTransferService leaves group 2 (see the test project file).
 /// </summary>
 public sealed class ScheduleTransferTests : IDisposable

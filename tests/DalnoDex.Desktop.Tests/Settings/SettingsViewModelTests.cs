@@ -20,7 +20,7 @@ public sealed class SettingsViewModelTests : IDisposable
     private ServiceProvider Build() => AppServices.Build(s =>
         s.AddSingleton<IConfigRepository>(new JsonConfigRepository(Path.Combine(_dir, JsonConfigRepository.FileName))));
 
-    // Job: the settings tab's view model comes up from the container with its font part, and a favourite
+    // The settings tab's view model comes up from the container with its font part, and a favourite
     // toggled there is marked in the list, saved, and shown as registered by the next start.
     [Fact]
     public void FavouriteIsMarkedSavedAndRestored()

@@ -9,7 +9,7 @@ public sealed class HubModeTests
     private static AsciiCategoryResult Reply(string body, string msgType = "H8", bool network = true) =>
         new(new AsciiParsedResponse(msgType, body, ""), network);
 
-    // Job: 「읽기」, then the mode the apply writes (the view model's own H8 write and classification; its confirm step ends in a
+    // 「읽기」, then the mode the apply writes (the view model's own H8 write and classification; its confirm step ends in a
     // WPF toast), then 「읽기」 again: the board reports what was saved and now runs.
     [Fact]
     public async Task ReadApplyAndReadBack()

@@ -18,7 +18,7 @@ public sealed class SimulatorSpecTests
         new(repeat, method, 0, "16", group, enter, enterDir, exit, exitDir, "20", hold,
             "16", "96", "4", "32", bg, 1, 0, colors, "0", text);
 
-    // Job: a realtime message sent from the simulator lands in the board's section as set (ASCII; the HEX 0x94 send is MessagingJobTests').
+    // A realtime message sent from the simulator lands in the board's section as set (ASCII; the HEX 0x94 send is MessagingJobTests').
     [Fact]
     public async Task SentSectionIsWhatTheBoardShows()
     {

@@ -4,7 +4,7 @@ using NorbeVik.Core.Rendering;
 
 namespace DalnoDex.Desktop.Services.Preview;
 
-/// <summary>블록 단위 마키 재생기 (V4-6, Phase 8-1).
+/// <summary>블록 단위 마키 재생기.
 /// <para>블록마다 스크롤 → 홀드 페이즈를 반복하며, 현재 프레임의 dstX 를 계산해 텍스트 영역을 렌더링한다.
 /// TickInternal(int) 은 경과 시간을 직접 주입할 수 있도록 internal 로 둔다.</para>
 /// </summary>
@@ -239,7 +239,7 @@ public sealed class BlockMarqueePlayer : IPreviewSectionPlayer
         return new PreviewSectionFrame(outcome.Rgb332, outcome.Width, outcome.Height, ax, ay, RenderError.None, null);
     }
 
-    /// <summary>V4-F2(I12): 진단 HUD 용 틱 카운터 스냅샷.</summary>
+    /// <summary>진단 HUD 용 틱 카운터 스냅샷.</summary>
     public PreviewSectionDiagnostics GetDiagnostics()
         => new(_phase.ToString(), _phaseFrame, _anchorIdx, _blockCount, _scrollFrames, null, null, _holdFrames, _msPerPx);
 
