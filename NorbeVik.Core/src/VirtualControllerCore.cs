@@ -28,8 +28,7 @@ public sealed class VirtualControllerCore
             return ApplyResult.MalformedFrame("DleFramer.TryDeframe failed");
         }
 
-        var parsed = new DibdProtocol.Protocol.HexParsedResponse(addr, (HexCommand)cmd, data);
-        return ApplyHexParsed(parsed);
+        return ApplyHexParsed(new DibdProtocol.Protocol.HexParsedResponse(addr, (HexCommand)cmd, data));
     }
 
     /// <summary>Applies an already-split response (<c>FE LL CMD … CHK LL</c>); used by <see cref="Diff.ReplayEngine"/>.</summary>

@@ -671,7 +671,6 @@ public static class BoardRenderer
         int secH,
         EffectMaskResult mask)
     {
-        var sub = src;
         int subW = Math.Min(secW, canvasW - xStart);
         int subH = Math.Min(secH, canvasH - yStart);
         if (subW <= 0 || subH <= 0) return;
@@ -680,21 +679,17 @@ public static class BoardRenderer
 
         if (mask.Reveal1 is not null)
         {
-            var r1 = mask.Reveal1.Value;
-            var r1Clipped = IntersectRect(r1, sectionRect);
+            var r1Clipped = IntersectRect(mask.Reveal1.Value, sectionRect);
             if (r1Clipped is not null)
             {
-                var rr = r1Clipped.Value;
-                BlitRect(canvas, canvasW, canvasH, sub, rr);
+                BlitRect(canvas, canvasW, canvasH, src, r1Clipped.Value);
             }
             if (mask.Reveal2 is not null)
             {
-                var r2 = mask.Reveal2.Value;
-                var r2Clipped = IntersectRect(r2, sectionRect);
+                var r2Clipped = IntersectRect(mask.Reveal2.Value, sectionRect);
                 if (r2Clipped is not null)
                 {
-                    var rr2 = r2Clipped.Value;
-                    BlitRect(canvas, canvasW, canvasH, sub, rr2);
+                    BlitRect(canvas, canvasW, canvasH, src, r2Clipped.Value);
                 }
             }
             return;
@@ -702,25 +697,24 @@ public static class BoardRenderer
 
         if (mask.Stripe is not null)
         {
-            var s = mask.Stripe.Value;
-            BlitStripeInSection(canvas, canvasW, canvasH, sub, s, sectionRect);
+            BlitStripeInSection(canvas, canvasW, canvasH, src, mask.Stripe.Value, sectionRect);
             return;
         }
 
         if (mask.Scale < 1f)
         {
-            ScaleNearestInSection(canvas, canvasW, canvasH, sub, mask.Scale, mask.ScaleAnchor, sectionRect);
+            ScaleNearestInSection(canvas, canvasW, canvasH, src, mask.Scale, mask.ScaleAnchor, sectionRect);
             return;
         }
 
         if (mask.Transform is { } transform)
         {
-            TryApplyTransform(canvas, canvasW, canvasH, sub, transform, sectionRect);
+            TryApplyTransform(canvas, canvasW, canvasH, src, transform, sectionRect);
             return;
         }
 
         BlitSigned(
-            canvas, canvasW, canvasH, sub,
+            canvas, canvasW, canvasH, src,
             xStart, yStart, subW, subH,
             xStart + mask.Dx, yStart + mask.Dy);
 
@@ -759,8 +753,7 @@ public static class BoardRenderer
         {
             fg = flashFg;
         }
-        var newRun = oldRun with { DefaultBg = bg, DefaultFg = fg };
-        return spec with { Run = newRun };
+        return spec with { Run = oldRun with { DefaultBg = bg, DefaultFg = fg } };
     }
 
     private static void BlitRect(byte[] canvas, int canvasW, int canvasH, byte[] src, Rect r)
@@ -916,20 +909,20 @@ public static class BoardRenderer
             for (int x = colStart; x < colEnd; x++)
             {
                 byte px = sub[rowBase + x];
-                int bx = (px >> 0) & 0b111;
+                int rx = (px >> 0) & 0b111;
                 int gx = (px >> 3) & 0b111;
-                int rx = (px >> 6) & 0b11;
+                int bx = (px >> 6) & 0b11;
 
                 // 3->8, 3->8, 2->8 팽창
-                int r8 = (rx << 6) | (rx << 4) | (rx << 2) | rx;
+                int r8 = (rx << 5) | (rx << 2) | (rx >> 1);
                 int g8 = (gx << 5) | (gx << 2) | (gx >> 1);
-                int b8 = (bx << 5) | (bx << 2) | (bx >> 1);
+                int b8 = (bx << 6) | (bx << 4) | (bx << 2) | bx;
 
                 // 단계 배율로 스케일 (0..10)
                 byte r = (byte)((r8 * clamped) / 10);
                 byte g = (byte)((g8 * clamped) / 10);
-                byte bv = (byte)((b8 * clamped) / 10);
-                canvas[rowBase + x] = RgbConverter.PackRgb332(bv, g, r);
+                byte b = (byte)((b8 * clamped) / 10);
+                canvas[rowBase + x] = RgbConverter.PackRgb332(r, g, b);
             }
         }
     }

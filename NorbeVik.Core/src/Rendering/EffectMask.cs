@@ -209,17 +209,17 @@ public static class EffectMask
         if (W <= 1) return EffectMaskResult.Static;
         var maxOffset = frame * W / 12;
 
-        var rowOffsets = new float[W];
+        var columnRemap = new float[W];
         var divisor = W - 1.0f;
         for (int i = 0; i < W; i++)
         {
             var t = i / divisor;
-            rowOffsets[i] = 0.5f * (1f - MathF.Cos(t * MathF.PI));
+            columnRemap[i] = 0.5f * (1f - MathF.Cos(t * MathF.PI));
         }
 
         return EffectMaskResult.Static with
         {
-            Transform = new Skew3DTransform(maxOffset, rowOffsets),
+            Transform = new Skew3DTransform(maxOffset, columnRemap),
         };
     }
 

@@ -13,7 +13,7 @@ using DibdProtocol.Image;
 /// group*64, *128, +32, +96, +64.</para>
 ///
 /// <para>This holder makes the HTML preview match the device byte-for-byte:
-/// HTML used the exported HEX as-is (Bug C), while the device un-XORs the
+/// HTML used the exported HEX as-is, while the device un-XORs the
 /// stored payload and reads each region with its native stride.</para>
 /// </summary>
 public sealed record FontGroupRenderers

@@ -119,12 +119,12 @@ public static class TextPageSplitter
 
         foreach (var ch in text)
         {
-            int engular = ch >= 0xAC00 && ch <= 0xD7A3 ? korW : engW;
+            int charW = ch >= 0xAC00 && ch <= 0xD7A3 ? korW : engW;
             int charH = ch >= 0xAC00 && ch <= 0xD7A3 ? korH : korSavedH;
-            if (engular <= 0) engular = engW > 0 ? engW : 8;
+            if (charW <= 0) charW = engW > 0 ? engW : 8;
             if (charH <= 0) charH = lineH;
 
-            if (currentWidth + engular > canvasW)
+            if (currentWidth + charW > canvasW)
             {
                 currentWidth = 0;
                 currentY += lineH;
@@ -139,7 +139,7 @@ public static class TextPageSplitter
             }
 
             current.Append(ch);
-            currentWidth += engular;
+            currentWidth += charW;
         }
 
         if (current.Length > 0 || pages.Count == 0)
