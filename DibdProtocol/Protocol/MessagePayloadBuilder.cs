@@ -41,7 +41,7 @@ public static class MessagePayloadBuilder
         payload[13] = h.EndX;
         payload[14] = h.EndY;
         payload[15] = h.BackgroundImage;
-        payload[16] = (byte)((run.DefaultFg & 0x0F) | (run.DefaultBg << 4));
+        payload[HeaderLength] = (byte)((run.DefaultFg & 0x0F) | (run.DefaultBg << 4));
         text.CopyTo(payload, TextOffset);
         return payload;
     }

@@ -14,9 +14,9 @@ public static partial class PacketParser
         string s = EncodingConverter.EucKr.GetString(response);
         int start = s.IndexOf(PacketBuilder.AsciiStart, StringComparison.Ordinal);
         if (start < 0) return null;
-        int end = s.IndexOf(PacketBuilder.AsciiEnd, start + 2, StringComparison.Ordinal);
+        int end = s.IndexOf(PacketBuilder.AsciiEnd, start + PacketBuilder.AsciiStart.Length, StringComparison.Ordinal);
         if (end < 0) return null;
-        string inner = s[(start + 2)..end];
+        string inner = s[(start + PacketBuilder.AsciiStart.Length)..end];
         if (inner.Length < 4 || !char.IsAsciiDigit(inner[0]) || !char.IsAsciiDigit(inner[1])) return null;
         string body = inner[4..];
         return new AsciiParsedResponse(inner[2..4], body.Length > 0 ? body[..1] : string.Empty, body.Length > 1 ? body[1..] : string.Empty);

@@ -37,8 +37,8 @@ public static partial class PacketParser
             return Fail(ParseError.BadText, out error);
         }
 
-        byte fg = (byte)(data[16] & 0x0F);
-        byte bg = (byte)(data[16] >> 4);
+        byte fg = (byte)(data[MessagePayloadBuilder.HeaderLength] & 0x0F);
+        byte bg = (byte)(data[MessagePayloadBuilder.HeaderLength] >> 4);
         if (!TryUnmark(marked, fg, out string text, out int[]? colors)) return Fail(ParseError.BadText, out error);
 
         var header = new DisplayMessageHeader(data[0], data[1], data[2], data[3], charCode, data[5], data[6], data[7],
