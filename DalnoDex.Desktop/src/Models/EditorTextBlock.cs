@@ -46,7 +46,7 @@ public partial class EditorTextBlock : ObservableObject
 
         var header = new DisplayMessageHeader(
             (byte)(!isRealtime ? 1 : 0), (byte)sectionIndex, 0x63, 0x01, 0x00, fontOp,
-            0x01, 0x00, 0x00, (byte)30, 0x04,
+            0x01, 0x00, 0x00, 30, 0x04,
             (byte)(X / 4), (byte)(Y / 4), 0x00, 0x00, 0x00);
 
         int fg = Math.Clamp(ColorIndex, 0, 15);

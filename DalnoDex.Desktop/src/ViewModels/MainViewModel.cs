@@ -531,10 +531,8 @@ public partial class MainViewModel : ObservableObject
             entry = ScheduleVm.Entries[idx];
         }
 
-        var type = entry.FileType;
-
         // Type 3: 동영상 — ANI 파일 경로만 등록 (편집 UI 없음)
-        if (type == 3)
+        if (entry.FileType == 3)
         {
             SelectFileType(3);
             return;
@@ -542,11 +540,10 @@ public partial class MainViewModel : ObservableObject
 
         var modLedW = _settingService.Current.DisplayColumnSize * 16;
         var modLedH = _settingService.Current.DisplayRowSize * 16;
-        var editFormKind = entry.BFormKind;
 
         var editor = new Views.TextEditorWindow(
             entry.Blocks is { Length: > 0 } existingBlocks ? existingBlocks : new[] { new EditorTextBlock() },
-            bFormKind:       editFormKind,
+            bFormKind:       entry.BFormKind,
             bFormSize:       entry.BFormSize,
             ledWidth:        modLedW,
             ledHeight:       modLedH,

@@ -278,9 +278,8 @@ public partial class SettingsViewModel : ObservableObject
             // yyMMdd + 요일(0~6) + HHmmss
             var asciiData = $"{now:yyMMdd}{dayOfWeek}{now:HHmmss}";
             var dateTime = now.ToString("yyMMdd");
-            var dow = dayOfWeek;
             var time = now.ToString("HHmmss");
-            var k0Input = JsonCommand.BuildK0Input(dateTime, dow, time);
+            var k0Input = JsonCommand.BuildK0Input(dateTime, dayOfWeek, time);
             success = (await _messageService.SendCjsonCommandWithFallbackAsync(
                 _connectionService, "K0", k0Input,
                 asciiData, "30", null, default, "시간동기화")).IsSuccess;

@@ -101,13 +101,12 @@ public partial class SettingsViewModel : ObservableObject
                     var readResult = await _messageService.SendAsciiCategoryAsync(
                         "H0", "", default, TimeSpan.FromSeconds(2), category: "화면구성 적용값 확인");
                     AsciiCategoryResult? info = readResult.IsSuccess ? readResult.Value : null;
-                    var classification = ClassifyScreenSizeReadBack(
+                    var (outcome, applied) = ClassifyScreenSizeReadBack(
                         info?.Parsed.MsgType,
                         info?.Parsed.Result,
                         info?.Parsed.Data,
                         info?.Json?.RawJson,
                         16);
-                    var (outcome, applied) = classification;
                     switch (outcome)
                     {
                     case ScreenSizeReadBackOutcome.Applied when applied is { } size:

@@ -730,7 +730,7 @@ public partial class SimulatorViewModel : ObservableObject
             string payload = BuildAsciiPayload();
             string msgType = IsRealtimeMessage ? "0" : "1";
             // v2 envelope: ![ <TT> <aa-bb> <payload> !]
-            var enc = (Services.AsciiEncoding)(int)EncodingIndex;
+            var enc = (Services.AsciiEncoding)EncodingIndex;
             sentPacket = $"![00{msgType}{payload}!]";
             await _messageService.SendAsciiAsync(msgType, payload, enc);
         }

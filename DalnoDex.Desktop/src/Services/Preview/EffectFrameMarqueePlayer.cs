@@ -65,7 +65,6 @@ public sealed class EffectFrameMarqueePlayer : IPreviewSectionPlayer
         if (aw <= 0 || ah <= 0)
             return;
 
-        var localSpec = spec;
         var fr = SelectRenderer(spec.FontGroup, renderers);
         if (fr is null)
         {
@@ -74,7 +73,7 @@ public sealed class EffectFrameMarqueePlayer : IPreviewSectionPlayer
         }
 
         var fullText = spec.Run.CharColors?.Text ?? spec.Run.Text ?? string.Empty;
-        int fontPx = FontSizeCodeHelper.ToPixels(localSpec.Header.FontSize);
+        int fontPx = FontSizeCodeHelper.ToPixels(spec.Header.FontSize);
         int lineH = ah >= fontPx ? fontPx : ah;
         IReadOnlyList<string> pages = TextPageSplitter.Split(fullText, fr, aw, ah, lineH);
         if (pages.Count == 0)
@@ -99,13 +98,9 @@ public sealed class EffectFrameMarqueePlayer : IPreviewSectionPlayer
             else if (pageText.Length == 0 && allColors is not null)
                 pageCC = new NormalizedCharColors(string.Empty, Array.Empty<int>());
 
-            var xEnd = localSpec.Header switch
-            {
-                _ => Math.Clamp(aw / 4, 0, 255),
-            };
-            var localHeader = localSpec.Header with { XStart = 0x00, YStart = 0x00, XEnd = (byte)xEnd, YEnd = (byte)Math.Clamp(ah / 4, 0, 255) };
-            var localRun = localSpec.Run with { Text = pageText, CharColors = pageCC };
-            var pageSpec = localSpec with { Header = localHeader, Run = localRun };
+            var localHeader = spec.Header with { XStart = 0x00, YStart = 0x00, XEnd = (byte)Math.Clamp(aw / 4, 0, 255), YEnd = (byte)Math.Clamp(ah / 4, 0, 255) };
+            var localRun = spec.Run with { Text = pageText, CharColors = pageCC };
+            var pageSpec = spec with { Header = localHeader, Run = localRun };
 
             var sections = ImmutableDictionary<byte, DisplayMessageSpec>.Empty.Add(localHeader.Section, pageSpec);
             _blockSpecs[i] = new BlockSpec(pageSpec, sections);

@@ -275,9 +275,9 @@ public sealed class LiveOutputFrameService
             case LiveOutputActiveContent.Realtime:
             case LiveOutputActiveContent.PageCycle:
                 // 폰트가 없으면 RenderCombined는 null; 폰트가 없는 섹션은 건너뛰고 나머지를 그린다.
-                var sections = _content.Active == LiveOutputActiveContent.Realtime ? _realtime : _pageCycle;
-                var o = (RenderAllOutcome?)sections.RenderCombined();
-                return o is null || sections.SectionCount == 0 ? null : new LiveOutputFrame(o.Rgb332, o.Width, o.Height);
+                var player = _content.Active == LiveOutputActiveContent.Realtime ? _realtime : _pageCycle;
+                var o = (RenderAllOutcome?)player.RenderCombined();
+                return o is null || player.SectionCount == 0 ? null : new LiveOutputFrame(o.Rgb332, o.Width, o.Height);
             case LiveOutputActiveContent.Static:
                 return _content.StaticFrame;
             default:
