@@ -995,15 +995,15 @@ public partial class MainWindow : Window
                 try
                 {
                     var abAll = System.IO.File.ReadAllBytes(entry.FileName);
-                    if (abAll.Length > 16)
+                    if (abAll.Length > DibdProtocol.Image.AniFileBuilder.HeaderSize)
                     {
                         int rawW = abAll[4] | (abAll[5] << 8);
                         int rawH = abAll[6] | (abAll[7] << 8);
                         int need = rawW * rawH;
-                        if (abAll.Length >= 16 + need && rawW > 0 && rawH > 0)
+                        if (abAll.Length >= DibdProtocol.Image.AniFileBuilder.HeaderSize + need && rawW > 0 && rawH > 0)
                         {
                             var rgb = new byte[need];
-                            Array.Copy(abAll, 16, rgb, 0, need);
+                            Array.Copy(abAll, DibdProtocol.Image.AniFileBuilder.HeaderSize, rgb, 0, need);
                             LedRenderer.RenderRgb332Fit(LedCanvas, rawW, rawH, rgb);
                             return;
                         }

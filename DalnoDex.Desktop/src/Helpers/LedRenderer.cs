@@ -322,8 +322,8 @@ public static class LedRenderer
 
     private static void FillDot(byte[] pixels, int stride, int ledX, int ledY, byte r, byte g, byte b)
     {
-        int basePx = 1 + ledX * Step;
-        int baseY = 1 + ledY * Step;
+        int basePx = Gap + ledX * Step;
+        int baseY = Gap + ledY * Step;
 
         for (int py = 0; py < PixelSize; py++)
         {
@@ -345,7 +345,7 @@ public static class LedRenderer
 
         for (int lx = sep; lx < ledWidth; lx += sep)
         {
-            int px = (int)(1 + lx * Step - 0.5);
+            int px = (int)(Gap + lx * Step - 0.5);
             if (px < 0 || px >= imgW) continue;
             for (int y = 0; y < imgH; y++)
             {
@@ -360,7 +360,7 @@ public static class LedRenderer
         }
         for (int ly = sep; ly < ledHeight; ly += sep)
         {
-            int py = (int)(1 + ly * Step - 0.5);
+            int py = (int)(Gap + ly * Step - 0.5);
             if (py < 0 || py >= imgH) continue;
             for (int x = 0; x < imgW; x++)
             {

@@ -131,14 +131,14 @@ public class DatFileService
         // 0x01 0xFD 트레일러 형식: 41 = Split 레이어, 119 = 하드웨어 픽셀 형식. 조건이 맞으면 Split 합성을 먼저 시도.
         byte layerSet = raw.Length > 41 ? raw[41] : (byte)0;
         byte hardwarePixel = raw.Length > 119 ? raw[119] : (byte)0;
-        if (raw.Length > 288 && raw[0] == 0x01 && raw[1] == 0xFD && layerSet > 0 && hardwarePixel >= 0x02)
+        if (raw.Length > LegacyDatHeader.HeaderSize && raw[0] == 0x01 && raw[1] == 0xFD && layerSet > 0 && hardwarePixel >= 0x02)
         {
             // 픽셀 바디는 항상 288 오프셋에서 시작.
             if (TryComposeSplitDat(raw) is { } composed)
                 return composed;
         }
 
-        if (raw.Length > 288 && raw[0] == 0x01 && raw[1] == 0xFD)
+        if (raw.Length > LegacyDatHeader.HeaderSize && raw[0] == 0x01 && raw[1] == 0xFD)
         {
             ushort trailerW = BitConverter.ToUInt16(raw, 4);
             ushort trailerH = BitConverter.ToUInt16(raw, 6);
@@ -147,10 +147,10 @@ public class DatFileService
             if (raw[8] == 16)
             {
                 int bytesPerPixel = trailerW * trailerH * 2;
-                if (raw.Length >= 288 + bytesPerPixel)
+                if (raw.Length >= LegacyDatHeader.HeaderSize + bytesPerPixel)
                 {
                     var slice = new byte[bytesPerPixel];
-                    Array.Copy(raw, 288, slice, 0, bytesPerPixel);
+                    Array.Copy(raw, LegacyDatHeader.HeaderSize, slice, 0, bytesPerPixel);
                     var rgb888 = RgbConverter.Rgb565ToRgb888(slice);
                     var pix332 = RgbConverter.Rgb888ToRgb332(rgb888);
                     return (trailerW, trailerH, pix332);
@@ -158,10 +158,10 @@ public class DatFileService
             }
 
             int trailerBytesPerPixel = trailerW * trailerH * 1;
-            if (raw.Length >= 288 + trailerBytesPerPixel)
+            if (raw.Length >= LegacyDatHeader.HeaderSize + trailerBytesPerPixel)
             {
                 var slice = new byte[trailerBytesPerPixel];
-                Array.Copy(raw, 288, slice, 0, trailerBytesPerPixel);
+                Array.Copy(raw, LegacyDatHeader.HeaderSize, slice, 0, trailerBytesPerPixel);
                 return (trailerW, trailerH, slice);
             }
             }
@@ -220,11 +220,11 @@ public class DatFileService
             return null;
 
         int bgBytes = bgW * bgH;
-        if (raw.Length < 288 + bgBytes) return null;
+        if (raw.Length < LegacyDatHeader.HeaderSize + bgBytes) return null;
 
         uint canvasOffset = BitConverter.ToUInt32(raw, 24);
-        long canvasBytes = canvasOffset + 32u;
-        if (canvasOffset < 288 + bgBytes || canvasBytes > raw.Length) return null;
+        long canvasBytes = canvasOffset + LegacyDatHeader.SectionHeaderSize;
+        if (canvasOffset < LegacyDatHeader.HeaderSize + bgBytes || canvasBytes > raw.Length) return null;
 
         // 캔버스 래스터 크기(0이면 화면 경계까지) — 경계를 넘는 영역은 자름
         int canvasW = BitConverter.ToUInt16(raw, (int)canvasOffset + 4);
@@ -232,14 +232,14 @@ public class DatFileService
         if (canvasW <= 0) canvasW = cw;
         if (canvasH <= 0) canvasH = ch;
 
-        int canvasBodyOffset = (int)canvasOffset + 32;
+        int canvasBodyOffset = (int)canvasOffset + LegacyDatHeader.SectionHeaderSize;
         int canvasBodyBytes = canvasW * canvasH;
         if (canvasBodyOffset + canvasBodyBytes > raw.Length) return null;
 
         byte[] composed = new byte[pw * ph];
 
         // 배경 래스터를 먼저 그리고
-        BlitRegion(composed, pw, bgX, bgY, raw, 288, bgW, bgW, bgH);
+        BlitRegion(composed, pw, bgX, bgY, raw, LegacyDatHeader.HeaderSize, bgW, bgW, bgH);
         // 캔버스 래스터를 덮어씌움(겹치는 부분은 캔버스가 우선)
         BlitRegion(composed, pw, canvasX, Math.Max(0, canvasY), raw, canvasBodyOffset, canvasW, Math.Min(canvasW, cw), Math.Min(canvasH, ch));
 

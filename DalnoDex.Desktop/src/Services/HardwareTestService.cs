@@ -66,8 +66,8 @@ public class HardwareTestService
 
             byte[] textCmd = new byte[frame.Length + 1 + textBytes.Length];
             frame.CopyTo(textCmd, 0);
-            textCmd[16] = 0x07;
-            textBytes.CopyTo(textCmd, 17);
+            textCmd[MessagePayloadBuilder.HeaderLength] = 0x07;
+            textBytes.CopyTo(textCmd, MessagePayloadBuilder.TextOffset);
 
             var result = await _messageService.SendHexAsync(HexCommand.DisplayText, textCmd, ct);
             if (!result.IsSuccess)

@@ -208,9 +208,9 @@ public partial class ScheduleTransferService
                 payload[off + 24] = (byte)slHold2;
             }
 
-            var nameBytes3 = Encoding.Unicode.GetBytes(fileDataList[i].Name);
-            Array.Copy(nameBytes3, 0, payload, off + MSR_CNT + DSR_CNT + 9, Math.Min(nameBytes3.Length, FILENAME_SIZE));
-            _logService.Debug($"  [HEX] entry[{i}] msrCnt+dsrCnt: {BitConverter.ToString(payload, off, 25)}");
+            var nameBytes = Encoding.Unicode.GetBytes(fileDataList[i].Name);
+            Array.Copy(nameBytes, 0, payload, off + MSR_CNT + DSR_CNT + SPARE_CNT, Math.Min(nameBytes.Length, FILENAME_SIZE));
+            _logService.Debug($"  [HEX] entry[{i}] msrCnt+dsrCnt: {BitConverter.ToString(payload, off, MSR_CNT + DSR_CNT)}");
         }
         return payload;
     }
@@ -288,7 +288,7 @@ public partial class ScheduleTransferService
                         var bFormKind = entry.BFormKind;
                         if (bFormKind == 0 && fileData.Length > 41)
                             bFormKind = fileData[41];
-                        if (bFormKind > 0 && fileData.Length > 288)
+                        if (bFormKind > 0 && fileData.Length > LegacyDatHeader.HeaderSize)
                         {
                             if (entry.BFormKind == 0)
                                 entry.BFormKind = bFormKind;
@@ -813,7 +813,7 @@ public partial class ScheduleTransferService
     /// </summary>
     private byte[] ConvertToSplitDat(byte[] originalDat, ScheduleEntryItem entry, int bitsPerPixel)
     {
-        if (originalDat.Length <= 288) return originalDat;
+        if (originalDat.Length <= LegacyDatHeader.HeaderSize) return originalDat;
 
         // 이미 2-섹션 분할 DAT면 재변환 생략
         if (DibdProtocol.Image.LegacyDatHeader.IsTwoSectionSplitDat(originalDat))
@@ -887,8 +887,8 @@ public partial class ScheduleTransferService
             return originalDat;
 
         // 원본 픽셀 (DAT raw 페이로드 = 0x120부터)
-        var rawData = new byte[originalDat.Length - 288];
-        Array.Copy(originalDat, 288, rawData, 0, Math.Min(rawData.Length, originalDat.Length - 288));
+        var rawData = new byte[originalDat.Length - LegacyDatHeader.HeaderSize];
+        Array.Copy(originalDat, LegacyDatHeader.HeaderSize, rawData, 0, Math.Min(rawData.Length, originalDat.Length - LegacyDatHeader.HeaderSize));
 
         var mainData = ExtractRegion(rawData, width, mainX, mainY, mainW, mainH);
         var splitData = ExtractRegion(rawData, width, splitX, splitY, splitW, splitH);
@@ -1204,8 +1204,8 @@ public partial class ScheduleTransferService
             // 특수 항목(FileType 1/2)은 파일명 없음
             if (eSettings.FileType != 1 && eSettings.FileType != 2)
             {
-                var MemCtnNameBytes = Encoding.Unicode.GetBytes(fileDataList[i].Name);
-                Array.Copy(MemCtnNameBytes, 0, payload, off + MSR_CNT + DSR_CNT + SPARE_CNT, Math.Min(MemCtnNameBytes.Length, FILENAME_SIZE));
+                var nameBytes = Encoding.Unicode.GetBytes(fileDataList[i].Name);
+                Array.Copy(nameBytes, 0, payload, off + MSR_CNT + DSR_CNT + SPARE_CNT, Math.Min(nameBytes.Length, FILENAME_SIZE));
             }
         }
 
@@ -1247,7 +1247,7 @@ public partial class ScheduleTransferService
             var nameBytes = Encoding.Unicode.GetBytes(aniDataList[i].Name);
             Array.Copy(nameBytes, 0, payload, off + MSR_CNT + DSR_CNT + SPARE_CNT, Math.Min(nameBytes.Length, FILENAME_SIZE));
 
-            _logService.Debug($"  [HEX] ANI entry[{i}]: {BitConverter.ToString(payload, off, 25)}");
+            _logService.Debug($"  [HEX] ANI entry[{i}]: {BitConverter.ToString(payload, off, MSR_CNT + DSR_CNT)}");
         }
 
         return payload;

@@ -220,7 +220,7 @@ public partial class FontSettingsViewModel : ObservableObject
             foreach (var slot in group.Slots)
             {
                 if (!string.IsNullOrEmpty(slot.FilePath) && File.Exists(slot.FilePath))
-                    total += Math.Max(0, new FileInfo(slot.FilePath).Length - 16);
+                    total += Math.Max(0, new FileInfo(slot.FilePath).Length - DibdProtocol.Image.FntRenderer.HeaderLength);
             }
         }
         return total;
@@ -278,14 +278,14 @@ public partial class FontSettingsViewModel : ObservableObject
                     continue;
                 }
 
-                if (fileData.Length <= 16)
+                if (fileData.Length <= DibdProtocol.Image.FntRenderer.HeaderLength)
                 {
                     _logService.Warn($"그룹{group.GroupNumber} 슬롯{s}: 파일이 너무 작음 ({fileData.Length}B)");
                     continue;
                 }
 
-                var body = new byte[fileData.Length - 16];
-                Array.Copy(fileData, 16, body, 0, body.Length);
+                var body = new byte[fileData.Length - DibdProtocol.Image.FntRenderer.HeaderLength];
+                Array.Copy(fileData, DibdProtocol.Image.FntRenderer.HeaderLength, body, 0, body.Length);
 
                 int bitmapSize = DibdProtocol.Font.FontFileNameParser.ComputeFontSize(cw, ch);
                 var extracted = DibdProtocol.Font.FontDataExtractor.Extract(body, s, slot.TypeIndex, bitmapSize);

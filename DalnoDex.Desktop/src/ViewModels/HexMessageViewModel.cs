@@ -35,13 +35,13 @@ public partial class HexMessageViewModel : ObservableObject
         try
         {
             byte[] content = DibdProtocol.Codec.EncodingConverter.ToEucKr(MessageText);
-            byte[] payload = new byte[16 + 1 + content.Length];
+            byte[] payload = new byte[MessagePayloadBuilder.TextOffset + content.Length];
             byte[] prefix = [(byte)0, (byte)0, (byte)RepeatCount, (byte)1, (byte)0,
                 (byte)FontSizeIndex, (byte)EffectIndex, (byte)1, (byte)0,
                 (byte)(Speed / 2), (byte)HoldTime, 0, 0, 0, 0, 0];
             prefix.CopyTo(payload, 0);
-            payload[16] = (byte)ColorIndex;
-            content.CopyTo(payload, 17);
+            payload[MessagePayloadBuilder.HeaderLength] = (byte)ColorIndex;
+            content.CopyTo(payload, MessagePayloadBuilder.TextOffset);
 
             var result = await _messageService.SendHexAsync(HexCommand.SendMessage, payload);
             ResponseText = result.IsSuccess ? $"성공 (CMD=0x{(byte)result.Value!.Cmd:X2})" : $"실패: {result.Error}";

@@ -28,7 +28,7 @@ public sealed partial class LiveOutputViewModel : ObservableObject
     public SettingsViewModel SettingsVm { get; }
 
     [ObservableProperty]
-    private int _scale = 4;
+    private int _scale = LiveOutputMetrics.DefaultScale;
 
     [ObservableProperty]
     private bool _topmost = true;
@@ -42,7 +42,7 @@ public sealed partial class LiveOutputViewModel : ObservableObject
     [ObservableProperty]
     private int _frameHeight;
 
-    public IReadOnlyList<int> ScaleOptions { get; } = Enumerable.Range(1, 20).ToArray();
+    public IReadOnlyList<int> ScaleOptions { get; } = Enumerable.Range(LiveOutputMetrics.MinScale, LiveOutputMetrics.MaxScale - LiveOutputMetrics.MinScale + 1).ToArray();
 
     public LiveOutputViewModel(
         LiveOutputFrameService frameService,

@@ -119,7 +119,7 @@ public partial class BleSettingWindow : Window
         SetIoStatus("불러오기 중...", GuideBrush);
         var cmd = BleCommandBuilder.Search();
         var resp = await SendAndReceiveAsync(cmd, "불러오기",
-            expectedMinLength: 57,
+            expectedMinLength: BleSearchResponseParser.Length,
             idleGap: TimeSpan.FromMilliseconds(200), timeout: TimeSpan.FromSeconds(5));
 
         if (resp.Length == 0)

@@ -16,7 +16,7 @@ public partial class ImageEditorWindow : Window
     private const int Gap = 1;
     private readonly int _canvasWidth;
     private readonly int _canvasHeight;
-    private int Step => _pixelSize + 1;
+    private int Step => _pixelSize + Gap;
     private int _pixelSize = 3;
     public byte[,]? ResultImageData { get; private set; }
     public int ResultWidth => _canvasWidth;
@@ -74,7 +74,7 @@ public partial class ImageEditorWindow : Window
         for (int i = 0; i < MaxImages; i++)
             _images[i] = new BgImageItem();
 
-        int cw = _canvasWidth * Step + 1, ch = _canvasHeight * Step + 1;
+        int cw = _canvasWidth * Step + Gap, ch = _canvasHeight * Step + Gap;
         Width = Math.Max(550, cw + 80);
         Height = Math.Max(436, 236 + ch + 60);
         InitCanvas();
@@ -103,8 +103,8 @@ public partial class ImageEditorWindow : Window
 
     private void InitCanvas()
     {
-        ImageCanvas.Width = _canvasWidth * Step + 1;
-        ImageCanvas.Height = _canvasHeight * Step + 1;
+        ImageCanvas.Width = _canvasWidth * Step + Gap;
+        ImageCanvas.Height = _canvasHeight * Step + Gap;
         ImageCanvas.Background = System.Windows.Media.Brushes.Black;
     }
 
@@ -408,8 +408,8 @@ public partial class ImageEditorWindow : Window
         var editorComposite = BuildComposite();
         if (editorComposite == null) return;
 
-        ImageCanvas.Width = _canvasWidth * Step + 1;
-        ImageCanvas.Height = _canvasHeight * Step + 1;
+        ImageCanvas.Width = _canvasWidth * Step + Gap;
+        ImageCanvas.Height = _canvasHeight * Step + Gap;
         ImageCanvas.UpdateLayout();
 
         LedRenderer.RenderRgb332Fit(ImageCanvas, _canvasWidth, _canvasHeight, editorComposite, 0);
@@ -683,8 +683,8 @@ public partial class ImageEditorWindow : Window
     {
         _pixelSize = Math.Clamp(value, 1, 10);
         txtZoom.Text = _pixelSize.ToString();
-        ImageCanvas.Width = _canvasWidth * Step + 1;
-        ImageCanvas.Height = _canvasHeight * Step + 1;
+        ImageCanvas.Width = _canvasWidth * Step + Gap;
+        ImageCanvas.Height = _canvasHeight * Step + Gap;
         double cw = ImageCanvas.Width, ch = ImageCanvas.Height;
         Width = Math.Max(MinWidth, cw + 80);
         Height = Math.Max(MinHeight, 236 + ch + 120);
@@ -782,7 +782,7 @@ public partial class ImageEditorWindow : Window
         var (pixels, painted, images, count, active) = snap.CloneOut();
         _pixelData = pixels;
         _painted = painted;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < MaxImages; i++)
         {
             _images[i] = i < images.Length ? images[i] : new BgImageItem();
         }

@@ -374,19 +374,19 @@ public partial class InfoTextSettingsWindow : Window
     // ── Hex info text payload ──
     private byte[] BuildHexInfoPayload(int section)
     {
-        var payload = new byte[56];
+        var payload = new byte[InfoMessagePayloadBuilder.SectionSize];
         byte fontCode = (byte)(_fonts[section].SelectedIndex + 1);
         byte xPos = ParsePixelToByte(_xStarts[section].Text);
         byte yPos = ParsePixelToByte(_yStarts[section].Text);
         var korean = System.Text.Encoding.GetEncoding("EUC-KR");
 
         int itemIdx = 0;
-        for (int c = 0; c < CodeCount && itemIdx < 4; c++)
+        for (int c = 0; c < CodeCount && itemIdx < InfoMessagePayloadBuilder.ItemsPerSection; c++)
         {
             int codeIdx = _codes[section][c].SelectedIndex;
             if (codeIdx <= 0) continue;
 
-            int offset = itemIdx * 14;
+            int offset = itemIdx * InfoMessagePayloadBuilder.ItemSize;
             payload[offset] = fontCode;
             payload[offset + 1] = xPos;
             payload[offset + 2] = yPos;

@@ -120,11 +120,11 @@ public partial class TextEditorWindow : Window
     public int ResultColorIndex => ResultBlocks is { Length: > 0 } ? ResultBlocks[0].ColorIndex : 1;
 
     // 블록 리스트 접근용 UI 컨트롤 참조
-    private RichTextBox?[] _blockRichTextBoxes = new RichTextBox?[2];
-    private TextBox?[] _blockXBoxes = new TextBox?[2];
-    private TextBox?[] _blockYBoxes = new TextBox?[2];
-    private TextBox?[] _blockWBoxes = new TextBox?[2];
-    private TextBox?[] _blockHBoxes = new TextBox?[2];
+    private RichTextBox?[] _blockRichTextBoxes = new RichTextBox?[MaxBlocks];
+    private TextBox?[] _blockXBoxes = new TextBox?[MaxBlocks];
+    private TextBox?[] _blockYBoxes = new TextBox?[MaxBlocks];
+    private TextBox?[] _blockWBoxes = new TextBox?[MaxBlocks];
+    private TextBox?[] _blockHBoxes = new TextBox?[MaxBlocks];
 
     /// <summary>
     /// 메인 생성자 (블록 란 지원)
@@ -148,13 +148,13 @@ public partial class TextEditorWindow : Window
         InitializeComponent();
         Owner = Application.Current.MainWindow;
 
-        PreviewCanvas.Width = LedWidth * 4 + 1;
-        PreviewCanvas.Height = LedHeight * 4 + 1;
+        PreviewCanvas.Width = LedWidth * (PixelSize + Gap) + Gap;
+        PreviewCanvas.Height = LedHeight * (PixelSize + Gap) + Gap;
 
         _blocks[0] = blocks.Length > 0 ? blocks[0].Clone() : new EditorTextBlock();
         _blocks[1] = blocks.Length > 1 ? blocks[1].Clone() : new EditorTextBlock();
         // 블록 크기 초기화 — LED 크기 사용
-        for (int i = 0; i < 2; i++)
+        for (int i = 0; i < MaxBlocks; i++)
         {
             if (_blocks[i].Width <= 0)  _blocks[i].Width = LedWidth;
             if (_blocks[i].Height <= 0) _blocks[i].Height = LedHeight;
@@ -668,7 +668,7 @@ public partial class TextEditorWindow : Window
 
     private void LoadBlock(int index)
     {
-        if (_activeBlockIndex >= 0 && _activeBlockIndex < 2)
+        if (_activeBlockIndex >= 0 && _activeBlockIndex < MaxBlocks)
             SaveCurrentBlock();
 
         _activeBlockIndex = index;
@@ -705,7 +705,7 @@ public partial class TextEditorWindow : Window
 
     private void SaveCurrentBlock()
     {
-        if (_activeBlockIndex < 0 || _activeBlockIndex >= 2) return;
+        if (_activeBlockIndex < 0 || _activeBlockIndex >= MaxBlocks) return;
         var blk = _blocks[_activeBlockIndex];
 
         blk.FontFamily = (cmbFontFamily.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Malgun Gothic";
@@ -854,7 +854,7 @@ public partial class TextEditorWindow : Window
     private void UpdateBlockListPreview()
     {
         _isLoading = true;
-        for (int i = 0; i < 2; i++)
+        for (int i = 0; i < MaxBlocks; i++)
         {
             var blk = _blocks[i];
             if (_blockXBoxes[i] is { } bX && bX.Text != blk.X.ToString()) bX.Text = blk.X.ToString();
@@ -1170,8 +1170,8 @@ public partial class TextEditorWindow : Window
     {
         double oldW = PreviewCanvas.Width;
         double oldH = PreviewCanvas.Height;
-        int newW = CanvasWidth * 4 + 1;
-        int newH = CanvasHeight * 4 + 1;
+        int newW = CanvasWidth * (PixelSize + Gap) + Gap;
+        int newH = CanvasHeight * (PixelSize + Gap) + Gap;
         PreviewCanvas.Width = newW;
         PreviewCanvas.Height = newH;
 
@@ -1622,7 +1622,7 @@ public partial class TextEditorWindow : Window
         {
             if (!File.Exists(datPath)) return false;
             byte[] raw = File.ReadAllBytes(datPath);
-            if (raw.Length < 288) return false; // 288바이트 이상
+            if (raw.Length < LegacyDatHeader.HeaderSize) return false; // 288바이트 이상
             // 시그니처 유효성 검사
             if (raw[0] != 1 || raw[1] != 0xFD) return false;
 
@@ -1739,7 +1739,7 @@ public partial class TextEditorWindow : Window
         if (_modified && !ConfirmDiscard()) return;
         _blocks[0] = new EditorTextBlock();
         _blocks[1] = new EditorTextBlock();
-        for (int i = 0; i < 2; i++)
+        for (int i = 0; i < MaxBlocks; i++)
         {
             if (_blocks[i].Width <= 0) _blocks[i].Width = CanvasWidth;
             if (_blocks[i].Height <= 0) _blocks[i].Height = CanvasHeight;
@@ -2374,7 +2374,7 @@ public partial class TextEditorWindow : Window
             _splitActive = data.BFormKind > 0;
             ShowSplitUI(_splitActive);
 
-            int blockCount = Math.Clamp(data.BlockCount, 1, 2);
+            int blockCount = Math.Clamp(data.BlockCount, 1, MaxBlocks);
             for (int i = 0; i < blockCount && i < data.Blocks.Length; i++)
             {
                 var bd = data.Blocks[i];
