@@ -28,13 +28,13 @@ public static class BtComPortClassifier
         if (lastAmp < 0 || lastUnderscore <= lastAmp + 1)
             return new BtComPortClassification(BtComPortKind.BtOutgoing, null);
 
-        string channelHex = pnpDeviceId.Substring(lastAmp + 1, lastUnderscore - lastAmp - 1);
-        if (channelHex.Length != BdAddrHexLength || !System.Linq.Enumerable.All(channelHex, System.Uri.IsHexDigit))
+        string bdAddrHex = pnpDeviceId.Substring(lastAmp + 1, lastUnderscore - lastAmp - 1);
+        if (bdAddrHex.Length != BdAddrHexLength || !System.Linq.Enumerable.All(bdAddrHex, System.Uri.IsHexDigit))
             return new BtComPortClassification(BtComPortKind.BtOutgoing, null);
 
-        BtComPortKind kind = System.Linq.Enumerable.All(channelHex, c => c == '0')
+        BtComPortKind kind = System.Linq.Enumerable.All(bdAddrHex, c => c == '0')
             ? BtComPortKind.BtOutgoing
             : BtComPortKind.BtIncoming;
-        return new BtComPortClassification(kind, channelHex);
+        return new BtComPortClassification(kind, bdAddrHex);
     }
 }

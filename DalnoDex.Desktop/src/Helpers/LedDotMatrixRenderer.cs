@@ -83,18 +83,18 @@ public static class LedDotMatrixRenderer
                 for (int lx = 0; lx < ledW; lx++)
                 {
                     int idx = ly * ledW + lx;
-                    byte bgr = rgb332[idx];
+                    byte pixel = rgb332[idx];
 
                     // 변경 없는 LED는 건드리지 않음
-                    if (hasPrev && prev![idx] == bgr)
+                    if (hasPrev && prev![idx] == pixel)
                         continue;
 
                     if (lx < minX) minX = lx; if (lx > maxX) maxX = lx;
                     if (ly < minY) minY = ly; if (ly > maxY) maxY = ly;
 
-                    byte b8 = (byte)((bgr & 0x07) * 36);
-                    byte g8 = (byte)(((bgr >> 3) & 0x07) * 36);
-                    byte r8 = (byte)(((bgr >> 6) & 0x03) * 85);
+                    byte r8 = (byte)((pixel & 0x07) * 36);
+                    byte g8 = (byte)(((pixel >> 3) & 0x07) * 36);
+                    byte b8 = (byte)(((pixel >> 6) & 0x03) * 85);
 
                     int x0 = gap + lx * step;
                     int y0 = gap + ly * step;
@@ -103,9 +103,9 @@ public static class LedDotMatrixRenderer
                         byte* row = buf + (y0 + sy) * stride + x0 * 4;
                         for (int sx = 0; sx < scale; sx++)
                         {
-                            row[sx * 4]     = r8;
+                            row[sx * 4]     = b8;
                             row[sx * 4 + 1] = g8;
-                            row[sx * 4 + 2] = b8;
+                            row[sx * 4 + 2] = r8;
                             row[sx * 4 + 3] = 255;
                         }
                     }

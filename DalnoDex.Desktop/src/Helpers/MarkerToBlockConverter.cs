@@ -41,7 +41,7 @@ public static class MarkerToBlockConverter
         {
             int code = data.Codes[i];
             if (code <= 0 || code >= InfoTextCodeTable.Items.Length) continue;
-            string ch = InfoTextCodeTable.Items[code].Item2;
+            string ch = InfoTextCodeTable.Items[code].Preview;
             if (string.IsNullOrEmpty(ch)) continue;
 
             int cIdx = InfoTextColorMapper.ToEditorDataColorIndex(data.Colors[i]);

@@ -146,22 +146,22 @@ public class DatFileService
             {
             if (raw[8] == 16)
             {
-                int bytesPerPixel = trailerW * trailerH * 2;
-                if (raw.Length >= LegacyDatHeader.HeaderSize + bytesPerPixel)
+                int pixelBytes = trailerW * trailerH * 2;
+                if (raw.Length >= LegacyDatHeader.HeaderSize + pixelBytes)
                 {
-                    var slice = new byte[bytesPerPixel];
-                    Array.Copy(raw, LegacyDatHeader.HeaderSize, slice, 0, bytesPerPixel);
+                    var slice = new byte[pixelBytes];
+                    Array.Copy(raw, LegacyDatHeader.HeaderSize, slice, 0, pixelBytes);
                     var rgb888 = RgbConverter.Rgb565ToRgb888(slice);
                     var pix332 = RgbConverter.Rgb888ToRgb332(rgb888);
                     return (trailerW, trailerH, pix332);
                 }
             }
 
-            int trailerBytesPerPixel = trailerW * trailerH * 1;
-            if (raw.Length >= LegacyDatHeader.HeaderSize + trailerBytesPerPixel)
+            int trailerPixelBytes = trailerW * trailerH * 1;
+            if (raw.Length >= LegacyDatHeader.HeaderSize + trailerPixelBytes)
             {
-                var slice = new byte[trailerBytesPerPixel];
-                Array.Copy(raw, LegacyDatHeader.HeaderSize, slice, 0, trailerBytesPerPixel);
+                var slice = new byte[trailerPixelBytes];
+                Array.Copy(raw, LegacyDatHeader.HeaderSize, slice, 0, trailerPixelBytes);
                 return (trailerW, trailerH, slice);
             }
             }

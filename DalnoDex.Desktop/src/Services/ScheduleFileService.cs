@@ -37,12 +37,12 @@ public class ScheduleFileService
         }
 
         // 바이너리 포맷 파싱
-        ushort version = BitConverter.ToUInt16(data, 6);
+        ushort entryCount = BitConverter.ToUInt16(data, 6);
         var entries = new List<ScheduleFileEntry>();
         int offset = HEADER_SIZE;
         int count = 0;
 
-        while (offset < data.Length && count < version)
+        while (offset < data.Length && count < entryCount)
         {
             var (entry, consumed) = DeserializeEntry(data, offset, count);
             entries.Add(entry);

@@ -824,14 +824,14 @@ public partial class SimulatorViewModel : ObservableObject
         }
 
         var settings = _settingService.Current;
-        int cellPx = System.Math.Max(1, settings.DisplayColumnSize * 16);
-        int rowPx  = System.Math.Max(1, settings.DisplayRowSize * 16);
+        int ledWidth = System.Math.Max(1, settings.DisplayColumnSize * 16);
+        int ledHeight = System.Math.Max(1, settings.DisplayRowSize * 16);
 
         // 미리보기 배율 지속(persistence) 이 실제로 동작하도록 설정에서 초기 배율을 읽는다.
         // 배율 변경 시 VM 이 settings.previewScaleN 에 증분 저장(PropertyChanged) → 다음 실행 시 여기서 복원.
         // 비정상 값(설정 파일 수동 편집 등)은 기본 2 로 폴백.
         int initScale = (settings.PreviewScaleN is 2 or 4 or 8 or 16) ? settings.PreviewScaleN : 2;
-        _previewVm = new PreviewViewModel(this, provider, cellPx, rowPx, initScale, forceSource,
+        _previewVm = new PreviewViewModel(this, provider, ledWidth, ledHeight, initScale, forceSource,
             isDiabroTopBar: () => _settingService.Current.SectionEffectIndex == 0);
         _previewVm.PropertyChanged += (_, e) =>
         {

@@ -276,11 +276,11 @@ public partial class ImageEditorWindow : Window
         rtb.CopyPixels(pixels, stride, 0);
         byte[] rgb332 = new byte[_canvasWidth * _canvasHeight];
         byte[] alpha = new byte[_canvasWidth * _canvasHeight];
-        for (int y = 0; y < _canvasWidth * _canvasHeight; y++)
+        for (int i = 0; i < _canvasWidth * _canvasHeight; i++)
         {
-            byte b = pixels[y * 4], g = pixels[y * 4 + 1], r = pixels[y * 4 + 2];
-            rgb332[y] = RgbConverter.PackRgb332(r, g, b);
-            alpha[y] = pixels[y * 4 + 3];
+            byte b = pixels[i * 4], g = pixels[i * 4 + 1], r = pixels[i * 4 + 2];
+            rgb332[i] = RgbConverter.PackRgb332(r, g, b);
+            alpha[i] = pixels[i * 4 + 3];
         }
         return (rgb332, alpha);
     }
@@ -884,12 +884,12 @@ public partial class ImageEditorWindow : Window
         if (string.IsNullOrEmpty(path) || !System.IO.File.Exists(path)) return (16, 16);
         try
         {
-            var dummy = new System.Windows.Media.Imaging.BitmapImage();
-            dummy.BeginInit();
-            dummy.UriSource = new Uri(path);
-            dummy.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-            dummy.EndInit();
-            return (dummy.PixelWidth, dummy.PixelHeight);
+            var bitmap = new System.Windows.Media.Imaging.BitmapImage();
+            bitmap.BeginInit();
+            bitmap.UriSource = new Uri(path);
+            bitmap.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+            bitmap.EndInit();
+            return (bitmap.PixelWidth, bitmap.PixelHeight);
         }
         catch { return (16, 16); }
     }

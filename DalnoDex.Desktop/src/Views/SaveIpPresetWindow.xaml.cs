@@ -46,7 +46,7 @@ public partial class SaveIpPresetWindow
         var ip = IpBox.Text.Trim();
         var subnet = SubnetBox.Text.Trim();
         var gateway = GatewayBox.Text.Trim();
-        var port = PortBox.Text.Trim();
+        var portText = PortBox.Text.Trim();
 
         if (!IsValidIpv4(ip))
         {
@@ -69,7 +69,7 @@ public partial class SaveIpPresetWindow
             return;
         }
 
-        if (!int.TryParse(port, out var ln) || ln < 1 || ln > 65535)
+        if (!int.TryParse(portText, out var port) || port < 1 || port > 65535)
         {
             ShowError("포트는 1-65535 사이의 숫자여야 합니다.");
             PortBox.Focus();
@@ -79,7 +79,7 @@ public partial class SaveIpPresetWindow
         ResultIp      = ip;
         ResultSubnet  = subnet;
         ResultGateway = gateway;
-        ResultPort    = ln;
+        ResultPort    = port;
         DialogResult  = true;
     }
 

@@ -2006,22 +2006,22 @@ public partial class TextEditorWindow : Window
         int activeCount = ActiveBlockCount;
 
         // 텍스트나 이미지가 없으면 렌더링하지 않음
-        bool hasText = false;
+        bool hasContent = false;
         for (int i = 0; i < activeCount; i++)
         {
             if (!string.IsNullOrEmpty(_blocks[i].Text?.Trim()))
             {
-                hasText = true;
+                hasContent = true;
                 break;
             }
             if (!string.IsNullOrEmpty(_blocks[i].BackgroundImagePath))
             {
-                hasText = true;
+                hasContent = true;
                 break;
             }
         }
 
-        if (!hasText) return null;
+        if (!hasContent) return null;
 
         // 보드 폰트 모드: FNT 비트맵 폰트로 별도 렌더링
         if (_boardFontMode && _fntRenderer != null)
@@ -2094,13 +2094,13 @@ public partial class TextEditorWindow : Window
     {
         SaveCurrentBlock();
         int activeCount = ActiveBlockCount;
-        bool hasText = false;
+        bool hasContent = false;
         for (int i = 0; i < activeCount; i++)
         {
-            if (!string.IsNullOrEmpty(_blocks[i].Text?.Trim())) { hasText = true; break; }
-            if (!string.IsNullOrEmpty(_blocks[i].BackgroundImagePath)) { hasText = true; break; }
+            if (!string.IsNullOrEmpty(_blocks[i].Text?.Trim())) { hasContent = true; break; }
+            if (!string.IsNullOrEmpty(_blocks[i].BackgroundImagePath)) { hasContent = true; break; }
         }
-        if (!hasText) return null;
+        if (!hasContent) return null;
         if (_boardFontMode && _fntRenderer != null) return RenderBoardFontRgb888();
 
         double dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
