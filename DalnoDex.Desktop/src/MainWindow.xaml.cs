@@ -37,7 +37,7 @@ public partial class MainWindow : Window
     private string _selectedMac = "";
     private List<(string value, string display)> _netSelections = new();
 
-    // SER_01: 공장 초기화 진행 중 재진입 가드
+    // 공장 초기화 진행 중 재진입 가드
     private bool _factoryResetInProgress;
 
     public MainWindow()
@@ -64,7 +64,7 @@ public partial class MainWindow : Window
         return typeof(MainWindow).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
     }
 
-    // QA_03: 떼어낸 worktree 폴더에서 실행하면 dev 앱(Project_DIBD_X)과 자기 식별 불가 → 제목에 경로 기반 구분자.
+    // 떼어낸 worktree 폴더에서 실행하면 dev 앱(Project_DIBD_X)과 자기 식별 불가 → 제목에 경로 기반 구분자.
     // 리포명이 'dalnodex'일 때만 활성(다른 애플리케이션이 이 경로를 쓰는 경우의 오탐 방지).
     private static string GetWorktreeTitleSuffix()
     {
@@ -305,7 +305,7 @@ public partial class MainWindow : Window
         };
     }
 
-    // SCR_01: DbNet 도구창 — 메인 창 오른쪽에 열기(이미 열려 있으면 앞으로)
+    // DbNet 도구창 — 메인 창 오른쪽에 열기(이미 열려 있으면 앞으로)
     private void OnDbNetV2Open(object sender, RoutedEventArgs e)
     {
         if (_dbNetV2Window is { IsVisible: true })
@@ -323,7 +323,7 @@ public partial class MainWindow : Window
         _dbNetV2Window.Show();
     }
 
-    // SCR_02: DalnoDex 모니터링 창 열기(이미 열려 있으면 앞으로)
+    // DalnoDex 모니터링 창 열기(이미 열려 있으면 앞으로)
     private void OnDcv2Open(object sender, RoutedEventArgs e)
     {
         if (_dcv2Window is { IsVisible: true })
@@ -508,7 +508,7 @@ public partial class MainWindow : Window
         await vm.RestartCommand.ExecuteAsync(null);
     }
 
-    // SER_01: 공장 초기화 — 펌웨어 지원 여부 확인 후 강도(강력/소프트) 선택, 대상 확인 후 전송.
+    // 공장 초기화 — 펌웨어 지원 여부 확인 후 강도(강력/소프트) 선택, 대상 확인 후 전송.
     // RS485 주소가 ASCII 범위(0~15)를 벗어나면 다른 보드가 초기화될 수 있어 전송 전에 차단한다.
     private async void OnControllerFactoryReset(object sender, RoutedEventArgs e)
     {
@@ -583,7 +583,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // SER_01: 장치 대상 표시 — 현재 연결 설정을 그대로 드러내고, RS485면 실효 주소(0~15)를 덧붙인다.
+    // 장치 대상 표시 — 현재 연결 설정을 그대로 드러내고, RS485면 실효 주소(0~15)를 덧붙인다.
     private static string DescribeConnectionTarget(MainViewModel vm)
     {
         var s = vm.SettingServiceInstance.Current;
@@ -1604,7 +1604,7 @@ public partial class MainWindow : Window
             ApMode = rbAP.IsChecked == true ? 1 : 0
         };
 
-        // SEC-03 — 네트워크 필드 전송 전 IP 형식 검증
+        // 네트워크 필드 전송 전 IP 형식 검증
         foreach (var (value, label, ctrl) in new[]
         {
             (dev.Ip,       "IP Address", (System.Windows.Controls.Control)txtDbNetIP),
@@ -1626,7 +1626,7 @@ public partial class MainWindow : Window
         var baud = GetSerialBaud();
         var bindIp = GetDbNetBindIp();
 
-        // SEC-09 — 적용 결과는 전송 후 토스트로 안내하고, DHCP면 전원 재인가 안내를 표시한다.
+        // 적용 결과는 전송 후 토스트로 안내하고, DHCP면 전원 재인가 안내를 표시한다.
 
         bool ok;
         if (useSerial)
@@ -1665,7 +1665,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // SEC-09 — "Reset" 버튼: 파괴적 작업이므로 전송 전 확인 1회
+    // "Reset" 버튼: 파괴적 작업이므로 전송 전 확인 1회
     private async void OnDbNetReset(object sender, RoutedEventArgs e)
     {
         if (lstDbNetDevices.SelectedIndex < 0) return;

@@ -108,7 +108,7 @@ public record AppSettings
 	// F6 핫키·설정 창 체크박스로 토글. 영속화해서 다음 실행에도 유지.
 	public bool IsEngineerMode { get; init; }
 
-	// DIBD v2 카드/IP 자동 발견(FA-366 LIVE-MODE):
+	// DIBD v2 카드/IP 자동 발견:
 	// 자동 발견은 한 번에 카드 한 장만 동기 처리하므로, 다른 카드 제어/구성이 느려지지
 	// 않도록 기본값은 OFF이다. 켜면 연결/전송 배지의 "자동인식 중" 표시를 사용한다.
 	public bool DbNetV2Enabled { get; init; }

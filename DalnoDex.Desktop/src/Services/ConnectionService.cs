@@ -8,7 +8,7 @@ namespace DalnoDex.Desktop.Services;
 
 /// <summary>
 /// 통신 연결/해제/전환 서비스.
-/// v4.6.9 — TransportRegistry 사용, ConnectType 단일 출처(AppSettings.ConnectType).
+/// TransportRegistry 사용, ConnectType 단일 출처(AppSettings.ConnectType).
 ///   SB10(v3) 시절의 useNet/useMqtt/useEth/useBle bool 플래그 폐기.
 /// </summary>
 public class ConnectionService
@@ -27,10 +27,10 @@ public class ConnectionService
     /// <summary>한 번이라도 웜업 프로브(ECHO/FF10)를 시도했는지 여부 — 연결당 프로브 폭주 방지</summary>
     private bool _firmwareWarmupAttempted;
 
-    /// <summary>v4.7.2: 마지막으로 SyncTarget에 진입한 시그니처 — 목표가 바뀌기 전이라면 캐시 리셋을 생략하기 위함</summary>
+    /// <summary>마지막으로 SyncTarget에 진입한 시그니처 — 목표가 바뀌기 전이라면 캐시 리셋을 생략하기 위함</summary>
     private string? _lastTargetSignature;
 
-    /// <summary>v4.7.2: 연결 시 실제로 적용된 엔드포인트 시그니처</summary>
+    /// <summary>연결 시 실제로 적용된 엔드포인트 시그니처</summary>
     private string? _appliedTargetSignature;
 
     /// <summary>프로브 실패 시 재시도 쿨다운 종료 시각(UTC).</summary>
@@ -188,7 +188,7 @@ public class ConnectionService
     }
 
     /// <summary>
-    /// v4.7.2: 현재 적용된 연결 엔드포인트 시그니처.
+    /// 현재 적용된 연결 엔드포인트 시그니처.
     /// 연결 성공 시점에 기록되며, 연결 해제/통신 방식 전환 시 초기화된다.
     /// </summary>
     public string? AppliedTargetSignature
@@ -219,7 +219,7 @@ public class ConnectionService
 
     /// <summary>
     /// 전송 목표 시그니처 — (엔드포인트, RS485, 주소)를 구분해 식별한다.
-    /// v4.6.9 — AppSettings.ConnectType 단일 출처 기반.
+    /// AppSettings.ConnectType 단일 출처 기반.
     /// </summary>
     public static string BuildTargetSignature(AppSettings s)
     {
@@ -302,7 +302,7 @@ public class ConnectionService
             if (transport.IsConnected)
                 await transport.DisconnectAsync();
             InvalidateFirmwareVersionCache();
-            lock (_versionLock) _appliedTargetSignature = null;  // v4.7.2: 연결이 없어지면 '현재 적용 목표' 개념도 초기화
+            lock (_versionLock) _appliedTargetSignature = null;  // 연결이 없어지면 '현재 적용 목표' 개념도 초기화
             _log.Info("연결 해제");
             _eventBus.Publish(new Helpers.ConnectionChangedEvent(false, ""));
         }
@@ -326,7 +326,7 @@ public class ConnectionService
 
         _registry.CurrentType = type;
         InvalidateFirmwareVersionCache();
-        lock (_versionLock) _appliedTargetSignature = null;  // v4.7.2: 타입 전환 → 새 엔드포인트는 아직 적용되지 않았다
+        lock (_versionLock) _appliedTargetSignature = null;  // 타입 전환 → 새 엔드포인트는 아직 적용되지 않았다
         _log.Info($"통신 방식 변경: {type}");
 
         if (previousTransport != null && previousTransport.IsConnected)

@@ -14,7 +14,7 @@ namespace DalnoDex.Desktop.Services.Preview;
 ///
 /// 본 인터페이스도 동일하게 Reset → Tick → ... → CycleCompleted=true 까지
 /// 한 번의 사이클을 시뮬레이션하며, FrameReady는 매 Tick에서 발화한다.
-/// 외부 소비자(Stage 3+)는 이벤트 누수(leak) 없음이 보장된 Subscribe/Unsubscribe 쌍 사용.
+/// 외부 소비자는 이벤트 누수(leak) 없음이 보장된 Subscribe/Unsubscribe 쌍 사용.
 /// </summary>
 public interface IPreviewSectionPlayer
 {

@@ -1,7 +1,7 @@
 namespace DalnoDex.Desktop.Services.Preview;
 
 /// <summary>
-/// Stage 2 step 5 경고 분류 — UI/테스트가 분기 가능하도록 명시적 Kind.
+/// 경고 분류 — UI/테스트가 분기 가능하도록 명시적 Kind.
 /// 자유 Message 문자열은 로그/투명성에 사용, Kind는 프로그램 분기에 사용.
 /// </summary>
 public enum PreviewWarningKind
@@ -19,7 +19,7 @@ public enum PreviewWarningKind
     AsciiPartialAttributes,
 
     /// <summary>
-    /// Stage 2 시각 프리뷰 한계 — 정보 글자(사람·노선·객실 코드 6종)는 점등 패턴이 없어
+    /// 시각 프리뷰 한계 — 정보 글자(사람·노선·객실 코드 6종)는 점등 패턴이 없어
     /// 데이터/폰트 필드에서만 스킵. 텍스트 글자(HanWord/EngWord)는 펌웨어가 실제로 점등함.
     /// </summary>
     AsciiInfoCodeSkipped,
@@ -51,7 +51,7 @@ public enum PreviewWarningKind
     /// <summary>EffectOutSelect=1 ("한글자씩 지움") 옵션이 프리뷰에서 무시됨. Complete/Reverse만 지원.</summary>
     EffectOutClear,
 
-    /// <summary>UnsupportedFontGroup/UnsupportedEffect — Stage 2 v2 단계 보류.</summary>
+    /// <summary>UnsupportedFontGroup/UnsupportedEffect — 보류.</summary>
     UnsupportedFontGroup,
 
     /// <summary>캔버스 가로/세로가 0 이하인 경우(Player/Renderer 계약 위반). 정상 입력 경로에서는 발생하지 않음 — 병리 경로 방어.</summary>

@@ -4,9 +4,9 @@ using DalnoDex.Desktop.Config;
 
 namespace DalnoDex.Desktop.Services.Transfer;
 
-/// <summary>TransferSession 구현 (1.3-6)</summary>
+/// <summary>TransferSession 구현</summary>
 /// <remarks>
-/// <para>1.3-6 — TransportRegistry → factory 매핑은 <see cref="ConnectionInfoFactory"/>
+/// <para>TransportRegistry → factory 매핑은 <see cref="ConnectionInfoFactory"/>
 ///   로 분리. 본 클래스는 transport lifecycle (ConnectAsync/DisconnectAsync) +
 ///   retry 만 책임.</para>
 /// <para>SemaphoreSlim 동시송신 직렬화: transport 자체가 동시 send 비스레드 안전할 수
@@ -17,10 +17,10 @@ internal sealed class TransferSession : ITransferSession, IAsyncDisposable
     /// <summary>재시도 상한 = 3회.</summary>
     private const int MaxAttempts = 3;
 
-    /// <summary>1.9-7: 재시도 로그의 최대 대기 시간 추정에 쓰이는 TCP 재연결 시도 횟수.</summary>
+    /// <summary>재시도 로그의 최대 대기 시간 추정에 쓰이는 TCP 재연결 시도 횟수.</summary>
     private const int TcpReconnectAttempts = 3;
 
-    /// <summary>1.9-7: 재연결 시도 사이 간격(ms).</summary>
+    /// <summary>재연결 시도 사이 간격(ms).</summary>
     private const int TcpReconnectDelayMs = 500;
 
     private readonly TransportRegistry _registry;
@@ -104,7 +104,7 @@ internal sealed class TransferSession : ITransferSession, IAsyncDisposable
                 catch (Exception ex) when (IsRetriable(ex) && attempt < MaxAttempts)
                 {
                     var backoff = TimeSpan.FromMilliseconds(100 * (1 << (attempt - 1)));
-                    // 1.9-7: 사용자 진단용 — 예외 메시지에 발생 시점 힌트를 적재. TCP 재연결 안내는
+                    // 사용자 진단용 — 예외 메시지에 발생 시점 힌트를 적재. TCP 재연결 안내는
                     // ConnectType 이 TCP 일 때만 부가.
                     _log.Debug($"송신 retry {attempt}/{MaxAttempts}: {ex.Message}"
                         + BuildReconnectHint()
@@ -127,7 +127,7 @@ internal sealed class TransferSession : ITransferSession, IAsyncDisposable
     private static bool IsRetriable(Exception ex) => ex is
         TimeoutException or IOException or SocketException or OperationCanceledException;
 
-    /// <summary>1.9-7: 재시도 로그에 부착할 연결 방식 힌트. TCP 일 때만
+    /// <summary>재시도 로그에 부착할 연결 방식 힌트. TCP 일 때만
     /// ResponseLatencyMs × 3 × 재연결 횟수 + 1초 로 추정한 최대 대기 시간(초)을 반환하고,
     /// TCP 아니면 빈 문자열.</summary>
     private string BuildReconnectHint()
