@@ -667,12 +667,10 @@ public static class BoardRenderer
         byte[] src,
         int xStart,
         int yStart,
-        int secW,
-        int secH,
+        int subW,
+        int subH,
         EffectMaskResult mask)
     {
-        int subW = Math.Min(secW, canvasW - xStart);
-        int subH = Math.Min(secH, canvasH - yStart);
         if (subW <= 0 || subH <= 0) return;
 
         var sectionRect = new Rect(xStart, yStart, subW, subH);
