@@ -20,6 +20,12 @@ public partial class DbNetV2ViewModel : ObservableObject
     private readonly SettingService    _settingService;
     private bool                       _isLoadingSettings;
 
+    // ASCII 범위를 벗어난 문자는 바꾸지 않고 예외로 알린다(SSID·고정폭 필드).
+    private static readonly System.Text.Encoding StrictAscii = System.Text.Encoding.GetEncoding(
+        "us-ascii",
+        new System.Text.EncoderExceptionFallback(),
+        new System.Text.DecoderExceptionFallback());
+
     // ── 타겟 설정 ───────────────────────────────────────────────
     [ObservableProperty]
     private string _targetIp = "192.168.0.211"; // 기본값: 대상 장치 IP
@@ -308,11 +314,7 @@ public partial class DbNetV2ViewModel : ObservableObject
         byte[] ssidBytes;
         try
         {
-            var ascii = System.Text.Encoding.GetEncoding(
-                "us-ascii",
-                new System.Text.EncoderExceptionFallback(),
-                new System.Text.DecoderExceptionFallback());
-            ssidBytes = ascii.GetBytes(WifiSsid);
+            ssidBytes = StrictAscii.GetBytes(WifiSsid);
             if (ssidBytes.Length > 20)
             {
                 _dialogService.ShowToast("SSID는 최대 20자(ASCII)입니다.", ToastType.Warning);
@@ -480,7 +482,7 @@ public partial class DbNetV2ViewModel : ObservableObject
 
     public static byte[] ConvertStringToFixedAscii(string str, int fixedSize)
     {
-        var src = System.Text.Encoding.GetEncoding("us-ascii", new System.Text.EncoderExceptionFallback(), new System.Text.DecoderExceptionFallback()).GetBytes(str);
+        var src = StrictAscii.GetBytes(str);
         if (src.Length > fixedSize)
             throw new ArgumentException($"문자열이 {fixedSize}B를 초과합니다.");
         var buf = new byte[fixedSize];
