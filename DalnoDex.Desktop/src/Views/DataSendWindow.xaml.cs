@@ -23,14 +23,7 @@ namespace DalnoDex.Desktop.Views;
 /// </summary>
 public partial class DataSendWindow : Window
 {
-    static DataSendWindow()
-    {
-        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
-        EucKr = System.Text.Encoding.GetEncoding(51949);
-    }
-
     private const int HistoryMax = 10;
-    private static readonly System.Text.Encoding EucKr;
     private readonly ComboBox[] _sendInputs = new ComboBox[8];
     private readonly ToggleButton[] _formatToggles = new ToggleButton[8];
     private readonly TextBox[] _repeatBoxes = new TextBox[8];
@@ -205,16 +198,12 @@ public partial class DataSendWindow : Window
         {
             if (isHex)
             {
-                byte[] raw = EucKr.GetBytes(text);
-                input.Text = BitConverter.ToString(raw).Replace("-", " ");
+                input.Text = SerialMonitorWindow.ConvertAsciiToHex(text);
                 input.SetResourceReference(Control.ForegroundProperty, "Text.Primary");
             }
             else
             {
-                string hex = text.Replace(" ", "").Replace("\r", "").Replace("\n", "");
-                if (hex.Length % 2 != 0) hex += "0";
-                byte[] raw = Convert.FromHexString(hex);
-                input.Text = EucKr.GetString(raw);
+                input.Text = SerialMonitorWindow.ConvertHexToAscii(text);
                 input.SetResourceReference(Control.ForegroundProperty, "Text.Primary");
             }
         }
